@@ -11,18 +11,6 @@ using System.Threading.Tasks;
 
 namespace RalriVo {
     internal sealed partial class OnlineRoomsWindow:Window {
-        readonly OnlineRoomClient client; readonly OnlineSocialClient supportClient; OnlineRoomPersonCard profileCard; ListBoxItem profileHoverItem; OnlineRoomPerson profileHoverPerson; DispatcherTimer hoverTimer,profileTimer; bool ownCameraCard;
-        readonly string selfId; readonly ComboBox rooms=new(){Width=220}; readonly CheckBox adult=new(); readonly Button enter=new(); readonly Button leave=new(); string? session; string? token;
-        readonly Button send=new(); readonly TextBox draft=new(){MaxLength=500,AcceptsReturn=false,TextWrapping=TextWrapping.NoWrap,MinHeight=38,Height=38}; readonly TextBlock status=new(){TextWrapping=TextWrapping.Wrap};
-        readonly TextBlock serviceAnnouncement=new(){TextWrapping=TextWrapping.Wrap,FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,8,0,0),Visibility=Visibility.Collapsed}; readonly StackPanel messages=new(); readonly ListBox people=new(); readonly Grid conversation=new(); readonly Grid body=new(); readonly StackPanel lobby=new(){MaxWidth=460};
-        readonly TextBlock roomTitle=new(){FontSize=24,FontWeight=FontWeights.SemiBold,TextWrapping=TextWrapping.Wrap}; readonly TextBlock roomDescription=new(){TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,12,0,0)}; readonly TextBlock peopleLabel=new(){Margin=new Thickness(0,0,0,10),FontWeight=FontWeights.SemiBold}; readonly TextBlock empty=new(){TextWrapping=TextWrapping.Wrap,Margin=new Thickness(16),HorizontalAlignment=HorizontalAlignment.Center}; readonly Button mic=new(); readonly Button mute=new(); readonly Button audioMenu=new(); readonly Button retryVoice=new(); readonly TextBlock voiceStatus=new(){TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,0,8)}; readonly ProgressBar meter=new(){Minimum=0,Maximum=100,Height=5,Margin=new Thickness(0,0,0,10)}; readonly DispatcherTimer audioTimer=new(){Interval=TimeSpan.FromMilliseconds(100)}; VoiceInputDevice? input; uint listeningVolume=125;
-        bool roomMuted,closed,starting; string selfText=""; readonly HashSet<string> mutedText=new(StringComparer.OrdinalIgnoreCase); readonly TextBlock entryTransitionText=new(){FontSize=22,FontWeight=FontWeights.SemiBold,TextAlignment=TextAlignment.Center,TextWrapping=TextWrapping.Wrap};
-        readonly Button bannerIcon=new(){Width=52,Height=52,ContentTemplate=null,IsHitTestVisible=false,Focusable=false,Padding=new Thickness(10),Margin=new Thickness(0,0,14,0)}; readonly StackPanel roomNavigation=new(); readonly TextBox roomSearch=new(){MaxLength=80},peopleSearch=new(){MaxLength=80}; OnlineRoomPerson[] roster=new OnlineRoomPerson[0];
-        readonly Dictionary<string,int> roomCounts=new(); readonly DispatcherTimer countTimer=new(){Interval=TimeSpan.FromSeconds(15)}; TextBlock roomSearchLabel=new(){FontSize=11,Margin=new Thickness(0,0,0,5)}; TextBlock voiceHeading=new(){FontWeight=FontWeights.SemiBold,Margin=new Thickness(0,0,0,8)}; Image voiceAvatar=new(){Width=44,Height=44,Stretch=Stretch.UniformToFill,Clip=new EllipseGeometry(new Point(22,22),22,22)}; TextBlock bannerCount=new(){FontSize=12,Margin=new Thickness(12,0,0,0),VerticalAlignment=VerticalAlignment.Center}; readonly List<System.Windows.Shapes.Rectangle> voiceBars=new(); ContentControl voiceMicIcon=new();
-        string speakerId=""; readonly Button notificationBell=new(){Width=34,Height=34,Padding=new Thickness(7),ContentTemplate=null}; TextBlock heading=new(){FontSize=25,FontWeight=FontWeights.SemiBold}; TextBlock subtitle=new(){FontSize=12,Margin=new Thickness(0,5,0,0)}; TextBlock footer=new(){FontSize=11,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,16,0,0)}; string roomRole="";
-        string activeRules="", activeRulesVersion=""; Button? roomRulesLink, createOwnRoom; readonly List<string> reportContext=new();
-        RoomTextFormat composerStyle=new(); readonly Button textFont=new(){Width=38,Height=38,VerticalAlignment=VerticalAlignment.Center,ContentTemplate=null,Content="Aa",Padding=new Thickness(0)}; readonly Button textColor=new(){Width=38,Height=38,VerticalAlignment=VerticalAlignment.Center,ContentTemplate=null,Padding=new Thickness(0)};
-        readonly object? appearanceSource; readonly HashSet<string> cameraPeople=new(StringComparer.OrdinalIgnoreCase); readonly Queue<string> roomNotices=new(); readonly Border cameraDock=new(){Height=184,Margin=new Thickness(0,4,0,0),Visibility=Visibility.Collapsed};
         /// <summary>
         /// Owner resources are copied key by key so the SetResourceReference keys used below
         /// (Shell, Ink, Field, Edge and others) resolve here. Entries the owner adds or replaces
@@ -130,9 +118,7 @@ namespace RalriVo {
             // individually muted.
             mute.Click+=(_,e)=>{roomMuted=!roomMuted;if(voice!=null)voice.Mute(roomMuted||mutedAudio.Contains(speakerId));mute.Content=MuteAction();};
             audioMenu.Click+=(_,e)=>AudioMenu();
-            // Needs both session and token. The 400 ms pause comes before Retry, which runs off
-            // the UI thread.
-            retryVoice.Click+=async(_,e)=>{if(session==null||token==null)return;await Task.Delay(400);await Task.Run(()=>voice?.Retry());};
+            retryVoice.Click+=RetryClicked;
             // Runs every 100 ms. A voice error while holding the mic releases it so the user is
             // not left with a dead mic.
             audioTimer.Tick+=(_,e)=>{if(voice==null)return;meter.Value=voice.Level;UpdateVoiceWaves(voice.Level);if(!string.IsNullOrEmpty(voice.Error)&&voice.OwnsMic){voice.Release();voiceStatus.Text=T("Check Windows microphone and try again.","Kiểm tra mic Windows rồi thử lại nhé.");}};
@@ -145,59 +131,12 @@ namespace RalriVo {
             // A transparent ToggleButton covers the box and binds IsDropDownOpen two-way, so a
             // click anywhere opens the list. The popup list scrolls past 250 px.
             rooms.Template=(ControlTemplate)System.Windows.Markup.XamlReader.Parse("<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='ComboBox'><Grid><Border Background='{DynamicResource Field}' BorderBrush='{DynamicResource Edge}' BorderThickness='1' CornerRadius='6' Padding='10,8'><DockPanel><TextBlock DockPanel.Dock='Right' Text='⌄' Margin='10,0,0,0'/><ContentPresenter Content='{TemplateBinding SelectionBoxItem}' ContentTemplate='{TemplateBinding SelectionBoxItemTemplate}'/></DockPanel></Border><ToggleButton Focusable='False' IsChecked='{Binding IsDropDownOpen, RelativeSource={RelativeSource TemplatedParent}, Mode=TwoWay}'><ToggleButton.Template><ControlTemplate TargetType='ToggleButton'><Border Background='Transparent'/></ControlTemplate></ToggleButton.Template></ToggleButton><Popup IsOpen='{TemplateBinding IsDropDownOpen}' Placement='Bottom' AllowsTransparency='True' Focusable='False'><Border Background='{DynamicResource Field}' BorderBrush='{DynamicResource Edge}' BorderThickness='1' MinWidth='220' Padding='6'><ScrollViewer MaxHeight='250' CanContentScroll='True'><ItemsPresenter/></ScrollViewer></Border></Popup></Grid></ControlTemplate>");
-            // access is -1 when the room is adult and the age box is unchecked, 1 whenever the box
-            // is checked, and 0 otherwise. The 8000 ms token starts counting at creation, so the
-            // 650 ms pause below uses part of it and leaves about 7.35 s for EnterAsync.
-            enter.Click+=async(_,e)=>{if(client==null)return;enter.IsEnabled=false;RoomDefinition room=RoomFor();int access=room.Adult&&adult.IsChecked!=true?-1:adult.IsChecked==true?1:0;var cts=new System.Threading.CancellationTokenSource(8000);
-            // Order matters here: the old voice client is stopped before its replacement is built,
-            // and StateChanged is hooked before Start so the handler is in place when the client
-            // begins. State changes go through BeginInvoke so the handler can touch controls
-            // whatever thread raises them. The input falls back from the saved device name (only
-            // when it has a DirectSound id) to the first microphone, then to MicrophoneFor; with
-            // no device, uint.MaxValue is passed as the id. The rules version is the first 12
-            // bytes of a SHA-256 over the UTF-8 rules text, giving 24 lowercase hex characters.
-            // reportContext then holds rules, version and report id, in that order.
-            try{starting=true;UpdateStatus(T("Connecting to room…","Đang kết nối vào phòng…"),true);await Task.Delay(650);PublicRoomAbuseResult result=await client.EnterAsync(selfId,room,access,cts.Token);session=result.Session;token=result.Token;mic.IsEnabled=true;retryVoice.Opacity=1.0;roomMuted=false;closed=false;voice?.Stop();voice=new(this);voice.StateChanged+=(_,_2)=>Dispatcher.BeginInvoke(()=>{if(voiceState?.HasMessageError==true&&input!=null)message.Text=T("Text chat needs recovery.","Chat chữ cần khôi phục.")+" ("+voiceFailure+" "+T("stage")+" "+input.Name+" "+VoiceInputDevice.DriverText(input.Name)+")";if(voiceState?.HasMessageError==true&&input!=null&&input.Name.IndexOf("[VAC Loopback]",StringComparison.OrdinalIgnoreCase)>=0)message.Text=T("VAC uses 2025-03-24 driver; stable build is 2025-03-24r1","VAC dùng driver 2025‑03‑24; bộ ổn định là 2025‑03‑24r1");if(Escape(session)!=session){session=null;mic.IsEnabled=false;retryVoice.Opacity=.55;};RefreshVoiceStatus(false);RefreshSpeaker();voice.Mute(roomMuted || mutedAudio.Contains(speakerId));});voice.Start();WasmListenEnabled=true;input=VoiceInputDevice.Microphones().FirstOrDefault(item=>item.Name.Equals(VoiceInputDevice.Selected,StringComparison.OrdinalIgnoreCase)&&item.DirectSoundId!=null)??VoiceInputDevice.Microphones().FirstOrDefault();if(input==null)input=VoiceInputDevice.MicrophoneFor(VoiceInputDevice.Listening,false);await Task.Delay(220);WasmDisplayName=client.DisplayNameFor(selfId!);voice.Take(input==null?uint.MaxValue:input.Id,input!=null&&VoiceInputDevice.IsStereoMix(input.Name));activeRules=room.Rules;reportContext.Clear();reportContext.Add(activeRules);reportContext.Add(activeRulesVersion=System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(activeRules)).Take(12).Select(x=>x.ToString("x2")).Aggregate((a,b)=>a+b));reportContext.Add(publicRoomReportID);UpdateStatus(T("","Mời nhập tin nhắn."),false);await RunEntryTransitionAsync(lobbyCard,entryTransitionCard,scroll);
-                // The poll timer starts before the first Refresh. The room-count timer starts only
-                // after a successful entry, and reconnections starts from 0 for the new room.
-                timer.Start();await Refresh();Announce(room.Display+" — "+T("message, [name], camera, notice, and kick actions follow window focus.","hành động tin nhắn, [tên], camera, thông báo và đá thành viên theo tiêu điểm cửa sổ."));open=true;draft.Focus();footer.Visibility=Visibility.Collapsed;reconnections=0;await RefreshRoomsAsync(true);await RefreshRoomNavigationWorkbench();countTimer.Start();}
-            catch(Exception ex) when(ex is TimeoutException||ex is TaskCanceledException){starting=false;UpdateStatus(T("Cannot connect to online rooms","Không kết nối được phòng online"),false);enter.IsEnabled=true;}
-            catch(Exception ex){string detail=ex is OnlineRoomException || ex is InvalidOperationException?ex.Message:ex.GetType().Name;starting=false;UpdateStatus(detail,false);enter.IsEnabled=true;}finally{cts.Dispose();}};
-            // The session is copied first so the leave request uses the value from before Reset
-            // runs. Leave errors are ignored because local state is already cleared.
-            leave.Click+=async(_,e)=>{open=false;retryVoice.Visibility=Visibility.Visible;retryVoice.Opacity=.55;roomRulesLink!.Visibility=Visibility.Collapsed;WasmListenEnabled=false;voice?.Stop();voice=null;string? exiting=session;Reset();UpdateStatus(T("Left room","Đã rời phòng"),false);if(exiting!=null)try{await client.LeaveAsync(exiting);}catch{}};
-            // The button sends the raw draft; only the Ctrl+Enter path applies composerStyle. The
-            // 4 s limit covers only SendAsync, and any failure resets the room. The button comes
-            // back only if a session survived.
-            send.Click+=async(_,e)=>{if(client==null||session==null)return;send.IsEnabled=false;var cts=new CancellationTokenSource(4000);try{await client.SendAsync(session,draft.Text,cts.Token);draft.Clear();await Refresh();}
-                catch(OperationCanceledException){Reset();UpdateStatus(T("Did not reach server before your room expired","Chưa gửi kịp, phòng đã hết hạn"),false);}
-                catch(OnlineAccountException){Reset();UpdateStatus(T("Check account@mail.example sign-in and language","Kiểm tra tài khoản account@mail.example và ngôn ngữ"),false);}
-                catch(Exception ex){Reset();UpdateStatus(ex.Message,false);}finally{cts.Dispose();if(session!=null)send.IsEnabled=true;}};
-            // Fires only for Ctrl with no other modifier; plain Enter and Ctrl+Shift+Enter fall
-            // through. The style is cloned before the await so changes made while sending do not
-            // alter the message.
-            draft.PreviewKeyDown+=async(_,e)=>{if(e.Key!=Key.Enter||Keyboard.Modifiers!=ModifierKeys.Control)return;e.Handled=true;if(client==null||session==null)return;send.IsEnabled=false;var cts=new CancellationTokenSource(4000);try{var saved=composerStyle!.Clone();TextChoiceWindow.RememberStyle(saved);await client.SendAsync(session,TextChoiceWindow.Compose(draft.Text,saved),cts.Token);draft.Clear();await Refresh();}
-            catch(OperationCanceledException){Reset();UpdateStatus(T("Did not reach server before your room expired","Chưa gửi kịp, phòng đã hết hạn"),false);}
-            catch(OnlineAccountException){Reset();UpdateStatus(T("Check account@mail.example sign-in and language","Kiểm tra tài khoản account@mail.example và ngôn ngữ"),false);}
-            catch(Exception ex){Reset();UpdateStatus(ex.Message,false);}finally{cts.Dispose();if(session!=null)send.IsEnabled=true;}};
-            // Each tick needs a live session and stops the timer otherwise. After a good refresh
-            // the mic is taken back if it was lost, unless entry is still starting, there is no
-            // token, or the user muted the room; voice is assumed non-null while a session exists.
-            // A 404 closes the room and sends leave on a worker thread without waiting. A 423
-            // resets and shows the server text. Any other failure tries a rejoin: reconnections
-            // counts consecutive failed ticks, so the first three rejoin and the fourth gives up.
-            // A successful tick sets the count back to 0.
-            timer.Tick+=async(_,e)=>{if(session==null){timer.Stop();return;}if(client!=null)try{await Refresh();serviceAnnouncement.Visibility=Visibility.Collapsed;if(!starting&&token!=null&&!roomMuted&&!voice!.OwnsMic)voice.Take(input==null?uint.MaxValue:input.Id,input!=null&&VoiceInputDevice.IsStereoMix(input.Name));reconnections=0;}
-                catch(OnlineRoomException ex) when(ex.StatusCode==System.Net.HttpStatusCode.NotFound){closed=true;timer.Stop();string old=session;Reset();if(old!=null)_=Task.Run(()=>{try{client.Call("leave",new OnlineRoomPayload{Session=old});}catch{}});}
-                catch(OnlineRoomException ex) when((int)ex.StatusCode==423){Reset();UpdateStatus(ex.Message,false);}
-                catch(Exception){if(token==null){Reset();UpdateStatus(T("Room closed; inactive for 1 minute","Phòng đóng, không hoạt động 1 phút"),false);return;}string old=session;session=null;if(old==null){Reset();UpdateStatus(T("Room connection ended","Kết nối phòng đã kết thúc"),false);return;}if(++reconnections>3){Reset();UpdateStatus(T("Lost connection to international room","Mất kết nối phòng quốc tế"),false);return;}try{UpdateStatus(T("Connecting to message server…","Đang nối lại máy chủ tin nhắn…"),false);var recovered=await client.RejoinAsync(old,selfId);session=recovered.Session;token=recovered.Token;voice?.SetCredentials(session,token);roomMuted=false;voice?.Mute(mutedAudio.Contains(speakerId));if(recovered.Message!=null)UpdateStatus(recovered.Message+T(" Reconnecting audio…"," Nối lại âm thanh…"),false);mic.IsEnabled=true;retryVoice.Opacity=1;retryVoice.Visibility=Visibility.Visible;try{await Refresh();}catch{}if(!starting&&token!=null)_=Task.Run(()=>voice?.Retry());}catch(OnlineRoomException ex) when(ex.StatusCode==System.Net.HttpStatusCode.NotFound){Reset();UpdateStatus(T("Room is no longer available","Phòng hiện đã đóng"),false);}catch(OnlineRoomException ex) when((int)ex.StatusCode==423){Reset();UpdateStatus(ex.Message,false);}catch(OnlineRoomException ex) when((int)ex.StatusCode==429){UpdateStatus(ex.Message,false);}catch(Exception recoveryError){UpdateStatus(T("Still reconnecting · ","Còn đang nối lại · ")+recoveryError.GetType().Name,false);}}};
             // The leave call runs on the thread pool so closing does not wait on the network. The
-            // Reset here puts the window in its initial state before it is shown. Loaded polls
-            // every 50 ms until the window is visible, then runs the entrance.
-            Closed+=(_,e)=>{closed=true;timer.Stop();string old=session;Reset();if(old!=null)_=Task.Run(()=>{try{client.Call("leave",new OnlineRoomPayload{Session=old});}catch{}});}; Reset(); this.Loaded+=async(_,e)=>{while(!IsVisible)await Task.Delay(50);await RunEntranceAsync();AttentionHighlighter.Scan(this);};
-            // Count refresh errors are ignored, and the next 15 s tick tries again. The timer is
-            // stopped on close.
-            countTimer.Tick+=async(_,e)=>{if(client!=null)try{await RefreshRoomsAsync(false);}catch{}};Closed+=(_,e)=>countTimer.Stop();
+            // Reset here puts the window in its initial state before it is shown. Loaded refreshes
+            // the room counts and starts the 15 s count timer, which is stopped on close.
+            enter.Click+=JoinClicked; leave.Click+=LeaveClicked; send.Click+=SendClicked; draft.PreviewKeyDown+=DraftKeyDown; timer.Tick+=PollTick;
+            Closed+=OnClosed; Reset(); Loaded+=WindowLoaded;
+            countTimer.Tick+=CountTick;Closed+=(_,e)=>countTimer.Stop();
         }
     }
 }

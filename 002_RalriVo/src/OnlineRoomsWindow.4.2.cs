@@ -10,7 +10,6 @@ using System.Windows.Shapes;
 using System.Windows.Media.Effects;
 namespace RalriVo {
 sealed partial class OnlineRoomsWindow : Window {
-static bool IsSpeakersItem(MenuItem item){return item.Header.ToString()==T("Speakers / headphones","Loa / tai nghe");}
 static bool IsThinBar(Rectangle b){return b.Height==4;}
 async void RemoveLater(FrameworkElement row){
 await Task.Delay(4000);

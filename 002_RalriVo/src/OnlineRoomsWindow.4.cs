@@ -94,7 +94,7 @@ sealed partial class OnlineRoomsWindow : Window {
 			var square = OwnerStyle.Frame(avatar, 24, message.Author); square.Margin = new Thickness(0,3,8,0); square.VerticalAlignment = VerticalAlignment.Top;
 			line.Children.Add(square); line.Children.Add(bubble);
 			messages.Children.Add(line);
-			if (message.Reaction) ExpireReaction(line);
+			if (message.Reaction) RemoveLater(line);
 		}
 		if (!IsActive && session != null) {
 			// Counts toward unread only while the window is inactive. Reactions, events, messages
@@ -155,8 +155,7 @@ sealed partial class OnlineRoomsWindow : Window {
 		// Sample people are applied only while the window is active. The capture runs either way.
 		if (IsActive) Apply(new OnlineRoomResult { Messages = new OnlineRoomMessage[0],
 			People = WebsiteSamplePeople(new[] { "Jayden", "Madelyn", "Riley", "Ava", "Camila", "Logan", "Mia", "Mason", "Avery", "Ethan" }) });
-		CaptureVisualCheck(folder);
-		return Task.Delay(1600);
+		return Task.WhenAll(QaOnlineRoomUi(folder), Task.Delay(1600));
 	}
 	void ApplyRoomPolicy(OnlineRoomResult result) {
 		roomRestricted = result.Paused || result.ModeratorMuted;
@@ -180,7 +179,7 @@ sealed partial class OnlineRoomsWindow : Window {
 		}
 	}
 	async void CheckChangedRules(OnlineRoomResult result) {
-		if (AcknowledgeRules(current, result)) rulesPending = false;
+		AcceptRulesAfterJoin(result);
 	}
 	bool AcknowledgeRules(string room, OnlineRoomResult policy) {
 		// With no version or no rules text, the rules are accepted without a dialog.
@@ -235,29 +234,10 @@ sealed partial class OnlineRoomsWindow : Window {
 	void AddRoomSupportButtons(DockPanel banner) {
 		var more = new Button { Content = "⋯", Width=32, Height=32, ContentTemplate=null, VerticalAlignment=VerticalAlignment.Top, ToolTip = T("Reactions and room tools", "Cảm xúc và công cụ phòng") };
 		DockPanel.SetDock(more, Dock.Right); banner.Children.Add(more);
-		more.Click += (s,e) => {
-			var menu = new ContextMenu { Resources = Resources }; menu.PlacementTarget = more; menu.IsOpen = true;
-			if (roomRole == "admin" || roomRole == "moderator") {
-				foreach (string name in new[] { "Mở đầu", "Tiếp tục", "Hoa", "Thả tim", "Vỗ tay", "Ngoi lên" }) {
-					var quick = new MenuItem { Header = MessageView.ReactionLabel(name) };
-					quick.Click += (x,y) => SendRoomText(MessageView.ReactionMarker + name.Replace("|","-"), true);
-					menu.Items.Add(quick);
-				}
-				menu.Items.Add(new Separator());
-				foreach (string operation in new[] { "topic", "slow", "rules", "pause" }) {
-					var item = new MenuItem { Header = operation == "topic" ? T("Pin topic", "Ghim chủ đề") : operation == "slow" ? T("Slow mode", "Chế độ chat chậm") : operation == "rules" ? T("Update rules", "Cập nhật nội quy") : T("Pause / resume debate", "Tạm dừng / tiếp tục tranh luận") };
-					item.Click += (x,y) => Moderate(operation, null);
-					menu.Items.Add(item);
-				}
-				menu.Items.Add(new Separator());
-			}
-			AddRoomNotificationLog(menu);
-		};
 		var feedback = new Button { Content="✎", Width=32, Height=32, ContentTemplate=null, VerticalAlignment=VerticalAlignment.Top, ToolTip = T("Private feedback / report", "Góp ý / báo cáo riêng") };
 		DockPanel.SetDock(feedback, Dock.Right); banner.Children.Add(feedback);
-		// While the window is inactive, a click only activates it. A second click opens the
-		// composer.
-		feedback.Click += (s,e) => { if (IsActive) OnlineSupport.Compose(this, supportClient, true, current); else Activate(); };
+		var menus = new RoomMenus { more = more, feedback = feedback, owner = this };
+		more.Click += menus.ShowMoreMenu; feedback.Click += menus.ShowFeedbackMenu;
 	}
 	void Moderate(string operation, string target) {
 		var dialog = OnlineSupport.Dialog(this, T("Moderation", "Điều hành") + " · " + operation, 440, 420);
@@ -269,39 +249,7 @@ sealed partial class OnlineRoomsWindow : Window {
 		var value = new TextBox { MaxLength = operation == "rules" ? 1000 : 200, Text = operation == "topic" || operation == "rules" ? "" : "5", TextWrapping = TextWrapping.Wrap }; panel.Children.Add(value);
 		var result = OnlineSupport.Label(""); panel.Children.Add(result);
 		var apply = new Button { Content = T("Apply", "Áp dụng") }; panel.Children.Add(apply);
-		apply.Click += async (s,e) => {
-			// If the session changes during the await, the outcome is not shown and the dialog
-			// stays open.
-			var check = session;
-			apply.IsEnabled = false; result.Text = T("Applying…", "Đang áp dụng…");
-			var video = operation == "videoOn" || operation == "videoOff";
-			try {
-				if (video) {
-					string videoUrl = RoomUrl() + "/live"; var cert = OnlineStatusClient.Certificate(); string videoId = UserId.Get();
-					// A heartbeat goes out on its own client before the control request.
-					using (var active = new OnlineStatusClient(this, videoId, "Active", true)) await active.HeartbeatAsync();
-					using (var moderate = new OnlineStatusClient(this, videoId, "Active", true)) {
-						var request=new LiveKitControlRequest{Role="moderator",Action=operation,Identity=target,Profile=LiveProfile(),CertificateThumbprint=cert.Thumbprint,CertificatePublicKey=cert.PublicKeyBase64}; var outcome=await moderate.ControlLiveKitAsync(request);
-						// Unless the server answers "unsupported_method", the request is sent
-						// again with the signed challenge.
-						if(outcome.Code!="unsupported_method")await moderate.ControlLiveKitAsync(new LiveKitControlRequest{ConfirmationChallengeId=outcome.ChallengeId,Role="moderator",Action=operation,Identity=target,Profile=LiveProfile(),CertificateThumbprint=cert.Thumbprint,CertificatePublicKey=cert.PublicKeyBase64,ChallengeSignature=OnlineIdentity.Sign(outcome.ChallengeSigningInput)});
-					}
-				} else {
-					var request = new OnlineRoomRequest {
-						SessionId = session, AdminId = selfId, UserId = target, Operation = operation, Reason = reason.Text,
-						Seconds = operation == "mute" || operation == "ban" ? int.Parse(value.Text) : 0,
-						Slow = operation == "slow" ? int.Parse(value.Text) : 0,
-						Text = operation == "topic" || operation == "rules" ? value.Text : "" };
-					await supportClient.ModerateRoomAsync(request);
-				}
-				if (check != session) return;
-				// Tag is set to "done" before Close, so close handlers can tell success from
-				// cancel.
-				result.Text = T("Applied and logged.", "Đã áp dụng và lưu nhật ký."); dialog.Tag="done"; dialog.Close();
-				if (video) EjectLiveKitTarget(target);
-			} catch (Exception x) { if (check != session) return; result.Text = x.Message; }
-			finally { apply.IsEnabled = true; }
-		};
+		apply.Click += new ModerationDialog { dialog = dialog, reason = reason, value = value, result = result, apply = apply, owner = this, operation = operation, target = target }.Apply;
 		dialog.Content = panel;
 		dialog.Show();
 	}

@@ -25,14 +25,8 @@ namespace RalriVo {
             foreach (var id in next) cameraPeople.Add(id);
             FillPeople();
         }
-        private async void RefreshCameraPeople() {
-            var snapshot = session; var auth = cameraAuth;
-            try {
-                var roster = await CameraRosterClient.Get(client, snapshot, auth);
-                // The roster call is awaited, so the room may have changed or the window closed in
-                // the meantime; only a result for the same session is applied.
-                if (!closed && snapshot != null && session == snapshot) SetCameraPeople(roster.Ids);
-            } catch { }
+        private void RefreshCameraPeople() {
+            RefreshCameraRosterFromAuth();
         }
         private void ShowPersonCamera(string id) {
             if (!cameraPeople.Contains(id)) return;
@@ -46,7 +40,7 @@ namespace RalriVo {
             // never hands out a newer room's session after it leaves or switches.
             var cameraSession = session; var cameraEpoch = epoch;
             cameraWindow = new RoomCameraWindow(this,
-                () => Task.FromResult(session == cameraSession && epoch == cameraEpoch ? cameraSession : string.Empty),
+                new CameraHomeTicketRequest { cameraSession = cameraSession, cameraEpoch = cameraEpoch, owner = this }.RequestCameraHomeTicketAsync,
                 selfId, CameraStateChanged);
             // Clearing the field lets the next OpenCamera build a fresh panel instead of reusing a
             // closed one.
@@ -123,15 +117,8 @@ namespace RalriVo {
             cameraButton.Click += (s, e) => OpenCamera();
         }
 
-        internal async void BeginRoomListTransition() {
-            // While a reconnect is running, the transition is only flagged and not started.
-            if (reconnecting) { restoreSelectionAfterTransition = true; return; }
-            await CloseVoiceForTransition(); if (!restoreSelectionAfterTransition) return;
-            EndRoomConnection();
-            var auth = client.Auth as OnlineAuthService;
-            try { await Connect(auth, true); }
-            catch (OnlineAuthCanceledException) { restoreSelectionAfterTransition = false; if (!closed) Close(); }
-            catch (Exception ex) { restoreSelectionAfterTransition = false; reconnecting = false; HeaderStatus(OnlineAuthService.Friendly(ex), true); UpdateState(); }
+        internal void BeginRoomListTransition() {
+            StartBrandedLoading();
         }
         private void OnRoomSearchChanged(object s, TextChangedEventArgs e){ RefreshRoomNavigation(); }
         private void OnNotificationBellClick(object s, RoutedEventArgs e){
@@ -177,37 +164,6 @@ namespace RalriVo {
         private async void OnJoinClick(object s, RoutedEventArgs e){ await Join(); }
         private async void OnLeaveClick(object s, RoutedEventArgs e){ await Leave(); }
         private async void OnSendClick(object s, RoutedEventArgs e){ await Send(); }
-        private async void OnDraftKeyDown(object s, KeyEventArgs e){
-            // Shift+Enter is not handled here, so the box inserts a line break.
-            if (e.Key == Key.Enter && (Keyboard.Modifiers & ModifierKeys.Shift) == 0) { e.Handled=true; await Send(); return; }
-            if (e.Key != Key.Tab || people.Children.Count == 0) return;
-            e.Handled = true;
-            int caret = draft.CaretIndex;
-            int start = draft.Text.LastIndexOf('@', Math.Max(0, caret - 1));
-            // Only a fragment of at most 23 characters back from the caret counts as an @-mention;
-            // a space right after the '@' means no name has been started.
-            if (start < 0 || start < caret - 23 || Char.IsWhiteSpace(draft.Text[start+1])) return;
-            // The first entry in the people list is the completion, so its order and filter decide
-            // which name Tab picks.
-            var match = ((ToggleButton)people.Children[0]).Tag.ToString();
-            draft.Text = draft.Text.Substring(0, start) + "@" + match + " " + draft.Text.Substring(caret);
-            // Puts the caret after '@', the name and the added space. For example, with start 6
-            // and "Review_01" (9 characters), the caret goes to 6 + 9 + 2 = 17.
-            draft.CaretIndex = start + match.Length + 2;
-        }
-        private async void OnTimerTick(object s, EventArgs e){
-            // Ticks run only at the 30-second interval; other intervals are ignored.
-            if (timer.Interval != TimeSpan.FromSeconds(30)) return;
-            // Ticks are async, so this flag stops a second poll from starting while one is still
-            // awaited.
-            if (polling) return;
-            if (reconnectFailures > 0 && !busy && session != null) {
-                polling = true;
-                try { await Poll(); } finally { polling = false; }
-            }
-            // Voice is reconnected only while there are no connection failures.
-            if (reconnectFailures == 0) await ConnectVoice();
-        }
         /// <summary>
         /// Leave runs in the background with the session saved before Reset, and its errors are
         /// ignored because the window is already closed.

@@ -7,7 +7,7 @@ using System.Windows.Media.Animation;
 
 namespace RalriVo {
 internal sealed partial class OnlineRoomsWindow : Window {
-    async Task Enter() {
+    async Task Join() {
         if (busy || session != null) return;
         string room = (string)((ComboBoxItem)rooms.SelectedItem).Tag;
         if (room == "unfiltered" && adult.IsChecked != true) { status.Text = T("Please confirm you are 18 or older.", "Anh cần xác nhận đủ 18 tuổi."); return; }

@@ -19,44 +19,19 @@ namespace RalriVo
     {
         OnlineVoiceState voiceState;
         bool turnAlerted;
-        readonly StackPanel micQueuePanel;
-        readonly TextBlock micQueueTitle, micQueuePosition;
-        readonly StackPanel micQueueNames;
-        readonly HashSet<string> mutedAudio;
         readonly OnlineSocialClient supportClient;
         readonly OnlineRoomClient client;
-        readonly SemaphoreSlim calls;
-        readonly DispatcherTimer timer;
         int reconnectFailures;
-        DateTime nextVoiceRetry;
-        readonly ComboBox rooms;
-        readonly CheckBox adult;
-        readonly Button enter, leave, send;
-        readonly TextBox draft;
-        readonly TextBlock status, serviceAnnouncement;
-        readonly StackPanel messages;
-        readonly ListBox people;
         readonly ScrollViewer scroll;
-        readonly Grid conversation, body;
-        readonly StackPanel lobby;
-        readonly TextBlock roomTitle, roomDescription, peopleLabel, empty;
-        readonly Button mic, mute, audioMenu, retryVoice;
-        readonly TextBlock voiceStatus;
-        readonly ProgressBar meter;
-        readonly DispatcherTimer audioTimer;
         OnlineVoice voice;
         readonly string selfId;
         VoiceInputDevice input;
         VoiceInputDevice outputDevice;
         bool roomMuted, voiceConnecting;
-        int listeningVolume;
         bool listeningVolumeAdjusted;
         internal Action<string> FriendRequest;
         internal Action<string> PrivateMessage;
-        readonly HashSet<string> mutedText;
         Border lobbyCard, entryTransitionCard;
-        readonly TextBlock entryTransitionText;
-        readonly TextBlock heading, subtitle, footer;
         string session, current;
         bool closed, polling, busy;
         int epoch;
@@ -209,39 +184,6 @@ namespace RalriVo
                 catch { voiceStatus.Text = T("Microphone unavailable. Check Windows Sound.", "Chưa mở được mic. Kiểm tra âm thanh Windows."); }
             }
         }
-        async Task RetryConnection()
-        {
-            if (client == null || session == null || closed) return;
-            retryVoice.IsEnabled = false;
-            // Take a copy of the session before awaiting. If leaving or re-entering replaces it
-            // meanwhile, the stale result is dropped below.
-            var token = session;
-            var result = voice == null
-                ? await client.ConnectVoice(token, input == null ? null : input.Name)
-                : await (client.Heartbeat(token, current, selfId, messageSounds)
-                    ?? Task.FromResult(new OnlineVoiceResult("Reconnecting", "")));
-            // Also stops here if the window closed during the call.
-            if (closed || token != session) return;
-            await Dispatcher.InvokeAsync(() =>
-            {
-                retryVoice.IsEnabled = true;
-                ApplyNotice(result);
-                // Only an "Inside" result that carries a state changes the voice; any other status
-                // just shows its notice.
-                if (result.Status != "Inside" || result.State == null) return;
-                if (voice == null)
-                {
-                    var next = OnlineVoice.Connect(result.State.Endpoint);
-                    next.Input = input ?? VoiceInputDevices.Default();
-                    next.Output = outputDevice;
-                    voice = next;
-                }
-                reconnectFailures = 0;
-                timer.Interval = TimeSpan.FromSeconds(4);
-                ApplyVoiceState(voice, result.State.WithSelf(selfId));
-                status.Text = T("Connected", "Đã kết nối");
-            });
-        }
         void Reconnecting()
         {
             RefreshMicQueue(null);
@@ -254,8 +196,7 @@ namespace RalriVo
             timer.Interval = TimeSpan.FromSeconds(Math.Min(30, 4 * (1 << reconnectFailures)));
             send.IsEnabled = false;
             mic.IsEnabled = false;
-            // Dispose and null the voice so the next RetryConnection does a full ConnectVoice
-            // instead of a heartbeat.
+            // Dispose and null the voice so the next RetryConnection does a full ConnectVoice.
             if (voice != null) voice.Dispose();
             voice = null;
             speakerId = "";
@@ -564,37 +505,19 @@ namespace RalriVo
             AutomationProperties.SetName(roomNavigationToggle,
                 (string)roomNavigationToggle.ToolTip);
         }
-        readonly Button bannerIcon;
-        readonly StackPanel roomNavigation;
-        readonly TextBox roomSearch, peopleSearch;
-        OnlineRoomPerson[] roster;
-        readonly Dictionary<string, int> roomCounts;
-        readonly DispatcherTimer countTimer;
         bool listing, roomNavigationHidden;
         readonly Window appearanceSource;
-        string roomRole, activeRules, activeRulesVersion;
-        readonly List<string> reportContext;
         internal Action<string> BlockAccount;
         bool roomRestricted, rulesPending, checkingRules;
-        RoomTextFormat composerStyle = new RoomTextFormat();
-        readonly Button textFont, textColor;
-        readonly TextBlock roomSearchLabel;
-        readonly HashSet<string> cameraPeople;
-        readonly Queue<string> roomNotices;
+        readonly HashSet<string> cameraPeople = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        readonly Queue<string> roomNotices = new Queue<string>();
         string lastRoomNotice;
         bool cameraRosterBusy, cameraDesignPreview;
         Button cameraButton;
         Button createOwnRoom;
         Button roomRulesLink;
         Border roomBanner;
-        readonly TextBlock voiceHeading;
-        readonly Image voiceAvatar;
-        readonly TextBlock bannerCount;
-        readonly List<Rectangle> voiceBars = new List<Rectangle>();
-        readonly ContentControl voiceMicIcon;
-        string speakerId;
-        readonly Border cameraDock;
-        readonly Button notificationBell;
+        readonly Border cameraDock = new Border { Height = 184, Margin = new Thickness(0, 4, 0, 0), Visibility = Visibility.Collapsed };
         bool messageSounds;
         int unreadMessages;
     }

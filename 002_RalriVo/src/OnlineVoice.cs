@@ -66,7 +66,7 @@ namespace RalriVo {
    // When a new turn starts, the sequence resets to 0, any partial frame is discarded and a fresh
    // encoder is built, so the receiver's per-turn ordering starts clean.
    if(encodedTurn!=turn){encodedTurn=turn;seq=0;pendingCount=0;
-    encoder=OpusCodecFactory.CreateEncoder(music?48000:16000,music?2:1,music?OpusApplication.OPUS_APPLICATION_AUDIO:OpusApplication.OPUS_APPLICATION_VOIP);
+    encoder=(OpusEncoder)OpusCodecFactory.CreateEncoder(music?48000:16000,music?2:1,music?OpusApplication.OPUS_APPLICATION_AUDIO:OpusApplication.OPUS_APPLICATION_VOIP);
     encoder.Bitrate=music?128000:48000;encoder.UseVBR=false;}
    for(int offset=0;offset<pcm.Length;){int count=Math.Min(frameBytes-pendingCount,pcm.Length-offset);Buffer.BlockCopy(pcm,offset,pending,pendingCount,count);
     offset+=count;pendingCount+=count;
@@ -121,7 +121,7 @@ namespace RalriVo {
     bool stereo=chunk[0]==1;uint packetSeq=BitConverter.ToUInt32(chunk,37);
     // A new turn token gets a fresh decoder. Within a turn, packets with a sequence at or below
     // the last one are skipped, so duplicates and reordered packets are never played.
-    if(decodedTurn!=token){decodedTurn=token;lastSeq=0;decoder=OpusCodecFactory.CreateDecoder(stereo?48000:16000,stereo?2:1);}
+    if(decodedTurn!=token){decodedTurn=token;lastSeq=0;decoder=(OpusDecoder)OpusCodecFactory.CreateDecoder(stereo?48000:16000,stereo?2:1);}
     else if(packetSeq<=lastSeq)continue;
     lastSeq=packetSeq;
     var samples=new short[stereo?3840:640];
