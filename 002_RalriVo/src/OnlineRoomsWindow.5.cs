@@ -164,6 +164,19 @@ namespace RalriVo {
         private async void OnJoinClick(object s, RoutedEventArgs e){ await Join(); }
         private async void OnLeaveClick(object s, RoutedEventArgs e){ await Leave(); }
         private async void OnSendClick(object s, RoutedEventArgs e){ await Send(); }
+        private async void OnTimerTick(object s, EventArgs e){
+            // Ticks run only at the 30-second interval; other intervals are ignored.
+            if (timer.Interval != TimeSpan.FromSeconds(30)) return;
+            // Ticks are async, so this flag stops a second poll from starting while one is still
+            // awaited.
+            if (polling) return;
+            if (reconnectFailures > 0 && !busy && session != null) {
+                polling = true;
+                try { await Poll(); } finally { polling = false; }
+            }
+            // Voice is reconnected only while there are no connection failures.
+            if (reconnectFailures == 0) await ConnectVoice();
+        }
         /// <summary>
         /// Leave runs in the background with the session saved before Reset, and its errors are
         /// ignored because the window is already closed.
