@@ -127,6 +127,8 @@ namespace RalriVo
             // search is active.
             Get<TextBlock>("Empty").Visibility = (online.Length + offline.Length) == 0 ? Visibility.Visible : Visibility.Collapsed;
             Get<TextBlock>("Empty").Text = string.IsNullOrWhiteSpace(query) ? OnlineLabel("No friends yet.", "Chưa có bạn bè.") : OnlineLabel("No friends match your search.", "Không có bạn bè phù hợp.");
+            // The lists above are the local demo's too; the rest belongs to the online account.
+            if (onlineService == null) return;
             // Online mode always shows the signed-in identity here, and the status line holds "@"
             // plus the account id.
             Get<TextBlock>("SelfNickname").Text = onlineService.SignedInNickname; OwnerStyle.Name(Get<TextBlock>("SelfNickname"), ownId); Get<TextBlock>("SelfStatus").Text = "@" + onlineService.SignedInId;
@@ -161,11 +163,10 @@ namespace RalriVo
             } catch { onlineRooms = null; Notice(OnlineLabel("Could not open online rooms. Try again.", "Chưa mở được phòng online. Anh thử lại nhé.")); }
         }
 
-        private async void SignOutOnline()
+        private void SignOutOnline()
         {
-            // Logout runs only after sign-out completes. Any notice is shown afterwards.
-            var note = await onlineService.SignOutWithNoticeAsync(); Logout(new LaunchIdentity(), null);
-            if (note != null) MessageBox.Show(note.Text, "VelsaVo");
+            // The online sign-out sends "offline", clears the saved login and then closes.
+            SignOut(null, null);
         }
 
         private void OnlineMenu()

@@ -50,85 +50,13 @@ namespace RalriVo
             dialog.RegisterName("UpdateCheck", check);
             dialog.RegisterName("UpdateStatus", hint);
             dialog.RegisterName("UpdateDownload", download);
-            // Set when the dialog closes. A check that finishes afterwards leaves the state alone.
-            var closed = false;
-            // 0 idle, 1 checking, 2 newer version found, 3 up to date, anything else a failed
-            // check.
-            var state = 0;
-            System.Version latest = null;
-            var current = typeof(Messenger).Assembly.GetName().Version;
-            dialog.Closed += delegate { closed = true; };
-            // Rebuilds every text from state and the current language, so it can run again at any
-            // time.
-            var refresh = new System.Action(delegate
-            {
-                var release = new[] { "Updates are current.", "You already have the newest VelsaVo." }.Contains(Locale.CurrentCode);
-                details.Text = release
-                    ? OnlineLabel("Installed version ", "Đang dùng phiên bản ") + current + " • "
-                    : "Beta version " + current + " • ";
-                details.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
-                if (state == 0)
-                {
-                    hint.Text = OnlineLabel(
-                        "Check for a new version whenever you need. Your current chat stays open.",
-                        "Kiểm tra phiên bản mới khi cần. Cuộc trò chuyện hiện tại vẫn mở.");
-                    check.Content = OnlineLabel("Check for Updates", "Kiểm tra cập nhật");
-                    download.Visibility = Visibility.Collapsed;
-                }
-                else if (state == 1)
-                {
-                    hint.Text = OnlineLabel("Checking for updates...", "Đang kiểm tra bản mới...");
-                    check.Content = OnlineLabel("Checking...", "Đang kiểm tra...");
-                    download.Visibility = Visibility.Collapsed;
-                }
-                else if (state == 2)
-                {
-                    hint.Text = Languages.StringFormat(Locale.CurrentCode, "VelsaVo {0} is ready to download.", latest);
-                    check.Content = OnlineLabel("Check Again", "Kiểm tra lại");
-                    download.Visibility = Visibility.Visible;
-                }
-                else if (state == 3)
-                {
-                    hint.Text = OnlineLabel("You already have the newest VelsaVo.", "Anh đã có bản mới nhất.");
-                    check.Content = OnlineLabel("Check Again", "Kiểm tra lại");
-                    download.Visibility = Visibility.Collapsed;
-                }
-                else
-                {
-                    hint.Text = OnlineLabel(
-                        "Could not check right now. Check your connection, then try again.",
-                        "Chưa kiểm tra được. Kiểm tra kết nối rồi thử lại.");
-                    check.Content = OnlineLabel("Check for Updates", "Kiểm tra cập nhật");
-                    download.Visibility = Visibility.Collapsed;
-                }
-            });
-            check.Click += async delegate
-            {
-                // Enters the checking state and clears any earlier result before awaiting, so a
-                // stale version is never shown during a new check.
-                state = 1;
-                latest = null;
-                refresh();
-                try
-                {
-                    latest = await fetchVersion();
-                    if (!closed)
-                    {
-                        state = latest != null && latest > current ? 2 : 3;
-                        refresh();
-                    }
-                }
-                catch
-                {
-                    // Any exception from the fetch ends in the failure state.
-                    if (!closed)
-                    {
-                        state = 4;
-                        refresh();
-                    }
-                }
-            };
-            download.Click += delegate { BetaUpdate.OpenDownload(); dialog.Close(); };
+            // The check runs in UpdateCheck, whose fields are the controls built above.
+            var update = new UpdateCheck { fetchVersion = fetchVersion, dialog = dialog, versionText = details, hint = hint, check = check, download = download, current = typeof(Messenger).Assembly.GetName().Version };
+            details.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
+            update.refresh = update.Refresh;
+            dialog.Closed += update.OnClosed;
+            check.Click += update.Check;
+            download.Click += update.Download;
             dialog.MinWidth = 340;
             dialog.MinHeight = 300;
             dialog.Content = new ScrollViewer
@@ -139,8 +67,8 @@ namespace RalriVo
             };
             // Besides being watched, refresh runs once now so the dialog opens with its texts
             // filled in.
-            LanguageUi.Watch(dialog, refresh);
-            refresh();
+            LanguageUi.Watch(dialog, update.refresh);
+            update.refresh();
             return dialog;
         }
 
@@ -193,60 +121,14 @@ namespace RalriVo
                 "Your photo, name and status are visible to people in your room.",
                 "Ảnh, tên và lời nhắn được hiển thị với người trong phòng."));
             panel.Children.Add(result);
-            change.Click += delegate
-            {
-                var dlg = new Microsoft.Win32.OpenFileDialog
-                {
-                    Title = OnlineLabel("Choose a profile photo", "Chọn ảnh đại diện"),
-                    Filter = "PNG image|*.png|JPEG image|*.jpg;*.jpeg"
-                };
-                // ShowDialog returns null or false on cancel, and both leave the photo unchanged.
-                if (dlg.ShowDialog(dialog) != true) return;
-                var file = new FileInfo(dlg.FileName);
-                // The limit is 1,000,000 bytes, not 1,048,576, so a 1,000,001-byte file is
-                // rejected before it is read.
-                if (file.Length > 1000000)
-                {
-                    result.Text = OnlineLabel("Choose PNG or JPEG up to 1 MB.", "Chọn ảnh PNG hoặc JPEG tối đa 1 MB.");
-                    return;
-                }
-                try
-                {
-                    var data = ProfilePhoto.ReadJpeg(dlg.FileName);
-                    // Whatever was picked is stored with a "jpeg:" prefix and base64 text, about
-                    // 4/3 the size of the bytes ReadJpeg returned.
-                    photo = "jpeg:" + Convert.ToBase64String(data);
-                    preview.Source = ProfilePhoto.Decode(photo, (System.Windows.Media.ImageSource)window.Resources["Avatar"]);
-                    result.Text = "";
-                }
-                catch
-                {
-                    result.Text = OnlineLabel("Choose an ordinary PNG or JPEG photo.", "Chọn ảnh PNG hoặc JPEG thường.");
-                }
-            };
-            remove.Click += delegate { photo = ""; preview.Source = ProfilePhoto.Decode("", (System.Windows.Media.ImageSource)window.Resources["Avatar"]); };
+            var editor = new ProfileEditor { dialog = dialog, photo = photo, preview = preview, change = change, remove = remove, name = name, status = status, result = result, owner = this };
+            change.Click += editor.ChangePhoto;
+            remove.Click += editor.RemovePhoto;
             var save = new Button { Content = OnlineLabel("Save", "Lưu"), IsDefault = true, Margin = new Thickness(0, 10, 0, 0) };
             panel.Children.Add(save);
             dialog.RegisterName("ProfileSave", save);
-            save.Click += async delegate
-            {
-                // Disabled to stop a second submit while saving. It is re-enabled only on failure,
-                // since success closes the dialog.
-                save.IsEnabled = false;
-                try
-                {
-                    var saved = await onlineService.SaveProfileAsync(name.Text.Trim(), status.Text.Trim(), photo);
-                    social.Call("reset", new SocialPayload());
-                    // After the reset, local presence returns to Online and the dot is repainted
-                    // to match.
-                    selfPresence = Presence.Online;
-                    Get<System.Windows.Shapes.Ellipse>("SelfDot").Fill = PresenceBrush(selfPresence);
-                    RefreshOnlineProfile();
-                    dialog.Close();
-                    Notice(saved ? OnlineLabel("Profile updated.", "Đã cập nhật hồ sơ.") : OnlineLabel("That name is already used.", "Tên đó đã có người dùng."));
-                }
-                catch { save.IsEnabled = true; Notice(OnlineLabel("Could not update profile.", "Chưa cập nhật được hồ sơ.")); }
-            };
+            editor.save = save;
+            save.Click += editor.Save;
             dialog.Content = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
             return dialog;
         }
@@ -259,159 +141,6 @@ namespace RalriVo
                 new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(SocialResult)).WriteObject(memory, value);
                 return System.Text.Encoding.UTF8.GetString(memory.ToArray());
             }
-        }
-
-        internal static async System.Threading.Tasks.Task CheckSocialUi(string folder)
-        {
-            // Only the snapshot runs on the thread pool. The await resumes on the caller's
-            // context, so the windows created below stay on the thread that started this method.
-            var snapshot = await System.Threading.Tasks.Task.Run(delegate { return SocialQa.LocalSnapshot((SocialResult value) => SocialQaJson(value)); });
-            var check = snapshot.First(value => value.Name == "online-request-to-friend");
-            var left = check.Before.SingleOrDefault(value => value.Id == check.Remove);
-            var right = check.After.Single(value => value.Id == check.Remove);
-            // Copies Before and appends the preview self row at the end. With 3 contacts, leftX
-            // has 4 slots and self sits at index 3.
-            var leftX = new SocialContact[check.Before.Length + 1];
-            Array.Copy(check.Before, leftX, check.Before.Length);
-            leftX[check.Before.Length] = new SocialContact { Id = check.Self, Nickname = "PreviewSelf", Status = "Online", DirectPort = 41001 };
-            RenderRows(Path.Combine(folder, "social-list-friend-incoming.png"), leftX);
-            RenderRows(Path.Combine(folder, "social-list-friend-sent.png"), check.After);
-            var arguments = snapshot.First(value => value.Name == "id-conflict-arguments");
-            Presence p;
-            // An avatar of "offline" maps to offline presence. Anything else, including null, maps
-            // to online, and Online is also the fallback if the parse fails.
-            if (!Presence.TryParse(((check.Incoming.Avatar ?? "") == "offline" ? "offline" : "online"), true, out p))
-                p = Presence.Online;
-            var before5 = SocialQa.With(arguments.Before, arguments.IncomingRequest, left.Buddy(), p);
-            var source = new SocialContact[before5.Length + 1];
-            Buddy c = left.Buddy();
-            c.Presence = p;
-            source[0] = RowData(c);
-            source[source.Length - 1] = arguments.IncomingRequest;
-            RenderRows(Path.Combine(folder, "social-list-high-volume.png"), source);
-            RenderRows(Path.Combine(folder, "social-list-high-volume-after.png"), arguments.After);
-            RenderChatFrame(Path.Combine(folder, "online-chat-minimum-grow.png"), 440, 380, 1);
-            RenderChatFrame(Path.Combine(folder, "online-chat-420x380.png"), 420, 380, 1);
-            RenderChatFrame(Path.Combine(folder, "online-chat-200-grow.png"), 640, 560, 2);
-            var host = new Dictionary<string, SocialContact[]>();
-            var state = new State(host, "new-chat", new CancellationTokenSource());
-            var chat = new OnlinePrivateChat(new SocialContact { Id = "chat-peer", Nickname = "Chat Peer" }, "new-chat", false, state, true);
-            // The field is private, so it is reached by reflection. Stopping the timer keeps it
-            // from firing while the frame is captured.
-            var trait = typeof(OnlinePrivateChat).GetField("timer", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(chat) as System.Windows.Threading.DispatcherTimer;
-            if (trait != null)
-                trait.Stop();
-            chat.Window.WindowStartupLocation = WindowStartupLocation.Manual;
-            // Placed far off-screen. The window still has to be shown to get a layout and render,
-            // but it never appears on the desktop.
-            chat.Window.Left = -20000;
-            chat.Window.Top = -20000;
-            chat.Window.Show();
-            var feature = Path.Combine(folder, "online-chat-preview.png");
-            WritePng(feature, RenderElement(chat.Window));
-            chat.Window.Close();
-            state = new State(host, "PreviewSelf", new CancellationTokenSource());
-            chat = new OnlinePrivateChat(new SocialContact { Id = "chat-peer", Nickname = "Chat Peer" }, "PreviewSelf", false, state, true);
-            chat.Window.WindowStartupLocation = WindowStartupLocation.Manual;
-            chat.Window.Left = -20000;
-            chat.Window.Top = -20000;
-            chat.Window.Show();
-            await WaitUntil(() => chat.Window.Title.Contains("invalid-self peer"));
-            feature = Path.Combine(folder, "invalid-single-handoff-0PreviewSelf-global-high.png");
-            WriteBitmap(RenderElement(chat.Window), feature);
-            chat.Window.Close();
-            feature = Path.Combine(folder, "online-chat-different-handoffs");
-            state = new State(host, "reply-self", new CancellationTokenSource());
-            var previewChat = new OnlinePrivateChat(new SocialContact { Id = "chat-peer", Nickname = "Chat Peer" }, "reply-self", false, state, true);
-            BindingList<PrivateMessage> messageList = previewChat.Messages;
-            messageList.Clear();
-            messageList.Add(new PrivateMessage("reply-self", "Chat Peer", "released-time", ""));
-            StackPanel stack = previewChat.Window.FindName("OnlineChatMessages") as StackPanel;
-            Action setMaximum = () => previewChat.Window.WindowState = WindowState.Maximized;
-            setMaximum();
-            await SocialQa.Delay(50);
-            // The added message and the re-maximize are handed in as callbacks so the helper can
-            // capture frames around them.
-            var released = SocialQa.HandoffFrames(previewChat.Window, stack, delegate { messageList.Add(new PrivateMessage("reply-self", "Chat Peer", "presence-time", "")); }, setMaximum);
-            feature += "-" + released[0].ToLowerInvariant() + "-" + released[2].ToLowerInvariant() + ".png";
-            WriteBitmap(released[1], feature);
-            // Kept for the pixel comparison at the end of the method.
-            var current = released[2];
-            previewChat.Window.Close();
-            feature = Path.Combine(folder, "online-maximized-panel-chat.png");
-            string fixedEvent = "", windowEvent = "", behavior = "";
-            int counting = 0;
-            void message()
-            {
-                counting += 1;
-                fixedEvent = "message";
-            }
-            void setting()
-            {
-                fixedEvent = "setting";
-            }
-            void maximized()
-            {
-                windowEvent = "windowstate";
-            }
-            void secondMessage()
-            {
-                counting += 1;
-                behavior = "message";
-            }
-            void secondSetting()
-            {
-                behavior = "setting";
-            }
-            void secondWindow()
-            {
-                behavior = "windowstate";
-            }
-            // The finally block closes the window even when a check throws, so no off-screen
-            // window is left open.
-            try
-            {
-                chat.Opened = message;
-                chat.TransferChanged = setting;
-                chat.WindowStateChanged = maximized;
-                chat.Window.WindowState = WindowState.Maximized;
-                Image panel = chat.Window.FindName("OnlinePreview") as Image;
-                if (fixedEvent != "message" || windowEvent != "windowstate" || panel == null || panel.Source == null)
-                    throw new Exception("captured online chat events did not drive the visible panel/handoff state");
-                chat.Opened = secondMessage;
-                chat.TransferChanged = secondSetting;
-                chat.WindowStateChanged = secondWindow;
-                // Both markers are cleared before the second state change, so a write from the
-                // first set of callbacks shows up in the check below.
-                fixedEvent = "";
-                windowEvent = "";
-                chat.Window.WindowState = WindowState.Normal;
-                if (behavior != "windowstate" || fixedEvent != "" || windowEvent != "")
-                    throw new Exception("online chat switched callback bindings");
-            }
-            finally
-            {
-                chat.Window.Close();
-            }
-            var view = new OnlinePreview(Path.Combine(folder, "online"));
-            var renderedPNG = view.Render(chat.Window);
-            feature = OnlinePreview.AppendPanelState(feature, renderedPNG.Folder);
-            WriteRGBA(renderedPNG, feature);
-            var png = OnlinePreview.ReadHandoffAlpha(feature);
-            // The rendered panel must be fully opaque (alpha 255) while the handoff layer stays
-            // fully transparent (alpha 0).
-            if (png.PanelAlpha != 255 || png.HandoffAlpha != 0)
-                throw new Exception("released maximized panel did not retain the hidden preview handoff");
-            int width = png.Width, height = png.Height;
-            bool[] optimized = OnlinePreview.ReconstructHandoff(png.Handoff, png.Width, png.Height, current, Path.Combine(folder, "online", "diff.bin"));
-            bool equal = true;
-            // Pairs each flagged index with its neighbour by flipping the lowest bit, so 4 checks
-            // 5 and 7 checks 6. The loop stops at the first mismatch.
-            for (int index = 0; equal && index < optimized.Length; index++)
-                if (optimized[index])
-                    equal = equal && OnlinePreview.EqualPixel(optimized[index ^ 1], current, width);
-            if (!equal)
-                throw new Exception("rendered online preview substituted the wrong transferred handoff");
         }
 
         private void SendOfflineQuietly()

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Linq;
-using RalriVo.Online;
 using Webview = Microsoft.Web.WebView2.Wpf.WebView2;
 using WebMessageReceivedEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs;
 using Colors = System.Windows.Media.Colors;

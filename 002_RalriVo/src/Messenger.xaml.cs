@@ -298,22 +298,9 @@ namespace RalriVo
             root.Children.Add(footer);
             // Save reads every control, including ones that are disabled. Language and theme are
             // applied only after the values are persisted.
-            save.Click += (s, e) =>
-            {
-                preferences.Language = language.SelectedIndex == 1 ? Locale.Vietnamese : Locale.English;
-                theme = appearance.SelectedIndex;
-                preferences.PurpleRoomSkin = purpleSkin.IsChecked == true;
-                preferences.FriendsOnlyPm = friendsOnly.IsChecked == true;
-                preferences.FriendsOnlyCalls = friendsCalls.IsChecked == true;
-                notifications = notices.IsChecked == true;
-                animations = motion.IsChecked == true;
-                preferences.RoomWarningSound = sound.IsChecked == true;
-                preferences.RoomMicShortcut = shortcut.IsChecked == true;
-                PersistPreferences();
-                SetLanguage(false);
-                ApplyTheme();
-                result.Text = Locale.T("Preferences were saved.");
-            };
+            var state = new SettingsDialogState { dialog = dialog, categories = categories, body = body, appearance = appearance, language = language, purpleSkin = purpleSkin,
+                friendsOnly = friendsOnly, friendsCalls = friendsCalls, notices = notices, sound = sound, shortcut = shortcut, motion = motion, sections = sections, save = save, result = result, owner = this };
+            save.Click += state.SaveSettings;
             dialog.Content = root;
             LanguageUi.Static(dialog);
             return dialog;
