@@ -11,7 +11,7 @@ namespace RalriVo
 {
     public sealed partial class Messenger
     {
-        async void RefreshOnlineList()
+        async Task SyncSocialAsync()
         {
             // The socialBusy guard keeps timer ticks and manual refreshes from overlapping; the
             // finally block always clears it, even on failure.
@@ -19,14 +19,14 @@ namespace RalriVo
             socialBusy = true;
             try
             {
-                SocialResult result = await Task.Run(() => social.Call("list"));
+                SocialResult result = await Task.Run(() => social.Call("sync", new SocialPayload { Presence = selfPresence.ToString() }));
                 // The window may close or sign out while the call runs on the pool thread, so the
                 // state is checked again before any UI is touched.
                 if (messengerClosed || onlineSigningOut) return;
                 // The old snapshot is kept so pending requests, unread counts and presence can be
                 // compared against the new list.
                 SocialContact[] previous = socialContacts;
-                int previousPending = previous.Count(c => c.Incoming);
+                int previousPending = previous.Count(c => c.Relation == "incoming");
                 bool wasReady = socialReady;
                 // A null contact list becomes an empty array, so the LINQ calls below never see
                 // null.
@@ -48,7 +48,7 @@ namespace RalriVo
                     if (onlineRooms != null) onlineRooms.Maintenance();
                     foreach (OnlinePrivateChat chat in onlineChats.Values) chat.Disable();
                 }
-                service.ReplaceOnline(socialContacts.Where(c => c.Online).Select(c => new Buddy(c.Id, c.Nickname, Presence.Online, c.Status) { Muted = c.Muted }));
+                service.ReplaceOnline(socialContacts.Where(c => c.Relation == "accepted").Select(c => { Buddy buddy = c.Buddy(); buddy.Muted = c.Muted; return buddy; }));
                 RefreshOnlineMessenger(null);
                 if (recent) RefreshRecent();
                 RefreshRequests();
@@ -60,7 +60,7 @@ namespace RalriVo
                     entry.Value.Presence(contact);
                     if (contact == null || contact.Relation == "blocked") entry.Value.Disable();
                 }
-                int pending = socialContacts.Count(c => c.Incoming);
+                int pending = socialContacts.Count(c => c.Relation == "incoming");
                 // Alerts only after a first successful load, so contacts already pending or unread
                 // at sign-in do not raise this alert. A contact counts as new unread only when its
                 // count rose above the previous snapshot (a missing previous contact counts as 0)
@@ -83,10 +83,10 @@ namespace RalriVo
         }
 
         /// <summary>
-        /// Returns true only when both the action and the later sync succeed, so callers act only
-        /// on a confirmed change.
+        /// Returns true when the action succeeds, so callers act only on a confirmed change. The
+        /// later sync reports its own failure in the footer.
         /// </summary>
-        async Task<bool> SocialAction(string action, string id, bool? privacy)
+        async Task<bool> SocialAction(string action, string id, bool? privacy = null)
         {
             try { await Task.Run(() => social.Call(action, new SocialPayload { Id = id, FriendsOnly = privacy })); await SyncSocialAsync(); return true; }
             catch (Exception failure) { Notice(failure.Message); return false; }
@@ -132,51 +132,6 @@ namespace RalriVo
             // flipped.
             try { await Task.Run(() => social.Call("contact-settings", new SocialPayload { Id = buddy.Id, Muted = contact == null || !contact.Muted })); SyncSocial(); }
             catch (Exception failure) { Notice(failure.Message); }
-        }
-
-        void SendRequest(object sender, RoutedEventArgs e)
-        {
-            TextBlock feedback = Get<TextBlock>("AddFeedback");
-            TextBox input = Get<TextBox>("AddId");
-            Button send = Get<Button>("AddSend");
-            Button lookup = Get<Button>("AddLookup");
-            Button message = Get<Button>("AddMessage");
-            string foundId = null;
-            async void SendRequestAsync()
-            {
-                // A leading @ is removed so "@name" and "name" are looked up the same way.
-                string id = input.Text.Trim().TrimStart('@');
-                if (!IsValidUser(id)) { feedback.Text = OnlineLabel("Enter an existing username or email.", "Hãy nhập tên đăng nhập hoặc email đang đăng ký."); return; }
-                // Known contacts are answered locally with no server call. foundId is still set so
-                // the lookup state follows this id.
-                SocialContact existing = socialContacts.FirstOrDefault(c => string.Equals(c.Id, id, StringComparison.OrdinalIgnoreCase));
-                if (existing != null)
-                {
-                    feedback.Text = existing.Friend ? OnlineLabel("You are already friends.", "Hai anh đã là bạn bè.") : existing.Relation == "accepted" ? OnlineLabel("Request already sent. Waiting for a reply.", "Anh đã gửi lời mời. Đang chờ trả lời.") : OnlineLabel("Answer this person in Requests.", "Hãy trả lời người này trong Requests.");
-                    foundId = id;
-                    message.Visibility = Visibility.Collapsed;
-                    RefreshRequests();
-                    return;
-                }
-                // Both buttons stay disabled until the request ends, which prevents a double
-                // submit; the finally block turns them back on and reloads the list.
-                send.IsEnabled = lookup.IsEnabled = false;
-                try
-                {
-                    SocialResult result = await Task.Run(() => social.Call("request", new SocialPayload { Id = id }));
-                    foundId = id;
-                    feedback.Text = result.Message ?? OnlineLabel("Friend request sent online.", "Đã gửi lời mời kết bạn trên VelsaVo trực tuyến.");
-                    message.Visibility = Visibility.Collapsed;
-                    input.Clear();
-                }
-                catch (Exception failure) { feedback.Text = failure.Message; }
-                finally { send.IsEnabled = lookup.IsEnabled = true; RefreshOnlineList(); }
-            }
-            // Any edit invalidates the found id, so Message cannot open a chat for text that was
-            // changed after the lookup.
-            input.TextChanged += delegate { foundId = null; message.Visibility = Visibility.Collapsed; };
-            send.Click += delegate { SendRequestAsync(); };
-            message.Click += delegate { if (foundId != null) OpenOnlineChat(new Buddy(foundId, foundId, Presence.Offline, "")); };
         }
     }
 }

@@ -11,10 +11,18 @@ namespace RalriVo
     {
         private sealed partial class AddFriendScope
         {
+            public Messenger owner;
+            public TextBox input;
+            public TextBlock feedback;
+            public Button send;
+            public Button lookup;
+            public Button message;
+            public string foundId;
+
             public async void SendRequestClick(object sender, RoutedEventArgs e)
             {
                 string id = input.Text.Trim();
-                SocialContact local = owner.socialContacts.FirstOrDefault(item => item.Id == id);
+                SocialContact local = owner.socialContacts.FirstOrDefault(item => string.Equals(item.Id, id, StringComparison.OrdinalIgnoreCase));
                 // Only these three relations stop a new request. Any other relation, or no local
                 // entry at all, is sent to the server.
                 if (local != null && (local.Relation == "accepted" || local.Relation == "incoming" || local.Relation == "outgoing"))
@@ -43,7 +51,7 @@ namespace RalriVo
                 lookup.IsEnabled = false;
                 try
                 {
-                    var result = await Task.Run(() => owner.social.Call("lookup", new SocialPayload { Query = id }));
+                    var result = await Task.Run(() => owner.social.Call("lookup", new SocialPayload { Id = id }));
                     // The lookup runs off the UI thread. If the input changed meanwhile, this
                     // result belongs to an older query and is dropped, so foundId and the feedback
                     // always match the current text.

@@ -11,9 +11,9 @@ namespace RalriVo
 {
     public sealed partial class Messenger
     {
-        private sealed partial class fs
+        private sealed partial class FakeSocial
         {
-            public OnlineAuthResponse RespondToRoute(string route, string json, string token)
+            public OnlineAuthResponse Authentication(string route, string json, string token)
             {
                 if (route == "/auth/login")
                 {
@@ -144,127 +144,6 @@ namespace RalriVo
                     throw new Exception(name);
                 }
                 checks++;
-            }
-        }
-
-        private sealed class SocialTestProbe
-        {
-            public fs state;
-
-            public int updateAttempt;
-
-            public Button updateCheck;
-
-            public List<bool> cues;
-
-            public OnlinePrivateChat chat;
-
-            public TextBox composer;
-
-            public Window support;
-
-            public DataGrid groups;
-
-            public SocialTestProbe()
-            {
-            }
-
-            public Task<Version> FetchLatestVersion()
-            {
-                updateAttempt++;
-                // The first call returns a fixed version and the second throws a network failure.
-                // Every later call returns the running assembly's own version.
-                if (updateAttempt == 2)
-                {
-                    throw new IOException("Synthetic network failure");
-                }
-                return Task.FromResult((updateAttempt == 1) ? new Version(0, 9, 0, 999) : typeof(Messenger).Assembly.GetName().Version);
-            }
-
-            public bool UpdateCheckEnabledFirst()
-            {
-                return updateCheck.IsEnabled;
-            }
-
-            public bool UpdateCheckEnabledSecond()
-            {
-                return updateCheck.IsEnabled;
-            }
-
-            public bool UpdateCheckEnabledThird()
-            {
-                return updateCheck.IsEnabled;
-            }
-
-            public void RecordCue(bool online)
-            {
-                cues.Add(online);
-            }
-
-            public bool SendEnabled()
-            {
-                // FindName results are cast directly, so a missing or differently typed element
-                // throws here.
-                return ((Button)chat.Window.FindName("Send")).IsEnabled;
-            }
-
-            public bool FooterShowsRetrying()
-            {
-                return ((TextBlock)chat.Window.FindName("ChatFooter")).Text.Contains("retrying");
-            }
-
-            public bool FooterShowsConnected()
-            {
-                return ((TextBlock)chat.Window.FindName("ChatFooter")).Text.StartsWith("Connected");
-            }
-
-            public bool RetryVisible()
-            {
-                return ((Button)chat.Window.FindName("RetrySend")).Visibility == Visibility.Visible;
-            }
-
-            public bool ComposerEditable()
-            {
-                return !composer.IsReadOnly;
-            }
-
-            /// <summary>
-            /// A composer that is empty but still read-only does not count as cleared.
-            /// </summary>
-            public bool ComposerCleared()
-            {
-                return composer.Text.Length == 0 && !composer.IsReadOnly;
-            }
-
-            public bool HistoryHasTwoEntries()
-            {
-                return ((StackPanel)chat.Window.FindName("History")).Children.Count == 2;
-            }
-
-            public bool SupportShowsReceipt()
-            {
-                return ((TextBlock)support.FindName("SupportStatus")).Text.Contains("test-private-receipt");
-            }
-
-            public bool GroupsLoaded()
-            {
-                return groups.Items.Count == 1;
-            }
-        }
-
-        private static async Task WaitForSocialUi(Func<bool> condition)
-        {
-            // The condition is polled every 20 ms on the caller's context. It is checked before
-            // any delay, so a condition already true returns at once, and after 7 seconds the wait
-            // throws.
-            DateTime deadline = DateTime.UtcNow.AddSeconds(7.0);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > deadline)
-                {
-                    throw new Exception("Social UI timeout");
-                }
-                await Task.Delay(20);
             }
         }
     }

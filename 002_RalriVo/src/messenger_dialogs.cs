@@ -12,7 +12,7 @@ namespace RalriVo
 {
     public sealed partial class Messenger
     {
-        private sealed partial class SupportInbox
+        private sealed partial class FeedbackTriageScope
         {
             public async void PreviousPage(object s, RoutedEventArgs e)
             {
@@ -37,10 +37,10 @@ namespace RalriVo
 
             public async void ChangeStatus(object s, RoutedEventArgs e)
             {
-                var update = new StatusUpdate();
-                update.inbox = this;
+                var update = new TriageUpdateCall();
+                update.triage = this;
                 var group = grid.SelectedItem as SupportGroup;
-                // With no row selected, nothing is sent. The StatusUpdate built above is simply
+                // With no row selected, nothing is sent. The TriageUpdateCall built above is simply
                 // dropped.
                 if (group == null) return;
                 update.payload = new SocialPayload
@@ -53,7 +53,7 @@ namespace RalriVo
                 {
                     // The send runs off the UI thread, and the grid reloads only after it
                     // succeeds. Any failure ends up as text in the hint instead.
-                    await Task.Run<SocialResult>(update.Send);
+                    await Task.Run<SocialResult>(update.Update);
                     await load();
                 }
                 catch (Exception ex)
@@ -64,8 +64,8 @@ namespace RalriVo
 
             public async void MergeTopics(object s, RoutedEventArgs e)
             {
-                var merge = new MergeRequest();
-                merge.inbox = this;
+                var merge = new TopicMergeCall();
+                merge.triage = this;
                 merge.selected = grid.SelectedItems.Cast<SupportGroup>().ToArray();
                 // A merge needs exactly two topics. Selecting one, or three or more, only shows
                 // the hint.
@@ -87,16 +87,16 @@ namespace RalriVo
 
             public async void OpenReports(object s, RoutedEventArgs e)
             {
-                var request = new ReportsRequest();
-                request.inbox = this;
+                var request = new TopicDetailCall();
+                request.triage = this;
                 request.g = grid.SelectedItem as SupportGroup;
                 if (request.g == null) return;
                 try
                 {
-                    var window = new ReportsWindow();
+                    var window = new ReportViewScope();
                     // The reports are fetched before the dialog is created. A failed fetch
                     // therefore shows no empty window, just the hint.
-                    var result = await Task.Run<SocialResult>(request.Fetch);
+                    var result = await Task.Run<SocialResult>(request.Detail);
                     window.view = OnlineSupport.Dialog(dialog, request.g.Title, 640d, 620d);
                     var panel = new StackPanel { Margin = new Thickness(16d) };
                     // A null Reports list is handled as an empty one, so the window opens with no
@@ -106,16 +106,16 @@ namespace RalriVo
                         panel.Children.Add(OnlineSupport.Label(report.Utc + " · @" + report.Author + " · " + report.Version + "\n" + report.Text + "\nRoom: " + report.Room + " · Target: " + report.Target + "\nUser-supplied context:\n" + report.Context));
                         if (!string.IsNullOrEmpty(report.AttachmentName))
                         {
-                            // Each attachment button gets its own AttachmentSave, tied to its own
+                            // Each attachment button gets its own AttachmentSaveScope, tied to its own
                             // report. That way every button saves the file for its own row, not
                             // the last one in the loop.
-                            var attachment = new AttachmentSave();
-                            attachment.window = window;
-                            attachment.request = request;
-                            attachment.inbox = this;
+                            var attachment = new AttachmentSaveScope();
+                            attachment.viewScope = window;
+                            attachment.detail = request;
+                            attachment.triage = this;
                             attachment.report = report;
                             var button = new Button { Content = "Save attachment: " + report.AttachmentName };
-                            button.Click += attachment.Save;
+                            button.Click += attachment.SaveAttachmentClick;
                             panel.Children.Add(button);
                         }
                     }
@@ -199,7 +199,9 @@ namespace RalriVo
                 {
                     try
                     {
-                        latest = await fetchVersion();
+                        // A checker that finds no published version gives null, which counts as
+                        // the installed one.
+                        latest = await fetchVersion() ?? current;
                         // The dialog may have closed during the await. In that case no state or
                         // control is updated.
                         if (closed) return;
@@ -308,7 +310,7 @@ namespace RalriVo
             }
         }
 
-        private sealed partial class ContactSync
+        private sealed partial class FakeSocial
         {
             public SocialContact contact;
             public List<SocialMessage> history;
