@@ -63,8 +63,8 @@ namespace RalriVo
             block = new Button { Margin = new Thickness(6, 0, 0, 0) };
             foreach (var button in new[] { block, attach, call }) { DockPanel.SetDock(button, Dock.Right); header.Children.Add(button); }
             var identity = new StackPanel();
-            contactName = new TextBlock { Text = "@" + peerId, FontWeight = FontWeights.Bold, FontSize = 16 };
-            presence = new TextBlock { FontSize = 12 };
+            contactName = new TextBlock { Name = "Contact", Text = "@" + peerId, FontWeight = FontWeights.Bold, FontSize = 16 };
+            presence = new TextBlock { Name = "PresenceLabel", FontSize = 12 };
             identity.Children.Add(contactName); identity.Children.Add(presence); header.Children.Add(identity);
             DockPanel.SetDock(header, Dock.Top); root.Children.Add(header);
             var search = new DockPanel();
@@ -88,9 +88,7 @@ namespace RalriVo
             history = new StackPanel { Name = "History", Margin = new Thickness(0, 8, 0, 0) };
             scroll = new ScrollViewer { Content = history, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
             root.Children.Add(scroll);
-            foreach (FrameworkElement element in new FrameworkElement[] { contactName, presence, find, summary, clear, call, attach, send, retry, composer, history }) if (element.Name.Length > 0) Window.RegisterName(element.Name, element);
-            Window.RegisterName("Contact", contactName);
-            Window.RegisterName("PresenceLabel", presence);
+            foreach (FrameworkElement element in new FrameworkElement[] { contactName, presence, find, summary, clear, call, attach, send, retry, composer, history }) Window.RegisterName(element.Name, element);
             Window.Content = root;
             // A stored nonce belongs to the stored draft, which was never acknowledged.
             if (!string.IsNullOrEmpty(stored.DraftNonce)) { nonce = stored.DraftNonce; nonceText = composer.Text; }
