@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 
 namespace RalriVo
 {
@@ -45,12 +44,7 @@ namespace RalriVo
             try { preferences = preferencesStore.Load(new DevicePreferences { Language = Locale.Current.Language }); } catch { preferences = new DevicePreferences { Language = Locale.Current.Language }; }
             Title = "VelsaVo Beta"; Width = 440; Height = 660; MinWidth = 380; MinHeight = 560;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            bool gold = preferences.Theme == 3, dark = preferences.Theme == 2 || preferences.Theme == 0 && SystemDark();
-            string[] colors = UiPalette.Colors(dark, gold);
-            string[] names = { "Bg", "Panel", "Field", "Ink", "Muted", "Edge", "Outgoing", "AccentBlue", "AccentPurple", "Primary", "PrimaryInk" };
-            for (int i = 0; i < names.Length; i++) Resources[names[i]] = new SolidColorBrush((Color)ColorConverter.ConvertFromString(colors[i]));
-            Resources["Shell"] = UiPalette.Shell(dark, gold); Resources["Avatar"] = UiIcons.Avatar(dark, gold); Resources["Gold"] = gold;
-            UiPalette.Controls(Resources); UiIcons.Install(Resources);
+            Messenger.Palette(Resources, preferences.Theme); UiIcons.Install(Resources);
             SetResourceReference(BackgroundProperty, "Shell"); SetResourceReference(ForegroundProperty, "Ink");
 
             var root = new DockPanel { Margin = new Thickness(28, 18, 28, 18) };
@@ -63,8 +57,8 @@ namespace RalriVo
             DockPanel.SetDock(top, Dock.Top); root.Children.Add(top);
             var slogan = Muted("Your conversations.\nYour own identity."); DockPanel.SetDock(slogan, Dock.Top); root.Children.Add(slogan);
             var tabs = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 16, 0, 12) };
-            tabs.Children.Add(Action("LoginTab", "Login", delegate { Show(true); }));
-            tabs.Children.Add(Action("RegisterTab", "Create Account", delegate { Show(false); }));
+            tabs.Children.Add(Action("LoginTab", "Login", delegate { ShowTab(true); }));
+            tabs.Children.Add(Action("RegisterTab", "Create Account", delegate { ShowTab(false); }));
             DockPanel.SetDock(tabs, Dock.Top); root.Children.Add(tabs);
             var footer = Muted(online == null ? "Demo · session-only accounts · no email is sent" : "Your nickname is public. Personal information stays private by default.");
             DockPanel.SetDock(footer, Dock.Bottom); root.Children.Add(footer);
@@ -90,18 +84,8 @@ namespace RalriVo
             registerPanel.Children.Add(Action("Verify", "Confirm account", Verify));
             registerPanel.IsEnabled = demoAccounts;
 
-            Content = root; Show(true);
+            Content = root; ShowTab(true);
             LanguageUi.Static(this);
-        }
-
-        static bool SystemDark()
-        {
-            try
-            {
-                using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize"))
-                    return key != null && key.GetValue("AppsUseLightTheme") is int light && light == 0;
-            }
-            catch { return false; }
         }
 
         TextBlock Heading(string text) { return new TextBlock { Text = Locale.T(text), FontSize = 20, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 4, 0, 2) }; }
@@ -119,7 +103,7 @@ namespace RalriVo
             RegisterName(name, button);
             return button;
         }
-        void Show(bool login)
+        void ShowTab(bool login)
         {
             loginPanel.Visibility = login ? Visibility.Visible : Visibility.Collapsed;
             registerPanel.Visibility = login ? Visibility.Collapsed : Visibility.Visible;
@@ -183,7 +167,7 @@ namespace RalriVo
         {
             if (!demo.Verify(registerId.Text.Trim(), verifyCode.Text.Trim())) { Say("Invalid verification code."); return; }
             demoCode.Text = ""; verifyCode.Clear(); registerPassword.Clear(); registerConfirm.Clear();
-            loginId.Text = registerId.Text.Trim(); Show(true);
+            loginId.Text = registerId.Text.Trim(); ShowTab(true);
             Say("Demo account confirmed. You can now test sign-in.");
         }
 
@@ -192,24 +176,15 @@ namespace RalriVo
             Directory.CreateDirectory(folder);
             loginId.Text = "QaLanguage_01"; loginPassword.Password = "keep this password";
             Show(); UpdateLayout();
-            Save(Path.Combine(folder, "login-en.png"), Width, Height);
+            Messenger.Snapshot(this, Path.Combine(folder, "login-en.png"), 1, Width, Height);
             language.SelectedIndex = 1;
             if (Locale.Current.Language != "vi" || (string)((Button)FindName("Login")).Content != "Đăng nhập" || loginId.Text != "QaLanguage_01" || loginPassword.Password != "keep this password")
                 throw new Exception("Login language selector lost credentials or labels");
-            Save(Path.Combine(folder, "login-vi.png"), Width, Height);
-            Save(Path.Combine(folder, "login-vi-minimum.png"), MinWidth, MinHeight);
+            Messenger.Snapshot(this, Path.Combine(folder, "login-vi.png"), 1, Width, Height);
+            Messenger.Snapshot(this, Path.Combine(folder, "login-vi-minimum.png"), 1, MinWidth, MinHeight);
             language.SelectedIndex = 0;
             if ((string)((Button)FindName("Login")).Content != "Login" || loginId.Text != "QaLanguage_01") throw new Exception("Login English switch failed");
             Close();
-        }
-
-        void Save(string file, double width, double height)
-        {
-            Width = width; Height = height; UpdateLayout();
-            var shot = new RenderTargetBitmap((int)ActualWidth, (int)ActualHeight, 96, 96, PixelFormats.Pbgra32);
-            shot.Render(this);
-            var png = new PngBitmapEncoder(); png.Frames.Add(BitmapFrame.Create(shot));
-            using (var output = File.Create(file)) png.Save(output);
         }
 
         /// <summary>
