@@ -135,9 +135,8 @@ namespace RalriVo
             Presence state;
             if (contact == null || !Enum.TryParse(contact.Presence, out state)) state = RalriVo.Presence.Offline;
             if (state == RalriVo.Presence.Invisible) state = RalriVo.Presence.Offline;
-            string color = state == RalriVo.Presence.Online ? "#2EB872" : state == RalriVo.Presence.Away ? "#E3A72F" : state == RalriVo.Presence.Busy ? "#E0474C" : "#8C919A";
             presence.Inlines.Clear();
-            presence.Inlines.Add(new Run("● ") { Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)) });
+            presence.Inlines.Add(new Run("● ") { Foreground = Messenger.PresenceBrush(state) });
             presence.Inlines.Add(new Run(Locale.T(state.ToString()) + (contact != null && !string.IsNullOrWhiteSpace(contact.Status) ? " · " + contact.Status : "")));
             if (contact != null && !string.IsNullOrWhiteSpace(contact.Name)) Window.Title = "VelsaVo Beta — " + contact.Name + " (@" + peerId + ")";
         }
