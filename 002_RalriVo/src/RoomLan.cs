@@ -165,7 +165,7 @@ public sealed class RoomLan : IDisposable {
         Broadcast(); return true;
     }
     /// <summary>
-    /// The host frees turns that ended, and tells members when the mic or a pause changed.
+    /// The host frees turns that ended, and tells members when the mic, its warning or a pause changed.
     /// </summary>
     public void Tick() {
         if (!Host || disposed) return;
@@ -294,7 +294,7 @@ public sealed class RoomLan : IDisposable {
     /// </summary>
     string Signature() {
         RoomMicState state = mic.State;
-        return state.Owner + "|" + state.Token + "|" + string.Join(",", links.Where(l => moderation.Remaining(l.Id) > 0).Select(l => l.Id));
+        return state.Owner + "|" + state.Token + "|" + state.Warning + "|" + string.Join(",", links.Where(l => moderation.Remaining(l.Id) > 0).Select(l => l.Id));
     }
     /// <summary>
     /// Sends every member the roster, the mic and its own pause, then raises Changed.
