@@ -357,8 +357,9 @@ public sealed class RoomLan : IDisposable {
             if (disposed) return;
             if (was || TerminalReason != null) { var handler = Lost; if (handler != null) handler(); }
             if (TerminalReason != null) return;
-            if (++failures > 20) { ReconnectExhausted = true; var changed = Changed; if (changed != null) changed(); return; }
-            Thread.Sleep(was ? 200 : 1000);
+            // Redials every 2 seconds, about half a minute in all, so the loss shows before the member is back.
+            if (++failures > 15) { ReconnectExhausted = true; var changed = Changed; if (changed != null) changed(); return; }
+            Thread.Sleep(2000);
         }
     }
     /// <summary>
