@@ -48,6 +48,10 @@ public class RoomLanTests
                 Assert.True(peer.SendText("m3", "/rules"));
                 Wait(() => reply != null && reply.StartsWith("Alratra Bot"), "private /rules reply");
                 Assert.DoesNotContain(atHost, m => m.Id == "m3");
+                Assert.True(peer.SendTyping(true));
+                Wait(() => host.Typing.Contains(peer.ParticipantId), "typing signal");
+                peer.SendText("m4", "done typing");
+                Wait(() => host.Typing.Length == 0, "a sent text ends typing");
                 host.UpdateProfile("Moderator", Presence.Away);
                 Wait(() => peer.Members.Any(m => m.Id == host.ParticipantId && m.Name == "Moderator" && m.Presence == Presence.Away), "profile update");
             }
@@ -179,9 +183,13 @@ public class RoomLanTests
         try
         {
             string[] parts = host.Invitation.Split(' ');
-            parts[4] = parts[3];
+            string pin = parts[3], secret = parts[4];
+            parts[4] = pin;
             using (var forged = RoomLan.Join(string.Join(" ", parts), "Guest", true))
                 Wait(() => forged.TerminalReason != null && !forged.Joined, "wrong secret refused");
+            parts[3] = secret; parts[4] = secret;
+            using (var otherHost = RoomLan.Join(string.Join(" ", parts), "Guest", true))
+                Wait(() => otherHost.TerminalReason != null && otherHost.TerminalReason.Contains("does not match"), "certificate pin checked");
             using (var minor = RoomLan.Join(host.Invitation, "Guest", false))
                 Wait(() => minor.TerminalReason != null && minor.TerminalReason.Contains("18"), "18+ needs confirmation");
             Assert.Single(host.Members);
