@@ -16,7 +16,7 @@ namespace RalriVo {
 /// <summary>
 /// One entry of the LAN host's moderation log. Reports add Action "Report".
 /// </summary>
-public sealed class RoomModerationEvent { public string Action, TargetId, MessageId, Reason; public DateTime Utc = DateTime.UtcNow; }
+public sealed class RoomModerationEvent { public string Action, TargetId, MessageId; }
 // A private LAN room over TCP with TLS. The host listens on an ephemeral port of the chosen address;
 // the invitation "VELSAVO-ROOM1 room address:port pin secret" carries the room id, the SHA-256 pin of
 // the certificate made at run time and a random 32-byte secret the joiner must present. The host is
@@ -154,7 +154,7 @@ public sealed class RoomLan : IDisposable {
         Link link; lock (gate) link = Host ? links.FirstOrDefault(l => l.Id == participantId) : null;
         if (link == null) return false;
         switch (action) {
-            case "Warn": moderation.Warn(link.Id); Write(link, Notice("Alratra Bot · The LAN host warned you. Please follow the room rules.")); break;
+            case "Warn": moderation.Warn(link.Id); Write(link, Notice("The LAN host warned you. Please follow the room rules.")); break;
             case "Restrict": moderation.Restrict(link.Id); mic.Remove(link.Id); Write(link, Notice("The LAN host paused your text and microphone for 5 minutes.")); break;
             case "Lift restriction": moderation.Lift(link.Id); Write(link, Notice("The LAN host lifted your pause.")); break;
             case "Remove": End(link, "Removed from this LAN room by the host."); break;
@@ -275,7 +275,7 @@ public sealed class RoomLan : IDisposable {
             Func<string, string> nameOf = id => id == ParticipantId ? name : links.Where(l => l.Id == id).Select(l => l.Name).FirstOrDefault() ?? id;
             report = new RoomReport { ReporterId = reporterId, ReporterName = nameOf(reporterId), TargetId = targetId, TargetName = nameOf(targetId), Reason = reason };
             reports.Add(report); if (reports.Count > 100) reports.RemoveAt(0);
-            events.Add(new RoomModerationEvent { Action = "Report", TargetId = targetId, MessageId = messageId, Reason = reason });
+            events.Add(new RoomModerationEvent { Action = "Report", TargetId = targetId, MessageId = messageId });
         }
         var handler = ReportReceived; if (handler != null) handler(report);
         if (reporterId != ParticipantId) Tell(reporterId, "Alratra Bot · Your report reached the LAN host.");
