@@ -154,9 +154,7 @@ public class RoomRulesTests
     [Fact]
     public void ServerNoticeCountsMinutesOnTheServerClock()
     {
-        // ServerNotice is internal, and the build writes no InternalsVisibleTo while GenerateAssemblyInfo is off.
-        var method = typeof(RoomStore).Assembly.GetType("RalriVo.ServerNotice").GetMethod("Text", BindingFlags.Static | BindingFlags.NonPublic);
-        Func<string, string, bool, string, string> Text = (notice, at, maintenance, serverTime) => (string)method.Invoke(null, new object[] { notice, at, maintenance, serverTime });
+        Func<string, string, bool, string, string> Text = ServerNotice.Text;
         DateTime server = DateTime.UtcNow.AddMinutes(10);
         string Iso(DateTime t) => t.ToString("yyyy-MM-ddTHH:mm:ssZ");
         Assert.Matches(@"· \w+ 2 ", Text("Update", Iso(server.AddSeconds(90)), false, Iso(server)));
