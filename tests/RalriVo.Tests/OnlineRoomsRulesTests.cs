@@ -1,0 +1,35 @@
+using System.IO;
+using System.Runtime.Serialization.Json;
+using System.Text;
+using RalriVo;
+using Xunit;
+
+public class OnlineRoomsRulesTests
+{
+    static OnlineVoiceState Read(string json)
+    {
+        using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(json)))
+            return (OnlineVoiceState)new DataContractJsonSerializer(typeof(OnlineVoiceState)).ReadObject(stream);
+    }
+
+    [Fact]
+    public void VoiceStateFrameFillsTheMicQueueFields()
+    {
+        var state = Read("{\"type\":\"state\",\"owner\":\"Friend_02\",\"name\":\"Friend\",\"turn\":\"0f8fad5b-d9cb-469f-a165-70867728950e\"," +
+            "\"music\":true,\"queue\":[\"Review_01\",\"Friend_03\"],\"position\":1,\"upNext\":true,\"acceptSeconds\":15," +
+            "\"remaining\":-1,\"reconnecting\":true,\"graceSeconds\":20}");
+        Assert.Equal("state", state.Type);
+        Assert.Equal("Friend_02", state.Owner);
+        Assert.Equal("Friend", state.Name);
+        Assert.Equal("0f8fad5b-d9cb-469f-a165-70867728950e", state.Turn);
+        Assert.True(state.Music);
+        Assert.Equal(new[] { "Review_01", "Friend_03" }, state.Queue);
+        Assert.Equal(1, state.Position);
+        Assert.True(state.UpNext);
+        Assert.Equal(15, state.AcceptSeconds);
+        Assert.Equal(-1, state.Remaining);
+        Assert.True(state.Reconnecting);
+        Assert.Equal(20, state.GraceSeconds);
+    }
+
+}
