@@ -31,5 +31,4 @@ public class OnlineRoomsRulesTests
         Assert.True(state.Reconnecting);
         Assert.Equal(20, state.GraceSeconds);
     }
-
 }
