@@ -9,7 +9,7 @@ namespace RalriVo;
 
 internal static class MotionEmoji
 {
-    private const string Faces = "😀😃😄😁😆😂🤣😊🙂😉😍🥰😘😎🤩🥳😇🤔🤭😴😢😭😤😡😱🥺🤗🤫🙃😅😋🤤";
+    internal const string Faces = "😀😃😄😁😆😂🤣😊🙂😉😍🥰😘😎🤩🥳😇🤔🤭😴😢😭😤😡😱🥺🤗🤫🙃😅😋🤤";
     /// <summary>
     /// The brushes are frozen so one instance can be shared by every drawing. Frozen brushes cannot
     /// be changed afterwards.

@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+
+namespace RalriVo
+{
+    /// <summary>
+    /// Connects windows to Locale: list items and static labels are written as English keys and
+    /// shown in the current language, again after every change.
+    /// </summary>
+    internal static class LanguageUi
+    {
+        /// <summary>
+        /// The English key of an element's main text (TextBlock.Text, string Content, Header or a
+        /// window's Title), so a later change translates from the key and not from text that is
+        /// already translated.
+        /// </summary>
+        static readonly DependencyProperty EnglishProperty = DependencyProperty.RegisterAttached("English", typeof(string), typeof(LanguageUi));
+        static readonly DependencyProperty EnglishTipProperty = DependencyProperty.RegisterAttached("EnglishTip", typeof(string), typeof(LanguageUi));
+        /// <summary>
+        /// ItemTemplate for lists and combos whose items are English keys. The second binding
+        /// only makes LanguageItemConverter run again when the language changes.
+        /// </summary>
+        internal static DataTemplate Items()
+        {
+            FrameworkElementFactory text = new FrameworkElementFactory(typeof(TextBlock));
+            MultiBinding binding = new MultiBinding { Converter = new LanguageItemConverter() };
+            binding.Bindings.Add(new Binding());
+            binding.Bindings.Add(new Binding(nameof(Locale.Language)) { Source = Locale.Current });
+            text.SetBinding(TextBlock.TextProperty, binding);
+            return new DataTemplate { VisualTree = text };
+        }
+        /// <summary>
+        /// Translates the texts the window holds now and again on every language change while it
+        /// is open. Elements added later are not picked up; their owners refresh them.
+        /// </summary>
+        internal static void Static(Window window)
+        {
+            List<DependencyObject> items = new List<DependencyObject>();
+            Collect(window, items);
+            Action translate = delegate { foreach (DependencyObject item in items) Translate(item); };
+            translate();
+            Watch(window, translate);
+        }
+        /// <summary>
+        /// Runs refresh after every language change until the window closes. Locale.Changed is
+        /// static, so the handler is removed on Closed or it would keep the window alive.
+        /// </summary>
+        internal static void Watch(Window window, Action refresh)
+        {
+            Locale.Changed += refresh;
+            window.Closed += delegate { Locale.Changed -= refresh; };
+        }
+        /// <summary>
+        /// Shows English text in the current language. If the block belongs to a window that
+        /// Static watches, it follows later changes too.
+        /// </summary>
+        internal static void Text(TextBlock block, string english)
+        {
+            block.SetValue(EnglishProperty, english);
+            block.Text = Locale.T(english);
+        }
+        static DependencyProperty Main(DependencyObject item)
+        {
+            if (item is TextBlock) return TextBlock.TextProperty;
+            if (item is Window) return Window.TitleProperty;
+            if (item is HeaderedItemsControl) return HeaderedItemsControl.HeaderProperty;
+            if (item is HeaderedContentControl) return HeaderedContentControl.HeaderProperty;
+            return item is ContentControl ? ContentControl.ContentProperty : null;
+        }
+        /// <summary>
+        /// Walks the logical tree, which exists before the window is shown. Bound values are
+        /// left to their bindings, and UiKey recovers the English key of text that was already
+        /// translated when Static runs.
+        /// </summary>
+        static void Collect(DependencyObject item, List<DependencyObject> items)
+        {
+            DependencyProperty main = Main(item);
+            bool found = false;
+            if (main != null && item.GetValue(EnglishProperty) == null && item.GetValue(main) is string text && text.Length > 0 && !BindingOperations.IsDataBound(item, main))
+            { item.SetValue(EnglishProperty, Locale.UiKey(text)); found = true; }
+            if (item is FrameworkElement element && element.ToolTip is string tip && tip.Length > 0)
+            { item.SetValue(EnglishTipProperty, Locale.UiKey(tip)); found = true; }
+            if (found || item.GetValue(EnglishProperty) != null) items.Add(item);
+            foreach (object child in LogicalTreeHelper.GetChildren(item))
+                if (child is DependencyObject next) Collect(next, items);
+        }
+        /// <summary>
+        /// Content that its owner has since replaced with an element (an icon, say) is left alone.
+        /// </summary>
+        static void Translate(DependencyObject item)
+        {
+            DependencyProperty main = Main(item);
+            if (item.GetValue(EnglishProperty) is string english && item.GetValue(main) is string) item.SetValue(main, Locale.T(english));
+            if (item.GetValue(EnglishTipProperty) is string tip) ((FrameworkElement)item).ToolTip = Locale.T(tip);
+        }
+    }
+}
