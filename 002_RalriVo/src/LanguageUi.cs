@@ -55,12 +55,14 @@ namespace RalriVo
         }
         /// <summary>
         /// Shows English text in the current language. If the block belongs to a window that
-        /// Static watches, it follows later changes too.
+        /// Static watches, it follows later changes too. Text a caller has already translated is
+        /// taken back to its key first.
         /// </summary>
         internal static void Text(TextBlock block, string english)
         {
-            block.SetValue(EnglishProperty, english);
-            block.Text = Locale.T(english);
+            string key = Locale.UiKey(english);
+            block.SetValue(EnglishProperty, key);
+            block.Text = Locale.T(key);
         }
         static DependencyProperty Main(DependencyObject item)
         {
