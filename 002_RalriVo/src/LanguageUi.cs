@@ -14,11 +14,14 @@ namespace RalriVo
     {
         /// <summary>
         /// The English key of an element's main text (TextBlock.Text, string Content, Header or a
-        /// window's Title), so a later change translates from the key and not from text that is
-        /// already translated.
+        /// window's Title) and of its ToolTip, so a later change translates from the key and not
+        /// from text that is already translated. Shown holds what was written last: text the
+        /// owner has written there since is its own and is left alone.
         /// </summary>
-        static readonly DependencyProperty EnglishProperty = DependencyProperty.RegisterAttached("English", typeof(string), typeof(LanguageUi));
-        static readonly DependencyProperty EnglishTipProperty = DependencyProperty.RegisterAttached("EnglishTip", typeof(string), typeof(LanguageUi));
+        static readonly DependencyProperty EnglishProperty = DependencyProperty.RegisterAttached("English", typeof(string), typeof(LanguageUi)),
+            ShownProperty = DependencyProperty.RegisterAttached("Shown", typeof(object), typeof(LanguageUi)),
+            EnglishTipProperty = DependencyProperty.RegisterAttached("EnglishTip", typeof(string), typeof(LanguageUi)),
+            ShownTipProperty = DependencyProperty.RegisterAttached("ShownTip", typeof(object), typeof(LanguageUi));
         /// <summary>
         /// ItemTemplate for lists and combos whose items are English keys. The second binding
         /// only makes LanguageItemConverter run again when the language changes.
@@ -60,9 +63,9 @@ namespace RalriVo
         /// </summary>
         internal static void Text(TextBlock block, string english)
         {
-            string key = Locale.UiKey(english);
-            block.SetValue(EnglishProperty, key);
-            block.Text = Locale.T(key);
+            block.SetValue(EnglishProperty, Locale.UiKey(english));
+            block.SetValue(ShownProperty, block.Text);
+            Apply(block, TextBlock.TextProperty, EnglishProperty, ShownProperty);
         }
         static DependencyProperty Main(DependencyObject item)
         {
@@ -82,21 +85,28 @@ namespace RalriVo
             DependencyProperty main = Main(item);
             bool found = false;
             if (main != null && item.GetValue(EnglishProperty) == null && item.GetValue(main) is string text && text.Length > 0 && !BindingOperations.IsDataBound(item, main))
-            { item.SetValue(EnglishProperty, Locale.UiKey(text)); found = true; }
+            { item.SetValue(EnglishProperty, Locale.UiKey(text)); item.SetValue(ShownProperty, text); found = true; }
             if (item is FrameworkElement element && element.ToolTip is string tip && tip.Length > 0)
-            { item.SetValue(EnglishTipProperty, Locale.UiKey(tip)); found = true; }
+            { item.SetValue(EnglishTipProperty, Locale.UiKey(tip)); item.SetValue(ShownTipProperty, tip); found = true; }
             if (found || item.GetValue(EnglishProperty) != null) items.Add(item);
             foreach (object child in LogicalTreeHelper.GetChildren(item))
                 if (child is DependencyObject next) Collect(next, items);
         }
-        /// <summary>
-        /// Content that its owner has since replaced with an element (an icon, say) is left alone.
-        /// </summary>
         static void Translate(DependencyObject item)
         {
-            DependencyProperty main = Main(item);
-            if (item.GetValue(EnglishProperty) is string english && item.GetValue(main) is string) item.SetValue(main, Locale.T(english));
-            if (item.GetValue(EnglishTipProperty) is string tip) ((FrameworkElement)item).ToolTip = Locale.T(tip);
+            Apply(item, Main(item), EnglishProperty, ShownProperty);
+            Apply(item, FrameworkElement.ToolTipProperty, EnglishTipProperty, ShownTipProperty);
+        }
+        /// <summary>
+        /// Writes the key's translation unless the owner has since put other text or an element
+        /// (an icon, say) there.
+        /// </summary>
+        static void Apply(DependencyObject item, DependencyProperty property, DependencyProperty key, DependencyProperty shown)
+        {
+            if (!(item.GetValue(key) is string english) || !Equals(item.GetValue(property), item.GetValue(shown))) return;
+            string text = Locale.T(english);
+            item.SetValue(property, text);
+            item.SetValue(shown, text);
         }
     }
 }
