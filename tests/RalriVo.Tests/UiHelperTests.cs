@@ -7,6 +7,16 @@ using Xunit;
 public class UiHelperTests
 {
     [Fact]
+    public void UpdateVersionsWithThreePartsCompareAsFourParts()
+    {
+        Assert.Equal(new Version(999, 0, 0, 0), BetaUpdate.Parse("999.0.0"));
+        Assert.True(BetaUpdate.Parse("999.0.0") > new Version(1, 0, 0, 0));
+        Assert.Equal(new Version(1, 0, 0, 0), BetaUpdate.Parse("1.0.0"));
+        Assert.Equal(new Version(6, 1, 0, 7), BetaUpdate.Parse("6.1.0.7"));
+        Assert.ThrowsAny<Exception>(() => BetaUpdate.Parse("six"));
+    }
+
+    [Fact]
     public void LanguageSwitchTranslatesExactKeysAndNotifiesOnlyOnChange()
     {
         Locale.Set("en");
@@ -25,8 +35,10 @@ public class UiHelperTests
             Assert.Equal(" (Bạn)", Locale.T(" (You)"));
             Assert.Equal("send", Locale.T("send"));
             Assert.Null(Locale.T(null));
-            Assert.True(Locale.Known("Send"));
-            Assert.False(Locale.Known("Gửi"));
+            Assert.Equal("Send", Locale.UiKey("Gửi"));
+            Assert.Equal("Save", Locale.UiKey("Save"));
+            Assert.Contains(Locale.UiKey("Đăng xuất"), new[] { "Sign out", "Logout" });
+            Assert.Equal("Unknown text", Locale.UiKey("Unknown text"));
         }
         finally
         {
@@ -34,5 +46,6 @@ public class UiHelperTests
             Locale.Changed -= counted;
         }
         Assert.Equal(2, changes);
+        Assert.Equal("Gửi", Locale.UiKey("Gửi"));
     }
 }
