@@ -93,8 +93,5 @@ namespace RalriVo
             }
             throw new IOException();
         }
-
-        // Encode と同じ square96 JPEG をバイト列で返す
-        internal static byte[] ReadJpeg(string file) { return Convert.FromBase64String(Encode(file)); }
     }
 }
