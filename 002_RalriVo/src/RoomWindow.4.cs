@@ -284,8 +284,7 @@ namespace RalriVo {
             var devices = new MenuItem { Header = "Choose devices in Windows…" };
             // Capture and playback stop, and the mic is released if this participant holds it,
             // before Windows settings open, so devices can be changed while unused.
-            devices.Click += (s,e) => { requestCapture=false; StopCapture(); StopPlayback();
-                if (lan != null && lan.Joined && lan.Mic.Owner == lan.ParticipantId) lan.ReleaseMic(); try { WindowsAudioSettings.Open();
+            devices.Click += (s,e) => { PrepareDeviceChange(); try { WindowsAudioSettings.Open();
                     Notice("Select your input microphone and output speakers in Windows. Take Mic again when ready."); }
                 catch { Notice("Open Control Panel → Sound to choose input/output devices."); } };
             menu.Items.Add(devices); menu.PlacementTarget = Get<Button>("AudioMenu"); menu.IsOpen = true; }
@@ -294,7 +293,9 @@ namespace RalriVo {
             // Suppresses the SelectionChanged handler while items are rebuilt and reselected.
             refreshing = true;
             var list = Get<ListBox>("RoomList"); list.Items.Clear();
-            foreach (var room in PublicRooms.All) {
+            // "noithang" belongs to the online rooms; the local demo and LAN list keeps the ten
+            // rooms its header names.
+            foreach (var room in PublicRooms.All.Where(r => r.Id != "noithang")) {
                 // The LAN room's counts come from the LAN session rather than the demo service.
                 var snapshot = lan != null && room.Id == lan.RoomId ? SelectedSnapshot()
                     : service.Snapshot(room.Id);

@@ -76,7 +76,7 @@ public sealed partial class RoomWindow {
         ShowMemberProfile(person); RenderSafety(Path.Combine(folder,"rooms-member-profile.png"));
         // Depends on SafetyDialog wrapping the body StackPanel in a ScrollViewer.
         var body=(StackPanel)((ScrollViewer)safetyWindow.Content).Content;
-        if(!body.Children.OfType<System.Windows.Controls.TextBlock>().Any(t=>t.Text.Contains(Account.NormalizedCode(person.Id)))) throw new Exception("Demo profile identity missing");
+        if(!body.Children.OfType<System.Windows.Controls.TextBlock>().Any(t=>t.Text.Contains(person.Id))) throw new Exception("Demo profile identity missing");
         safetyWindow.Close();
         } finally { MemberAction=oldAction; }
         // The restored handler performs the real block.
@@ -102,7 +102,7 @@ public sealed partial class RoomWindow {
             // The host takes the local user's name so that two members share a nickname.
             host.UpdateProfile(selfName,Presence.Online); QaWait(()=>client.Members.Any(m=>m.Id==host.ParticipantId&&m.Name==selfName&&m.Presence==Presence.Online),"Duplicate nickname propagation");
             var identities=client.Members; if(MemberDisplayName(identities[0])==MemberDisplayName(identities[1])) throw new Exception("Duplicate nickname labels ambiguous");
-            ShowMemberProfile(identities.First(m=>m.Id!=host.ParticipantId)); RenderSafety(Path.Combine(folder,"rooms-lan-member-profile.png"));
+            ShowMemberProfile(identities.First(m=>m.Id==host.ParticipantId)); RenderSafety(Path.Combine(folder,"rooms-lan-member-profile.png"));
             var lanPanel=(StackPanel)((ScrollViewer)safetyWindow.Content).Content;
             if(lanPanel.Children.OfType<Button>().Single(b=>(string)b.Content=="Add Friend").IsEnabled || !lanPanel.Children.OfType<System.Windows.Controls.TextBlock>().Any(t=>t.Text.StartsWith("LAN session ID:"))) throw new Exception("LAN profile claimed verified account / friend delivery");
             safetyWindow.Close();
@@ -153,7 +153,7 @@ public sealed partial class RoomWindow {
             var reportPanel=(StackPanel)((ScrollViewer)safetyWindow.Content).Content;
             reportPanel.Children.OfType<Button>().Single().RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
             // The report counts only when it reaches the host with the same message id.
-            QaWait(()=>host.ModerationEvents.Any(i=>i.Action=="Report"&&i.MessageId==logs[selected].Messages.Last().MessageId),"Safety report UI submit");
+            QaWait(()=>host.ModerationEvents.Any(i=>i.Action=="Report"&&i.MessageId==logs[selected].Messages.Last().Id),"Safety report UI submit");
             safetyWindow.Close();
             // Host-only report viewer is available only after pairing as host.
             StopLan(); AttachLan(host); ShowReports(); RenderSafety(Path.Combine(folder,"rooms-host-reports.png")); safetyWindow.Close();
