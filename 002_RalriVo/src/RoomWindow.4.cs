@@ -86,6 +86,8 @@ namespace RalriVo {
             Get<Button>("EnterRoom").Click += (s,e) => RequestEnter();
             Get<Button>("LeaveRoom").Click += (s,e) => { if (Joined && SaveDraft()) {
                 ForgetRoomText();
+                // A LAN room is left by ending the LAN session; otherwise it would stay joined.
+                if (lan != null) StopLan();
                 service.Leave(); RenderHistory(false); Notice("You left the room · chat cleared."); } };
             Get<Button>("RoomSend").Click += (s,e) => Send();
             // Enter sends and Shift+Enter inserts a newline. Setting Handled keeps Enter from also

@@ -40,8 +40,8 @@ namespace RalriVo {
         public Func<string, string> FriendRequest;
         public Func<RoomMember[]> KnownPeople;
         /// <summary>
-        /// Hosts created from the LAN dialog get a mic turn without the 90-second limit. Off unless
-        /// the program start turns it on for a LAN test.
+        /// When set, hosts created from the LAN dialog give mic turns without the 90-second limit.
+        /// It is meant for a LAN test only; nothing in the program sets it, so turns are limited.
         /// </summary>
         public static bool TestUnlimitedMic;
         readonly TextBox peopleSearch = new TextBox { Margin = new Thickness(0, 0, 0, 8), ToolTip = "Find people in room" };
