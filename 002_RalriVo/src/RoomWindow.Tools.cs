@@ -44,7 +44,7 @@ namespace RalriVo {
         /// It is meant for a LAN test only; nothing in the program sets it, so turns are limited.
         /// </summary>
         public static bool TestUnlimitedMic;
-        readonly TextBox peopleSearch = new TextBox { Margin = new Thickness(0, 0, 0, 8), ToolTip = "Find people in room" };
+        readonly TextBox peopleSearch = new TextBox { Margin = new Thickness(0, 0, 0, 8) };
         readonly TextBlock peopleEmpty = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 11, Visibility = Visibility.Collapsed };
         readonly TextBlock typingLine = new TextBlock { FontSize = 11, Margin = new Thickness(0, 0, 0, 6), Visibility = Visibility.Collapsed };
         readonly System.Collections.Generic.HashSet<string> reportedMessages = new System.Collections.Generic.HashSet<string>();
@@ -124,7 +124,6 @@ namespace RalriVo {
         void InitChatTools() {
             var search = new StackPanel(); search.Children.Add(peopleSearch); search.Children.Add(peopleEmpty);
             Grid.SetRow(search, 2); Get<Grid>("RoomSidebar").Children.Add(search);
-            System.Windows.Automation.AutomationProperties.SetName(peopleSearch, "Find people in room");
             peopleSearch.TextChanged += (s, e) => FilterPeople();
             DockPanel.SetDock(typingLine, Dock.Top); ((DockPanel)Get<Border>("RoomComposerPanel").Child).Children.Insert(0, typingLine);
             Get<TextBox>("RoomComposer").TextChanged += (s, e) => {
@@ -152,7 +151,7 @@ namespace RalriVo {
         }
         /// <summary>
         /// Matches the name or the id anywhere, ignoring case. Rows stay in the list and are only
-        /// hidden.
+        /// hidden. The search's own labels are set here, as Refresh runs again on a language change.
         /// </summary>
         void FilterPeople() {
             string find = peopleSearch.Text.Trim(); int shown = 0;
@@ -161,6 +160,7 @@ namespace RalriVo {
                 bool match = member == null || (member.Name + " " + member.Id).IndexOf(find, StringComparison.OrdinalIgnoreCase) >= 0;
                 row.Visibility = match ? Visibility.Visible : Visibility.Collapsed; if (match) shown++;
             }
+            peopleSearch.ToolTip = Locale.T("Find people in room"); System.Windows.Automation.AutomationProperties.SetName(peopleSearch, (string)peopleSearch.ToolTip);
             peopleEmpty.Text = Locale.T("No matching people."); peopleEmpty.Foreground = (Brush)Window.Resources["Muted"];
             peopleEmpty.Visibility = shown == 0 && find.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         }
