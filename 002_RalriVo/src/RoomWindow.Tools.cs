@@ -78,14 +78,11 @@ namespace RalriVo {
             Refresh();
         }
         /// <summary>
-        /// The purple skin is a gradient from the theme background towards its purple accent. The
-        /// Messenger's checks tell the skin by its LinearGradientBrush; without it the background
-        /// follows the theme's "Bg" again.
+        /// The purple skin is the theme's "Shell" gradient (UiPalette.Shell); the Messenger's checks
+        /// tell it by its LinearGradientBrush. Without it the background is the theme's "Bg".
         /// </summary>
         void ApplyRoomSkin() {
-            if (RoomSkinEnabled == null || !RoomSkinEnabled()) { Window.SetResourceReference(Control.BackgroundProperty, "Bg"); return; }
-            Color bg = ((SolidColorBrush)Window.Resources["Bg"]).Color, purple = ((SolidColorBrush)Window.Resources["AccentPurple"]).Color;
-            Window.Background = new LinearGradientBrush(bg, Color.FromRgb((byte)((bg.R * 3 + purple.R) / 4), (byte)((bg.G * 3 + purple.G) / 4), (byte)((bg.B * 3 + purple.B) / 4)), 90);
+            Window.SetResourceReference(Control.BackgroundProperty, RoomSkinEnabled != null && RoomSkinEnabled() ? "Shell" : "Bg");
         }
         /// <summary>
         /// The warning sound plays once per turn of this participant; with no hook it is on.
