@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Linq;
+using RalriVo;
+using Xunit;
+
+// The online account, friends, private messages and rooms through RalriVo's own clients against
+// stubs/ChatServer on a free loopback port.
+public class OnlineServiceTests : IDisposable
+{
+    readonly Stubs.ChatServer server = new Stubs.ChatServer("Anna_01:anna password:Anna", "Binh_02:binh password:Binh");
+    readonly string folder = Path.Combine(Path.GetTempPath(), "velsavo-online-" + Guid.NewGuid().ToString("N"));
+
+    public OnlineServiceTests() { server.Start(); }
+    public void Dispose() { server.Dispose(); if (Directory.Exists(folder)) Directory.Delete(folder, true); }
+
+    OnlineAuthService Account(string id, string password)
+    {
+        var account = new OnlineAuthService(server.Address, new RememberedSession(Path.Combine(folder, id + ".bin")));
+        Assert.True(account.Login(id, password));
+        return account;
+    }
+
+    [Fact]
+    public void SignInTakesTheAccountAndRefusesAWrongPassword()
+    {
+        var online = new OnlineAuthService(server.Address, null);
+        Assert.False(online.Login("Anna_01", "not her password"));
+        Assert.False(online.SignedIn);
+        Assert.True(online.Login("anna_01", "anna password"));
+        Assert.Equal("Anna_01", online.SignedInId);
+        Assert.Equal("Anna", online.SignedInNickname);
+        Assert.True(online.SignOut());
+        Assert.Throws<ArgumentException>(() => new OnlineSocialClient(online).Call("sync", new SocialPayload()));
+    }
+
+    [Fact]
+    public void UnreachableServiceThrowsAndReadsAsAConnectionProblem()
+    {
+        string address = server.Address; server.Dispose();
+        var error = Record.Exception(() => new OnlineAuthService(address, null).Login("Anna_01", "anna password"));
+        Assert.Contains("Could not reach", OnlineAuthService.Friendly(error));
+    }
+
+    [Fact]
+    public void RememberMeResumesUntilSignOut()
+    {
+        string file = Path.Combine(folder, "session.bin");
+        var first = new OnlineAuthService(server.Address, new RememberedSession(file));
+        Assert.True(first.Login("Binh_02", "binh password", true));
+        var next = new OnlineAuthService(server.Address, new RememberedSession(file));
+        Assert.True(next.Resume());
+        Assert.Equal("Binh_02", next.SignedInId);
+        next.SignOut();
+        Assert.False(File.Exists(file));
+        Assert.False(new OnlineAuthService(server.Address, new RememberedSession(file)).Resume());
+    }
+
+    [Fact]
+    public void FriendRequestAcceptedShowsBothAsFriends()
+    {
+        var anna = new OnlineSocialClient(Account("Anna_01", "anna password"));
+        var binhAccount = Account("Binh_02", "binh password");
+        var binh = new OnlineSocialClient(binhAccount);
+        anna.Call("request", new SocialPayload { Id = "binh_02" });
+        Assert.Equal("incoming", binh.Call("sync", new SocialPayload { Presence = "Online" }).Contacts.Single().Relation);
+        binh.Call("accept", new SocialPayload { Id = "Anna_01" });
+        binhAccount.UpdateProfile("Binh B", "at work", "");
+        var contact = anna.Call("sync", new SocialPayload { Presence = "Online" }).Contacts.Single();
+        Assert.Equal(new[] { "Binh_02", "accepted", "Online", "Binh B", "at work" }, new[] { contact.Id, contact.Relation, contact.Presence, contact.Name, contact.Status });
+        Assert.Equal("Binh B", binhAccount.SignedInNickname);
+        var error = Assert.Throws<ArgumentException>(() => anna.Call("accept", new SocialPayload { Id = "Binh_02" }));
+        Assert.Equal("No request from that account.", error.Message);
+    }
+
+    [Fact]
+    public void PrivateMessageReachesTheOtherHistoryAndReadClearsUnread()
+    {
+        var anna = new OnlineSocialClient(Account("Anna_01", "anna password"));
+        var binh = new OnlineSocialClient(Account("Binh_02", "binh password"));
+        anna.Call("request", new SocialPayload { Id = "Binh_02" });
+        binh.Call("accept", new SocialPayload { Id = "Anna_01" });
+        var style = new OnlineTextStyle { Font = "Segoe UI", Size = 14, Color = "Default" };
+        anna.Call("send", new SocialPayload { Id = "Binh_02", Text = "Xin chào", Nonce = "n1", Style = style });
+        anna.Call("send", new SocialPayload { Id = "Binh_02", Text = "Xin chào", Nonce = "n1", Style = style });
+        Assert.Equal(1, binh.Call("sync", new SocialPayload()).Contacts.Single().Unread);
+        var history = binh.Call("history", new SocialPayload { Id = "Anna_01" });
+        Assert.Equal("Xin chào", history.Messages.Single().Text);
+        binh.Call("read", new SocialPayload { Id = "Anna_01", Seq = history.Messages[0].Seq });
+        Assert.Equal(0, binh.Call("sync", new SocialPayload()).Contacts.Single().Unread);
+        Assert.Equal(1, anna.Call("history", new SocialPayload { Id = "Binh_02" }).ReadByPeer);
+        binh.Call("block", new SocialPayload { Id = "Anna_01" });
+        Assert.Equal("This conversation is unavailable.", Assert.Throws<ArgumentException>(() => anna.Call("history", new SocialPayload { Id = "Binh_02" })).Message);
+    }
+
+    [Fact]
+    public void RoomTextReachesTheOtherMemberAndLeaveEndsTheSession()
+    {
+        var anna = new OnlineRoomClient(Account("Anna_01", "anna password"));
+        var binh = new OnlineRoomClient(Account("Binh_02", "binh password"));
+        Assert.Equal("1", anna.Call("metadata", new OnlineRoomPayload { Room = "general" }).RulesVersion);
+        string annaSession = anna.Call("join", new OnlineRoomPayload { Room = "general", RulesVersion = "1" }).Session;
+        var joined = binh.Call("join", new OnlineRoomPayload { Room = "general", RulesVersion = "1" });
+        Assert.Equal(new[] { "Anna_01", "Binh_02" }, joined.People.Select(p => p.Id).OrderBy(id => id).ToArray());
+        Assert.Equal(2, anna.Call("list", new OnlineRoomPayload()).Rooms.Single(r => r.Id == "general").Count);
+        Assert.True(anna.Call("send", new OnlineRoomPayload { Session = annaSession, Text = "hello room", Nonce = Guid.NewGuid().ToString("N") }).Sent);
+        var poll = binh.Call("poll", new OnlineRoomPayload { Session = joined.Session });
+        Assert.Equal("hello room", poll.Messages.Single(m => m.Event == "").Text);
+        Assert.Empty(binh.Call("poll", new OnlineRoomPayload { Session = joined.Session }).Messages);
+        anna.Call("leave", new OnlineRoomPayload { Session = annaSession });
+        Assert.Equal("left", binh.Call("poll", new OnlineRoomPayload { Session = joined.Session }).Messages.Single().Event);
+        var ended = Assert.Throws<OnlineRoomRequestException>(() => anna.Call("poll", new OnlineRoomPayload { Session = annaSession }));
+        Assert.Equal(409, ended.Status);
+        Assert.Throws<OnlineRoomRequestException>(() => binh.Call("join", new OnlineRoomPayload { Room = "unfiltered" }));
+    }
+}
