@@ -43,6 +43,15 @@ public class OnlineServiceTests : IDisposable
     }
 
     [Fact]
+    public void RefusedProfileKeepsTheSignedInValues()
+    {
+        var online = Account("Anna_01", "anna password");
+        var error = Assert.Throws<IOException>(() => online.UpdateProfile("a name longer than twenty", "", ""));
+        Assert.Equal("Check the name, status and photo.", error.Message);
+        Assert.Equal("Anna", online.SignedInNickname);
+    }
+
+    [Fact]
     public void RememberMeResumesUntilSignOut()
     {
         string file = Path.Combine(folder, "session.bin");
@@ -111,6 +120,7 @@ public class OnlineServiceTests : IDisposable
         Assert.Equal("left", binh.Call("poll", new OnlineRoomPayload { Session = joined.Session }).Messages.Single().Event);
         var ended = Assert.Throws<OnlineRoomRequestException>(() => anna.Call("poll", new OnlineRoomPayload { Session = annaSession }));
         Assert.Equal(409, ended.Status);
+        Assert.Equal("Room session ended. Enter again.", ended.Message);
         Assert.Throws<OnlineRoomRequestException>(() => binh.Call("join", new OnlineRoomPayload { Room = "unfiltered" }));
     }
 }
