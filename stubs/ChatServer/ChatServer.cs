@@ -22,11 +22,13 @@ namespace Stubs
         {
             int port;
             if(args.Length<2||!int.TryParse(args[0],out port)){Console.Error.WriteLine("usage: ChatServer <port> <id:password:nickname[:admin]>...");return 2;}
+            var stop=new ManualResetEvent(false);
+            Console.CancelKeyPress+=(sender,e)=>{e.Cancel=true;stop.Set();};
             using(var server=new ChatServer(args.Skip(1).ToArray()))
             {
                 server.Start(port);
-                Console.WriteLine("Listening on "+server.Address+" · Enter stops");
-                Console.ReadLine();
+                Console.WriteLine("Listening on "+server.Address+" · Ctrl+C stops");
+                stop.WaitOne();
             }
             return 0;
         }
