@@ -60,9 +60,12 @@ public class OnlineServiceTests : IDisposable
         var next = new OnlineAuthService(server.Address, new RememberedSession(file));
         Assert.True(next.Resume());
         Assert.Equal("Binh_02", next.SignedInId);
+        string address = server.Address; server.Dispose();
+        // An unreachable service keeps the session for the next start.
+        Assert.False(new OnlineAuthService(address, new RememberedSession(file)).Resume());
+        Assert.True(File.Exists(file));
         next.SignOut();
         Assert.False(File.Exists(file));
-        Assert.False(new OnlineAuthService(server.Address, new RememberedSession(file)).Resume());
     }
 
     [Fact]
