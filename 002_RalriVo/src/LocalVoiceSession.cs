@@ -54,7 +54,7 @@ namespace RalriVo
         public bool Send(Guid session, bool caller, byte[] pcm)
         {
             if (session != Id || State != VoiceState.Connected || !LinkAvailable || (caller ? CallerMuted : ReceiverMuted)) return false;
-            // 10 ms mono 48 kHz signed-16 PCM is 960 bytes; keep a small bound.
+            // 40 ms mono 16 kHz signed-16 PCM is 1280 bytes; keep a small bound.
             if (pcm == null || pcm.Length == 0 || pcm.Length > 1280 || pcm.Length % 2 != 0) return false;
             // Subscribers get a copy of the buffer. The method reports true even when no handler
             // is attached.
