@@ -86,6 +86,8 @@ namespace RalriVo {
             Get<Button>("EnterRoom").Click += (s,e) => RequestEnter();
             Get<Button>("LeaveRoom").Click += (s,e) => { if (Joined && SaveDraft()) {
                 ForgetRoomText();
+                // A LAN room is left by ending the LAN session; otherwise it would stay joined.
+                if (lan != null) StopLan();
                 service.Leave(); RenderHistory(false); Notice("You left the room · chat cleared."); } };
             Get<Button>("RoomSend").Click += (s,e) => Send();
             // Enter sends and Shift+Enter inserts a newline. Setting Handled keeps Enter from also
@@ -284,8 +286,7 @@ namespace RalriVo {
             var devices = new MenuItem { Header = "Choose devices in Windows…" };
             // Capture and playback stop, and the mic is released if this participant holds it,
             // before Windows settings open, so devices can be changed while unused.
-            devices.Click += (s,e) => { requestCapture=false; StopCapture(); StopPlayback();
-                if (lan != null && lan.Joined && lan.Mic.Owner == lan.ParticipantId) lan.ReleaseMic(); try { WindowsAudioSettings.Open();
+            devices.Click += (s,e) => { PrepareDeviceChange(); try { WindowsAudioSettings.Open();
                     Notice("Select your input microphone and output speakers in Windows. Take Mic again when ready."); }
                 catch { Notice("Open Control Panel → Sound to choose input/output devices."); } };
             menu.Items.Add(devices); menu.PlacementTarget = Get<Button>("AudioMenu"); menu.IsOpen = true; }
@@ -294,7 +295,9 @@ namespace RalriVo {
             // Suppresses the SelectionChanged handler while items are rebuilt and reselected.
             refreshing = true;
             var list = Get<ListBox>("RoomList"); list.Items.Clear();
-            foreach (var room in PublicRooms.All) {
+            // "noithang" belongs to the online rooms; the local demo and LAN list keeps the ten
+            // rooms its header names.
+            foreach (var room in PublicRooms.All.Where(r => r.Id != "noithang")) {
                 // The LAN room's counts come from the LAN session rather than the demo service.
                 var snapshot = lan != null && room.Id == lan.RoomId ? SelectedSnapshot()
                     : service.Snapshot(room.Id);
