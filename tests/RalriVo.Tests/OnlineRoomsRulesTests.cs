@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Runtime.Serialization.Json;
 using System.Text;
@@ -30,5 +31,14 @@ public class OnlineRoomsRulesTests
         Assert.Equal(-1, state.Remaining);
         Assert.True(state.Reconnecting);
         Assert.Equal(20, state.GraceSeconds);
+    }
+
+    [Fact]
+    public void VoicePacketsAre40msApartButNeverLessThan20msAhead()
+    {
+        var now = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+        Assert.Equal(now.AddMilliseconds(40), OnlineVoice.NextAudioDeadline(DateTime.MinValue, now));
+        Assert.Equal(now.AddMilliseconds(30), OnlineVoice.NextAudioDeadline(now.AddMilliseconds(-10), now));
+        Assert.Equal(now.AddMilliseconds(20), OnlineVoice.NextAudioDeadline(now.AddMilliseconds(-100), now));
     }
 }
