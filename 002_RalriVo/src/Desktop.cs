@@ -18,7 +18,7 @@ namespace RalriVo
     internal sealed class Desktop : Window
     {
         internal event Action<string, string, OnlineAuthService> SignedIn;
-        readonly DemoAuthService demo = new DemoAuthService();
+        static readonly DemoAuthService demo = new DemoAuthService();
         readonly OnlineAuthService online;
         readonly bool qa;
         readonly PreferencesStore preferencesStore;
@@ -37,6 +37,8 @@ namespace RalriVo
         internal Desktop(bool demoAccounts, bool qa, OnlineAuthService online)
         {
             this.qa = qa; this.online = online;
+            // A window built in code has no name scope, and RegisterName below needs one.
+            NameScope.SetNameScope(this, new NameScope());
             preferencesStore = new PreferencesStore(qa ?
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "qa", "preferences-" + Guid.NewGuid().ToString("N") + ".xml") :
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalriVo", "preferences.xml"));
