@@ -115,21 +115,5 @@ namespace RalriVo {
                 else File.Move(temp, path);
             } finally { if (File.Exists(temp)) File.Delete(temp); }
         }
-        /// <summary>
-        /// Every stored conversation that holds a draft, as { peer id, draft, own id }. A file that
-        /// cannot be read is skipped here; opening that chat reports it.
-        /// </summary>
-        public List<object[]> LoadDrafts() {
-            List<object[]> drafts = new List<object[]>();
-            if (!Directory.Exists(root)) return drafts;
-            foreach (string account in Directory.GetDirectories(root))
-                foreach (string path in Directory.GetFiles(account, "*.chat")) {
-                    try {
-                        ChatLog log = Read(path, Path.GetFileName(account), Path.GetFileNameWithoutExtension(path));
-                        if (log.Draft.Trim().Length > 0) drafts.Add(new object[] { log.PeerId, log.Draft, log.OwnId });
-                    } catch { }
-                }
-            return drafts;
-        }
     }
 }

@@ -36,8 +36,6 @@ public class MessengerTests : IDisposable
         Assert.False(loaded.Blocked);
         Assert.Empty(store.Load("Guest_01", "David_01").Messages);
         Assert.DoesNotContain("half typed", File.ReadAllText(store.PathFor("Guest_01", "Linh_07")));
-        var draft = store.LoadDrafts().Single();
-        Assert.Equal(new object[] { "Linh_07", "half typed", "Guest_01" }, draft);
     }
 
     [Fact]
@@ -53,7 +51,6 @@ public class MessengerTests : IDisposable
         Assert.ThrowsAny<Exception>(() => store.Load("Guest_01", "Linh_07"));
         Assert.ThrowsAny<Exception>(() => store.Save(Conversation("Guest_01", "Linh_07")));
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(file));
-        Assert.Empty(store.LoadDrafts());
     }
 
     [Fact]
