@@ -88,7 +88,7 @@ namespace RalriVo
             { item.SetValue(EnglishProperty, Locale.UiKey(text)); item.SetValue(ShownProperty, text); found = true; }
             if (item is FrameworkElement element && element.ToolTip is string tip && tip.Length > 0)
             { item.SetValue(EnglishTipProperty, Locale.UiKey(tip)); item.SetValue(ShownTipProperty, tip); found = true; }
-            if (found || item.GetValue(EnglishProperty) != null) items.Add(item);
+            if (found || item.GetValue(EnglishProperty) != null || item is TextBlock) items.Add(item);
             foreach (object child in LogicalTreeHelper.GetChildren(item))
                 if (child is DependencyObject next) Collect(next, items);
         }
