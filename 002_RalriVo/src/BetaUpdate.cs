@@ -1,22 +1,15 @@
 using System;
-using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Windows;
 
 namespace RalriVo
 {
     /// <summary>
-    /// The Help menu's update check over ManualWindowsRelease: the latest published version and
-    /// its official download in the browser.
+    /// The Help menu's update check over ManualWindowsRelease: the latest published version.
     /// </summary>
     internal static class BetaUpdate
     {
-        /// <summary>
-        /// The version the last successful check found; the download opens this one.
-        /// </summary>
-        static Version latest;
-        internal static async Task<Version> LatestVersionAsync() { return latest = await ManualWindowsRelease.LatestVersionAsync(); }
-        internal static void OpenDownload() { Process.Start(new ProcessStartInfo(ManualWindowsRelease.DownloadUrl(latest)) { UseShellExecute = true }); }
+        internal static Task<Version> LatestVersionAsync() { return ManualWindowsRelease.LatestVersionAsync(); }
         /// <summary>
         /// Missing build and revision parts become 0, so "999.0.0" compares as 999.0.0.0 and
         /// "1.0.0" equals the 1.0.0.0 of the running assembly instead of counting as older.
