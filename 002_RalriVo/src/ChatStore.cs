@@ -56,14 +56,7 @@ namespace RalriVo {
         }
         private static ChatLog Read(string path, string ownKey, string peerKey) {
             if (new FileInfo(path).Length > 12582912) throw new IOException("Chat history is too large to open safely.");
-            XDocument document;
-            byte[] bytes = ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy(ownKey, peerKey), DataProtectionScope.CurrentUser);
-            using (MemoryStream memory = new MemoryStream(bytes))
-            using (XmlReader reader = XmlReader.Create(memory, new XmlReaderSettings {
-                    DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null,
-                    MaxCharactersInDocument = 10485760 }))
-                document = XDocument.Load(reader);
-            XElement source = document.Root;
+            XElement source = RoomStore.ReadProtected(path, Entropy(ownKey, peerKey)).Root;
             if ((string)source.Attribute("account") != ownKey || (string)source.Attribute("peerKey") != peerKey || (string)source.Attribute("version") != "1")
                 throw new IOException("Chat history identity mismatch.");
             ChatLog result = new ChatLog { OwnId = (string)source.Attribute("own"), PeerId = (string)source.Attribute("peer"),

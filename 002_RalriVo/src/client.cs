@@ -338,19 +338,25 @@ namespace RalriVo {
         /// to another room or account fails Unprotect.
         /// </summary>
         private byte[] Entropy(string id) { return Encoding.UTF8.GetBytes("RalriVo.LocalRooms.V1|" + self.ToLowerInvariant() + "|" + id); }
+        /// <summary>
+        /// Decrypts a history file for the current Windows user and reads it without DTDs or
+        /// external resources. Chat histories are kept the same way.
+        /// </summary>
+        internal static XDocument ReadProtected(string path, byte[] entropy) {
+            byte[] bytes = ProtectedData.Unprotect(File.ReadAllBytes(path), entropy, DataProtectionScope.CurrentUser);
+            using (MemoryStream memory = new MemoryStream(bytes))
+            using (XmlReader reader = XmlReader.Create(memory, new XmlReaderSettings {
+                    DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null,
+                    MaxCharactersInDocument = 10485760 }))
+                return XDocument.Load(reader);
+        }
         public RoomLog Load(string id) {
             string path = PathFor(id);
             if (!File.Exists(path)) return new RoomLog { RoomId = id };
             // The size limit is checked before decryption so a very large file is never read into
             // memory.
             if (new FileInfo(path).Length > 12582912) throw new IOException("Room history is too large to open safely.");
-            XDocument document;
-            byte[] bytes = ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy(id), DataProtectionScope.CurrentUser);
-            using (MemoryStream memory = new MemoryStream(bytes))
-            using (XmlReader reader = XmlReader.Create(memory, new XmlReaderSettings {
-                    DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null,
-                    MaxCharactersInDocument = 10485760 }))
-                document = XDocument.Load(reader);
+            XDocument document = ReadProtected(path, Entropy(id));
             XElement source = document.Root;
             // The root attributes must match the requested room, the current account key and
             // version 1; any mismatch is an error rather than an empty log.
