@@ -226,7 +226,7 @@ namespace RalriVo
                         result.Rooms = counts.ToArray();
                         break;
                     case "/rooms/metadata":
-                        result.Room = body.Room; result.Role = "member";
+                        result.Room = body.Room;
                         break;
                     case "/rooms/join":
                         room = body.Room; session = "qa-session-" + ++sessions;
@@ -254,7 +254,7 @@ namespace RalriVo
                 }
             }
 
-            OnlineRoomPerson[] People() { return new[] { new OnlineRoomPerson { Id = user, Name = "Review", Status = "online", Role = "member" } }; }
+            OnlineRoomPerson[] People() { return new[] { new OnlineRoomPerson { Id = user, Name = "Review", Status = "online" } }; }
         }
     }
 }
