@@ -206,7 +206,6 @@ namespace RalriVo
 
         sealed class QaRoomBackend
         {
-            readonly List<OnlineRoomMessage> messages = new List<OnlineRoomMessage>();
             string user = "Review_01", session, room;
             int sessions;
 
@@ -230,17 +229,16 @@ namespace RalriVo
                         break;
                     case "/rooms/join":
                         room = body.Room; session = "qa-session-" + ++sessions;
-                        result.Session = session; result.Room = room; result.People = People(); result.Messages = messages.ToArray();
+                        result.Session = session; result.Room = room; result.People = People(); result.Messages = new OnlineRoomMessage[0];
                         break;
                     case "/rooms/poll":
                         int status = RoomQaPollStatus; RoomQaPollStatus = 0;
                         if (status != 0) return new OnlineAuthResponse(status, "{}");
                         if (session == null || body.Session != session) return new OnlineAuthResponse(409, "{}");
-                        result.Session = session; result.Room = room; result.People = People(); result.Messages = messages.ToArray();
+                        result.Session = session; result.Room = room; result.People = People(); result.Messages = new OnlineRoomMessage[0];
                         break;
                     case "/rooms/send":
                         if (session == null || body.Session != session) return new OnlineAuthResponse(409, "{}");
-                        messages.Add(new OnlineRoomMessage { Id = Guid.NewGuid().ToString("N"), Author = user, Name = "Review", Text = body.Text, Style = body.Style, Utc = DateTime.UtcNow.ToString("o") });
                         result.Sent = true;
                         break;
                     case "/rooms/leave":
