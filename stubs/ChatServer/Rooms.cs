@@ -28,6 +28,8 @@ namespace Stubs
         readonly Dictionary<string,Session> sessions=new Dictionary<string,Session>();
         readonly List<ModeratorLogItem> moderatorLog=new List<ModeratorLogItem>();
         readonly Dictionary<string,string> acceptedRules=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
+        // Sessions a moderator removed: their next call is refused once, so the client does not rejoin.
+        readonly HashSet<string> removed=new HashSet<string>();
 
         string Rooms(Account me,string action,RoomPayload p)
         {
@@ -60,6 +62,7 @@ namespace Stubs
                     return Write(new RoomResult{Logs=moderatorLog.Skip(Math.Max(0,moderatorLog.Count-100)).ToArray()});
             }
             Session current;
+            if(p.Session!=null&&removed.Remove(p.Session))throw new Refusal(403,"A moderator removed you from the room.");
             if(p.Session==null||!sessions.TryGetValue(p.Session,out current)||current.Account!=me.Id)throw new Refusal(409,"Room session ended. Enter again.");
             current.Seen=DateTime.UtcNow;
             Room at=rooms[current.Room];
@@ -105,7 +108,7 @@ namespace Stubs
                     else
                     {
                         if(p.Operation=="ban")room.Banned.Add(target.Id);
-                        foreach(var s in sessions.Values.Where(s=>s.Room==room.Id&&s.Account==target.Id).ToArray())End(s,"left");
+                        foreach(var s in sessions.Values.Where(s=>s.Room==room.Id&&s.Account==target.Id).ToArray()){removed.Add(s.Id);End(s,"left");}
                     }
                     break;
                 case "topic": room.Topic=(p.Text??"").Trim(); break;
