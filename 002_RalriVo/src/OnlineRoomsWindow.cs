@@ -165,7 +165,7 @@ namespace RalriVo
             RefreshVoiceLabels(state, extra);
             if (metaChanged) RefreshMicQueue(state);
             if (queueChanged) FillPeople();
-            retryVoice.Opacity = 0.55;
+            retryVoice.Opacity = 1;
             // Edge-triggered alert. The sound plays once when the turn becomes ready (up next, or
             // own mic with 10s or less left). turnAlerted is updated even with sounds off, so
             // turning sounds on mid-turn stays silent.
