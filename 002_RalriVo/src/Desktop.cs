@@ -20,7 +20,6 @@ namespace RalriVo
         internal event Action<string, string, OnlineAuthService> SignedIn;
         static readonly DemoAuthService demo = new DemoAuthService();
         readonly OnlineAuthService online;
-        readonly bool qa;
         readonly PreferencesStore preferencesStore;
         readonly StackPanel loginPanel = new StackPanel(), registerPanel = new StackPanel();
         readonly TextBox loginId = new TextBox { Name = "LoginId" }, registerId = new TextBox { Name = "RegisterId" },
@@ -36,7 +35,7 @@ namespace RalriVo
         /// </summary>
         internal Desktop(bool demoAccounts, bool qa, OnlineAuthService online)
         {
-            this.qa = qa; this.online = online;
+            this.online = online;
             // A window built in code has no name scope, and RegisterName below needs one.
             NameScope.SetNameScope(this, new NameScope());
             preferencesStore = new PreferencesStore(qa ?
