@@ -196,6 +196,7 @@ namespace RalriVo
             timer.Interval = TimeSpan.FromSeconds(Math.Min(30, 4 * (1 << reconnectFailures)));
             send.IsEnabled = false;
             mic.IsEnabled = false;
+            retryVoice.Opacity = 0.55;
             // Dispose and null the voice so the next RetryConnection does a full ConnectVoice.
             if (voice != null) voice.Dispose();
             voice = null;
