@@ -67,7 +67,7 @@ namespace RalriVo
             block.SetValue(ShownProperty, block.Text);
             Apply(block, TextBlock.TextProperty, EnglishProperty, ShownProperty);
         }
-        static DependencyProperty Main(DependencyObject item)
+        static DependencyProperty TextProperty(DependencyObject item)
         {
             if (item is TextBlock) return TextBlock.TextProperty;
             if (item is Window) return Window.TitleProperty;
@@ -82,7 +82,7 @@ namespace RalriVo
         /// </summary>
         static void Collect(DependencyObject item, List<DependencyObject> items)
         {
-            DependencyProperty main = Main(item);
+            DependencyProperty main = TextProperty(item);
             bool found = false;
             if (main != null && item.GetValue(EnglishProperty) == null && item.GetValue(main) is string text && text.Length > 0 && !BindingOperations.IsDataBound(item, main))
             { item.SetValue(EnglishProperty, Locale.UiKey(text)); item.SetValue(ShownProperty, text); found = true; }
@@ -94,7 +94,7 @@ namespace RalriVo
         }
         static void Translate(DependencyObject item)
         {
-            Apply(item, Main(item), EnglishProperty, ShownProperty);
+            Apply(item, TextProperty(item), EnglishProperty, ShownProperty);
             Apply(item, FrameworkElement.ToolTipProperty, EnglishTipProperty, ShownTipProperty);
         }
         /// <summary>
