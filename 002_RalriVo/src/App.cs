@@ -40,9 +40,11 @@ namespace RalriVo
             return app.Run();
         }
 
+        internal static readonly string PreferencesFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalriVo", "preferences.xml");
+
         static DevicePreferences Preferences()
         {
-            var store = new PreferencesStore(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalriVo", "preferences.xml"));
+            var store = new PreferencesStore(PreferencesFile);
             try { return store.Load(new DevicePreferences()); } catch { return new DevicePreferences(); }
         }
 

@@ -39,8 +39,7 @@ namespace RalriVo
             // A window built in code has no name scope, and RegisterName below needs one.
             NameScope.SetNameScope(this, new NameScope());
             preferencesStore = new PreferencesStore(qa ?
-                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "qa", "preferences-" + Guid.NewGuid().ToString("N") + ".xml") :
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalriVo", "preferences.xml"));
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "qa", "preferences-" + Guid.NewGuid().ToString("N") + ".xml") : App.PreferencesFile);
             DevicePreferences preferences;
             try { preferences = preferencesStore.Load(new DevicePreferences { Language = Locale.Current.Language }); } catch { preferences = new DevicePreferences { Language = Locale.Current.Language }; }
             Title = "VelsaVo Beta"; Width = 440; Height = 660; MinWidth = 380; MinHeight = 560;
