@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Cache;
@@ -10,6 +11,10 @@ using System.Threading.Tasks;
 
 namespace RalriVo { internal static class ManualWindowsRelease {
   private static Func<Version> acq;
+  /// <summary>
+  /// The catalog page is the appSettings key "UpdateCatalog" in RalriVo.exe.config.
+  /// </summary>
+  internal static string CatalogAddress = ConfigurationManager.AppSettings["UpdateCatalog"] ?? "https://downloads.example/updates/windows-release.html";
   internal static string DownloadUrl(Version version) { return "https://downloads.example/updates/VelsaVo-Beta-" + version + ".zip"; }
   /// <summary>
   /// Runs on the thread pool. A network error or a rejected page faults the returned task.
@@ -18,7 +23,7 @@ namespace RalriVo { internal static class ManualWindowsRelease {
     return Task.Run(() => {
       // OR-ing adds TLS 1.2 while keeping the protocols already enabled.
       ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-      HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://downloads.example/updates/windows-release.html");
+      HttpWebRequest request = (HttpWebRequest)WebRequest.Create(CatalogAddress);
       // With redirects off, a 3xx comes back as a response and fails the 200 check below.
       request.AllowAutoRedirect = false;
       // 15 s applies both to getting the response and to each read.

@@ -17,14 +17,23 @@ namespace Stubs
 {
     static class Program
     {
-        // mono ChatServer.exe <port> <id:password:nickname[:admin]>...
+        // mono ChatServer.exe <port> [--notice TEXT] [--maintenance-at TIME] [--maintenance] [--release FILE] <id:password:nickname[:admin]>...
         static int Main(string[] args)
         {
             int port;
-            if(args.Length<2||!int.TryParse(args[0],out port)){Console.Error.WriteLine("usage: ChatServer <port> <id:password:nickname[:admin]>...");return 2;}
+            if(args.Length<2||!int.TryParse(args[0],out port)){Console.Error.WriteLine("usage: ChatServer <port> [--notice TEXT] [--maintenance-at TIME] [--maintenance] [--release FILE] <id:password:nickname[:admin]>...");return 2;}
             var stop=new ManualResetEvent(false);
             Console.CancelKeyPress+=(sender,e)=>{e.Cancel=true;stop.Set();};
-            using(var server=new ChatServer(args.Skip(1).ToArray()))
+            var specs=new List<string>();string notice=null,maintenanceAt=null,release=null;bool maintenance=false;
+            for(int i=1;i<args.Length;i++)
+            {
+                if(args[i]=="--notice"&&i+1<args.Length)notice=args[++i];
+                else if(args[i]=="--maintenance-at"&&i+1<args.Length)maintenanceAt=args[++i];
+                else if(args[i]=="--maintenance")maintenance=true;
+                else if(args[i]=="--release"&&i+1<args.Length)release=args[++i];
+                else specs.Add(args[i]);
+            }
+            using(var server=new ChatServer(specs.ToArray()){Notice=notice,MaintenanceAt=maintenanceAt,Maintenance=maintenance,Release=release})
             {
                 server.Start(port);
                 Console.WriteLine("Listening on "+server.Address+" · Ctrl+C stops");
@@ -51,6 +60,8 @@ namespace Stubs
         readonly Dictionary<string,List<SocialMessage>> conversations=new Dictionary<string,List<SocialMessage>>();
         // marks["reader|peer"]: the highest seq the reader has read or been delivered.
         readonly Dictionary<string,long> readMarks=new Dictionary<string,long>(StringComparer.OrdinalIgnoreCase),deliveredMarks=new Dictionary<string,long>(StringComparer.OrdinalIgnoreCase);
+        // "reader|peer": conversations the reader opened through history.
+        readonly HashSet<string> opened=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         readonly List<SupportGroup> groups=new List<SupportGroup>();
         readonly List<SupportReport> reports=new List<SupportReport>();
         HttpListener listener; Thread loop;
@@ -66,6 +77,10 @@ namespace Stubs
             }
         }
         public string Address { get; private set; }
+        /// <summary>The server notice and maintenance that every sync answer carries.</summary>
+        public string Notice,MaintenanceAt; public bool Maintenance;
+        /// <summary>The release file (VelsaVo-Beta-&lt;version&gt;.zip) that the update catalog page describes.</summary>
+        public string Release;
 
         /// <summary>Listens on 127.0.0.1; port 0 takes a free one.</summary>
         public void Start(int port=0)
@@ -99,7 +114,7 @@ namespace Stubs
                 try
                 {
                     byte[] bytes=Encoding.UTF8.GetBytes(reply);
-                    context.Response.StatusCode=status;context.Response.ContentType="application/json";
+                    context.Response.StatusCode=status;context.Response.ContentType=reply.StartsWith("<")?"text/html; charset=utf-8":"application/json";
                     context.Response.ContentLength64=bytes.Length;context.Response.OutputStream.Write(bytes,0,bytes.Length);context.Response.Close();
                 }
                 catch{}
@@ -111,6 +126,7 @@ namespace Stubs
         string Route(string method,string path,string body,string token,out int status)
         {
             status=200;
+            if(method=="GET"&&path=="/updates/windows-release.html")return CatalogPage();
             if(method!="POST")throw new Refusal(405,"POST only.");
             if(path=="/auth/login")return Login(Read<LoginRequest>(body));
             string id;
@@ -132,6 +148,17 @@ namespace Stubs
             return Write(new LoginReply{AccessToken=access,RefreshToken=refresh,ExpiresIn=3600,Id=account.Id,Nickname=account.Nickname,Avatar=account.Avatar,Status=account.Status});
         }
 
+        /// <summary>The update catalog: version, name, size and SHA-256 of the release file, read at each request.</summary>
+        string CatalogPage()
+        {
+            if(Release==null||!File.Exists(Release))throw new Refusal(404,"No release.");
+            byte[] bytes=File.ReadAllBytes(Release);string file=Path.GetFileName(Release),hash;
+            using(var sha=SHA256.Create())hash=string.Concat(sha.ComputeHash(bytes).Select(b=>b.ToString("x2")));
+            string version=file.StartsWith("VelsaVo-Beta-")&&file.EndsWith(".zip")?file.Substring(13,file.Length-17):"";
+            return "<!DOCTYPE html><title>VelsaVo Beta for Windows</title><script type=\"application/json\" id=\"windows-release\">"+
+                Write(new ReleaseCatalog{Version=version,File=file,Size=bytes.Length,Sha256=hash})+"</script>";
+        }
+
         SocialResult Social(Account me,string action,SocialPayload p)
         {
             var mine=links[me.Id];
@@ -139,7 +166,10 @@ namespace Stubs
             {
                 case "sync":
                     if(!string.IsNullOrEmpty(p.Presence))me.Presence=p.Presence;
-                    return new SocialResult{Contacts=mine.Select(l=>Contact(me,accounts[l.Key],l.Value)).ToArray(),FriendsOnly=me.FriendsOnly,Role=me.Admin?"admin":"",ServerTime=Now()};
+                    // Accounts this user has a conversation with, but no link to, come as relation "none".
+                    var partners=accounts.Values.Where(a=>a!=me&&!mine.ContainsKey(a.Id)&&!Blocked(me,a)&&(opened.Contains(me.Id+"|"+a.Id)||Conversation(me,a).Count>0));
+                    return new SocialResult{Contacts=mine.Select(l=>Contact(me,accounts[l.Key],l.Value)).Concat(partners.Select(a=>Contact(me,a,new Link{Relation="none"}))).ToArray(),FriendsOnly=me.FriendsOnly,Role=me.Admin?"admin":"",ServerTime=Now(),
+                        Notice=Notice,MaintenanceAt=MaintenanceAt,Maintenance=Maintenance};
                 case "offline": me.Presence="Offline"; return new SocialResult();
                 case "privacy": me.FriendsOnly=p.FriendsOnly==true; return new SocialResult{FriendsOnly=me.FriendsOnly};
                 case "profile":
@@ -168,7 +198,8 @@ namespace Stubs
                 case "decline": case "remove":
                 {
                     Account other=Other(me,p.Id);Link link=Get(me,other);
-                    if(link==null||link.Relation=="blocked"||action=="decline"&&link.Relation!="incoming")throw new Refusal(409,"Nothing to "+action+".");
+                    // Decline also cancels a request this user sent.
+                    if(link==null||link.Relation=="blocked"||action=="decline"&&link.Relation!="incoming"&&link.Relation!="outgoing")throw new Refusal(409,"Nothing to "+action+".");
                     mine.Remove(other.Id);if(Get(other,me)?.Relation!="blocked")links[other.Id].Remove(me.Id);
                     return new SocialResult{Id=other.Id};
                 }
@@ -196,7 +227,7 @@ namespace Stubs
                 {
                     Account other=Other(me,p.Id);
                     if(Blocked(me,other))throw new Refusal(403,"This conversation is unavailable.");
-                    var list=Conversation(me,other);
+                    var list=Conversation(me,other);opened.Add(me.Id+"|"+other.Id);
                     if(list.Count>0)deliveredMarks[me.Id+"|"+other.Id]=list[list.Count-1].Seq;
                     long read,delivered;readMarks.TryGetValue(other.Id+"|"+me.Id,out read);deliveredMarks.TryGetValue(other.Id+"|"+me.Id,out delivered);
                     return new SocialResult{Id=other.Id,Messages=list.Skip(Math.Max(0,list.Count-200)).ToArray(),CanMessage=CanMessage(me,other),ReadByPeer=read,DeliveredByPeer=Math.Max(read,delivered)};

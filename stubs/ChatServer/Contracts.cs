@@ -1,5 +1,6 @@
 // Stands in for the product's online service, which cannot be had: the request and reply shapes
-// below mirror the DataContract classes of 002_RalriVo/src/OnlineRooms.cs and OnlineAuthService.cs.
+// below mirror the DataContract classes of 002_RalriVo/src/OnlineRooms.cs and OnlineAuthService.cs,
+// and the update catalog of ManualWindowsRelease.cs.
 using System.Runtime.Serialization;
 
 namespace Stubs
@@ -19,6 +20,13 @@ namespace Stubs
         [DataMember(Name="nickname")] public string Nickname;
         [DataMember(Name="avatar")] public string Avatar;
         [DataMember(Name="status")] public string Status;
+    }
+    [DataContract] sealed class ReleaseCatalog
+    {
+        [DataMember(Name="version")] public string Version;
+        [DataMember(Name="file")] public string File;
+        [DataMember(Name="size")] public long Size;
+        [DataMember(Name="sha256")] public string Sha256;
     }
     [DataContract] sealed class ErrorReply
     {
@@ -201,6 +209,9 @@ namespace Stubs
         [DataMember(Name="deliveredByPeer",EmitDefaultValue=false)] public long DeliveredByPeer;
         [DataMember(Name="readByPeer",EmitDefaultValue=false)] public long ReadByPeer;
         [DataMember(Name="serverTime",EmitDefaultValue=false)] public string ServerTime;
+        [DataMember(Name="notice",EmitDefaultValue=false)] public string Notice;
+        [DataMember(Name="maintenanceAt",EmitDefaultValue=false)] public string MaintenanceAt;
+        [DataMember(Name="maintenance",EmitDefaultValue=false)] public bool Maintenance;
         [DataMember(Name="role",EmitDefaultValue=false)] public string Role;
         [DataMember(Name="receipt",EmitDefaultValue=false)] public string Receipt;
         [DataMember(Name="groups",EmitDefaultValue=false)] public SupportGroup[] Groups;

@@ -86,6 +86,50 @@ public class OnlineServiceTests : IDisposable
     }
 
     [Fact]
+    public void CancellingASentRequestClearsItOnBothSides()
+    {
+        var anna = new OnlineSocialClient(Account("Anna_01", "anna password"));
+        var binh = new OnlineSocialClient(Account("Binh_02", "binh password"));
+        anna.Call("request", new SocialPayload { Id = "Binh_02" });
+        anna.Call("decline", new SocialPayload { Id = "Binh_02" });
+        Assert.Empty(anna.Call("sync", new SocialPayload()).Contacts);
+        Assert.Empty(binh.Call("sync", new SocialPayload()).Contacts);
+    }
+
+    [Fact]
+    public void AMessageFromANonFriendListsTheConversationOnBothSides()
+    {
+        var anna = new OnlineSocialClient(Account("Anna_01", "anna password"));
+        var binh = new OnlineSocialClient(Account("Binh_02", "binh password"));
+        anna.Call("history", new SocialPayload { Id = "Binh_02" });
+        anna.Call("send", new SocialPayload { Id = "Binh_02", Text = "hello", Nonce = "n1" });
+        var contact = binh.Call("sync", new SocialPayload()).Contacts.Single();
+        Assert.Equal("Anna_01", contact.Id);
+        Assert.True(contact.HasHistory);
+        Assert.Equal(1, contact.Unread);
+        Assert.Equal("Binh_02", anna.Call("sync", new SocialPayload()).Contacts.Single().Id);
+        Assert.DoesNotContain(new[] { "accepted", "incoming", "outgoing", "blocked" }, r => r == contact.Relation);
+    }
+
+    [Fact]
+    public void AServerNoticeReachesTheSyncAndItsText()
+    {
+        server.Notice = "Planned update tonight";
+        var result = new OnlineSocialClient(Account("Anna_01", "anna password")).Call("sync", new SocialPayload());
+        Assert.Contains("Planned update tonight", ServerNotice.Text(result.Notice, result.MaintenanceAt, result.Maintenance, result.ServerTime));
+    }
+
+    [Fact]
+    public void UpdateCheckReadsTheVersionOfTheServedRelease()
+    {
+        Directory.CreateDirectory(folder);
+        server.Release = Path.Combine(folder, "VelsaVo-Beta-1.2.0.0.zip");
+        File.WriteAllBytes(server.Release, new byte[] { 80, 75, 5, 6 });
+        ManualWindowsRelease.CatalogAddress = server.Address + "updates/windows-release.html";
+        Assert.Equal(new Version(1, 2, 0, 0), BetaUpdate.LatestVersionAsync().Result);
+    }
+
+    [Fact]
     public void PrivateMessageReachesTheOtherHistoryAndReadClearsUnread()
     {
         var anna = new OnlineSocialClient(Account("Anna_01", "anna password"));
