@@ -58,6 +58,8 @@ public sealed class RoomLan : IDisposable {
     readonly HashSet<string> issued = new HashSet<string>(), typing = new HashSet<string>();
     readonly List<RoomReport> reports = new List<RoomReport>();
     readonly List<RoomModerationEvent> events = new List<RoomModerationEvent>();
+    // A banned member's address: a new joiner from it is refused before it gets an id.
+    readonly HashSet<IPAddress> bannedAddresses = new HashSet<IPAddress>();
     // Joiner side: the last host state, aged locally so countdowns keep running between broadcasts.
     IPEndPoint endpoint; bool adult; volatile Link server;
     RoomMicState micState = new RoomMicState(); double restricted; RoomMember[] members = new RoomMember[0]; string[] typingIds = new string[0];
@@ -158,7 +160,7 @@ public sealed class RoomLan : IDisposable {
             case "Restrict": moderation.Restrict(link.Id); mic.Remove(link.Id); Write(link, Notice("The LAN host paused your text and microphone for 5 minutes.")); break;
             case "Lift restriction": moderation.Lift(link.Id); Write(link, Notice("The LAN host lifted your pause.")); break;
             case "Remove": End(link, "Removed from this LAN room by the host."); break;
-            case "Ban": moderation.Ban(link.Id); End(link, "Banned from this LAN room by the host."); break;
+            case "Ban": moderation.Ban(link.Id); lock (gate) bannedAddresses.Add(((IPEndPoint)link.Tcp.Client.RemoteEndPoint).Address); End(link, "Banned from this LAN room by the host."); break;
             default: return false;
         }
         lock (gate) events.Add(new RoomModerationEvent { Action = action, TargetId = link.Id });
@@ -215,7 +217,10 @@ public sealed class RoomLan : IDisposable {
             if ((string)hello.Attribute("secret") != secret) return InvalidInvitation;
             string id = (string)hello.Attribute("id");
             // Only ids this host issued are taken back, so a reconnect keeps its id and nobody takes the host's.
-            if (id == null || !issued.Contains(id)) id = NewId();
+            if (id == null || !issued.Contains(id)) {
+                if (bannedAddresses.Contains(((IPEndPoint)link.Tcp.Client.RemoteEndPoint).Address)) return "You are banned from this LAN session.";
+                id = NewId();
+            }
             if (moderation.Banned(id)) return "You are banned from this LAN session.";
             if (PublicRooms.Find(RoomId).AdultsOnly && (string)hello.Attribute("adult") != "true") return "Confirm that you are 18 or older before entering this room.";
             Link old = links.FirstOrDefault(l => l.Id == id);

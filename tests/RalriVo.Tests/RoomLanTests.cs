@@ -170,6 +170,11 @@ public class RoomLanTests
                 Assert.Contains("Banned", peer.TerminalReason);
                 Assert.Single(host.Members);
                 Assert.False(host.Moderate(id, "Warn"));
+                using (var again = RoomLan.Join(host.Invitation, "Guest", false))
+                {
+                    Wait(() => again.TerminalReason != null && !again.Joined, "a rejoin after the ban refused");
+                    Assert.Equal("You are banned from this LAN session.", again.TerminalReason);
+                }
             }
         }
         finally { host.Dispose(); }
