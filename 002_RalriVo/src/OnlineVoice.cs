@@ -1,6 +1,7 @@
 #nullable disable
 using System;
 using System.Collections.Concurrent;
+using System.Configuration;
 using System.IO;
 using System.Net.WebSockets;
 using System.Runtime.Serialization.Json;
@@ -13,6 +14,10 @@ using Concentus.Enums;
 using Concentus.Structs;
 namespace RalriVo {
  internal sealed class OnlineVoice:IDisposable{
+  /// <summary>
+  /// The voice relay is the appSettings key "VoiceServer" in RalriVo.exe.config.
+  /// </summary>
+  internal static string RelayAddress=ConfigurationManager.AppSettings["VoiceServer"]??"wss://voice.example/rooms/voice-connect";
   readonly ClientWebSocket socket=new ClientWebSocket();
   readonly string self;readonly Action<OnlineVoiceState> changed;readonly Action ended;
   readonly CancellationTokenSource stop=new CancellationTokenSource();
@@ -45,7 +50,7 @@ namespace RalriVo {
   bool CanPlay(Guid token){lock(gate)return connected&&!own&&!muted&&turn==token&&turn!=Guid.Empty&&disposed==0;}
   public async Task Connect(string ticket){if(ticket==null||ticket.Length!=64)throw new IOException("Invalid voice ticket");
    socket.Options.SetRequestHeader("X-Voice-Ticket",ticket);socket.Options.SetRequestHeader("X-VelsaVo-Version",typeof(OnlineVoice).Assembly.GetName().Version.ToString());socket.Options.KeepAliveInterval=TimeSpan.FromSeconds(10);
-   using(var c=CancellationTokenSource.CreateLinkedTokenSource(stop.Token)){c.CancelAfter(10000);await socket.ConnectAsync(new Uri("wss://voice.example/rooms/voice-connect"),c.Token);}lock(gate)connected=true;Task.Run(WriteLoop);Task.Run(ReadLoop);}
+   using(var c=CancellationTokenSource.CreateLinkedTokenSource(stop.Token)){c.CancelAfter(10000);await socket.ConnectAsync(new Uri(RelayAddress),c.Token);}lock(gate)connected=true;Task.Run(WriteLoop);Task.Run(ReadLoop);}
   bool Control(string json){return disposed==0&&queue.TryAdd(new Outgoing{Bytes=Encoding.UTF8.GetBytes(json),At=DateTime.UtcNow});}
   /// <summary>
   /// A take request is ignored while the mic is already owned and requested.

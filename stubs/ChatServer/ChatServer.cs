@@ -1,7 +1,8 @@
 // Stands in for the product's online service, which cannot be had. A small working replacement:
 // an HttpListener on 127.0.0.1, accounts from the command line, all state in memory, and only the
-// routes RalriVo calls (/auth/login, /social/<action>, /rooms/<action>). Every answer is computed
-// from that state. The voice WebSocket relay and the camera roster are not part of it.
+// routes RalriVo calls (/auth/login, /social/<action>, /rooms/<action>, and a GET of the update catalog
+// page). Every answer is computed from that state. Voice.cs holds the voice relay; the camera roster is
+// not part of it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -36,7 +37,7 @@ namespace Stubs
             using(var server=new ChatServer(specs.ToArray()){Notice=notice,MaintenanceAt=maintenanceAt,Maintenance=maintenance,Release=release})
             {
                 server.Start(port);
-                Console.WriteLine("Listening on "+server.Address+" · Ctrl+C stops");
+                Console.WriteLine("Listening on "+server.Address+", voice relay "+server.VoiceAddress+" · Ctrl+C stops");
                 stop.WaitOne();
             }
             return 0;
@@ -85,6 +86,8 @@ namespace Stubs
         /// <summary>Listens on 127.0.0.1; port 0 takes a free one.</summary>
         public void Start(int port=0)
         {
+            // The voice relay listens on the next port (on a free one when port is 0).
+            StartVoice(port==0?0:port+1);
             if(port==0){var probe=new TcpListener(IPAddress.Loopback,0);probe.Start();port=((IPEndPoint)probe.LocalEndpoint).Port;probe.Stop();}
             Address="http://127.0.0.1:"+port+"/";
             listener=new HttpListener();listener.Prefixes.Add(Address);listener.Start();
@@ -93,7 +96,7 @@ namespace Stubs
         public void Dispose()
         {
             if(listener==null)return;
-            listener.Close();loop.Join(5000);listener=null;
+            StopVoice();listener.Close();loop.Join(5000);listener=null;
         }
 
         void Serve()

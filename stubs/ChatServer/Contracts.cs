@@ -1,6 +1,6 @@
 // Stands in for the product's online service, which cannot be had: the request and reply shapes
 // below mirror the DataContract classes of 002_RalriVo/src/OnlineRooms.cs and OnlineAuthService.cs,
-// and the update catalog of ManualWindowsRelease.cs.
+// the update catalog of ManualWindowsRelease.cs, and the voice frames of OnlineVoice.cs and OnlineVoiceState.cs.
 using System.Runtime.Serialization;
 
 namespace Stubs
@@ -218,5 +218,25 @@ namespace Stubs
         [DataMember(Name="reports",EmitDefaultValue=false)] public SupportReport[] Reports;
         [DataMember(Name="total",EmitDefaultValue=false)] public int Total;
         [DataMember(Name="attachment",EmitDefaultValue=false)] public SupportAttachment Attachment;
+    }
+    [DataContract] sealed class VoiceAction
+    {
+        [DataMember(Name="action")] public string Action;
+        [DataMember(Name="music")] public bool Music;
+    }
+    [DataContract] sealed class VoiceState
+    {
+        [DataMember(Name="type")] public string Type;
+        [DataMember(Name="owner")] public string Owner;
+        [DataMember(Name="name")] public string Name;
+        [DataMember(Name="turn")] public string Turn;
+        [DataMember(Name="music")] public bool Music;
+        [DataMember(Name="queue")] public string[] Queue;
+        [DataMember(Name="position")] public int Position;
+        [DataMember(Name="upNext")] public bool UpNext;
+        [DataMember(Name="acceptSeconds")] public int AcceptSeconds;
+        [DataMember(Name="remaining")] public int Remaining;
+        [DataMember(Name="reconnecting")] public bool Reconnecting;
+        [DataMember(Name="graceSeconds")] public int GraceSeconds;
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using RalriVo;
 using Xunit;
 
@@ -169,5 +170,29 @@ public class OnlineServiceTests : IDisposable
         Assert.Equal(409, ended.Status);
         Assert.Equal("Room session ended. Enter again.", ended.Message);
         Assert.Throws<OnlineRoomRequestException>(() => binh.Call("join", new OnlineRoomPayload { Room = "unfiltered" }));
+    }
+
+    [Fact]
+    public void RoomVoiceQueuesASecondTakeAndOffersTheMicOnRelease()
+    {
+        OnlineVoice.RelayAddress = server.VoiceAddress;
+        var annaRooms = new OnlineRoomClient(Account("Anna_01", "anna password"));
+        var binhRooms = new OnlineRoomClient(Account("Binh_02", "binh password"));
+        string annaSession = annaRooms.Call("join", new OnlineRoomPayload { Room = "music", RulesVersion = "1" }).Session;
+        string binhSession = binhRooms.Call("join", new OnlineRoomPayload { Room = "music", RulesVersion = "1" }).Session;
+        OnlineVoiceState annaState = null, binhState = null;
+        using (var anna = new OnlineVoice("Anna_01", state => annaState = state, () => { }))
+        using (var binh = new OnlineVoice("Binh_02", state => binhState = state, () => { }))
+        {
+            anna.Connect(annaRooms.Call("voice-ticket", new OnlineRoomPayload { Session = annaSession }).Ticket).Wait();
+            binh.Connect(binhRooms.Call("voice-ticket", new OnlineRoomPayload { Session = binhSession }).Ticket).Wait();
+            anna.Take(uint.MaxValue, false);
+            Assert.True(SpinWait.SpinUntil(() => anna.OwnsMic && binhState?.Owner == "Anna_01" && binhState.Name == "Anna", 10000), "Anna holds the mic");
+            binh.Take(uint.MaxValue, false);
+            Assert.True(SpinWait.SpinUntil(() => binhState.Position == 1 && annaState.Queue.SequenceEqual(new[] { "Binh_02" }), 10000), "Binh waits");
+            Assert.False(binh.OwnsMic);
+            anna.Release();
+            Assert.True(SpinWait.SpinUntil(() => binhState.UpNext && binhState.Owner == "" && binhState.AcceptSeconds > 0, 10000), "Binh is up next");
+        }
     }
 }
