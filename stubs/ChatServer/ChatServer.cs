@@ -156,7 +156,7 @@ namespace Stubs
         {
             if(Release==null||!File.Exists(Release))throw new Refusal(404,"No release.");
             byte[] bytes=File.ReadAllBytes(Release);string file=Path.GetFileName(Release),hash;
-            using(var sha=SHA256.Create())hash=string.Concat(sha.ComputeHash(bytes).Select(b=>b.ToString("x2")));
+            using(var sha=SHA256.Create())hash=Hex(sha.ComputeHash(bytes));
             string version=file.StartsWith("VelsaVo-Beta-")&&file.EndsWith(".zip")?file.Substring(13,file.Length-17):"";
             return "<!DOCTYPE html><title>VelsaVo Beta for Windows</title><script type=\"application/json\" id=\"windows-release\">"+
                 Write(new ReleaseCatalog{Version=version,File=file,Size=bytes.Length,Sha256=hash})+"</script>";
@@ -170,7 +170,7 @@ namespace Stubs
                 case "sync":
                     if(!string.IsNullOrEmpty(p.Presence))me.Presence=p.Presence;
                     // Accounts this user has a conversation with, but no link to, come as relation "none".
-                    var partners=accounts.Values.Where(a=>a!=me&&!mine.ContainsKey(a.Id)&&!Blocked(me,a)&&(opened.Contains(me.Id+"|"+a.Id)||Conversation(me,a).Count>0));
+                    var partners=accounts.Values.Where(a=>a!=me&&!mine.ContainsKey(a.Id)&&!Blocked(me,a)&&(opened.Contains(me.Id+"|"+a.Id)||conversations.TryGetValue(Pair(me,a),out var list)&&list.Count>0));
                     return new SocialResult{Contacts=mine.Select(l=>Contact(me,accounts[l.Key],l.Value)).Concat(partners.Select(a=>Contact(me,a,new Link{Relation="none"}))).ToArray(),FriendsOnly=me.FriendsOnly,Role=me.Admin?"admin":"",ServerTime=Now(),
                         Notice=Notice,MaintenanceAt=MaintenanceAt,Maintenance=Maintenance};
                 case "offline": me.Presence="Offline"; return new SocialResult();
@@ -318,9 +318,10 @@ namespace Stubs
         void Set(Account owner,Account peer,string relation){Link link=Get(owner,peer);if(link==null)links[owner.Id][peer.Id]=link=new Link();link.Relation=relation;}
         bool Blocked(Account a,Account b){return Get(a,b)?.Relation=="blocked"||Get(b,a)?.Relation=="blocked";}
         bool CanMessage(Account me,Account other){return !Blocked(me,other)&&(Get(me,other)?.Relation=="accepted"||!other.FriendsOnly);}
+        static string Pair(Account a,Account b){return string.CompareOrdinal(a.Id.ToLowerInvariant(),b.Id.ToLowerInvariant())<0?a.Id.ToLowerInvariant()+"|"+b.Id.ToLowerInvariant():b.Id.ToLowerInvariant()+"|"+a.Id.ToLowerInvariant();}
         List<SocialMessage> Conversation(Account a,Account b)
         {
-            string key=string.CompareOrdinal(a.Id.ToLowerInvariant(),b.Id.ToLowerInvariant())<0?a.Id.ToLowerInvariant()+"|"+b.Id.ToLowerInvariant():b.Id.ToLowerInvariant()+"|"+a.Id.ToLowerInvariant();
+            string key=Pair(a,b);
             List<SocialMessage> list;if(!conversations.TryGetValue(key,out list))conversations[key]=list=new List<SocialMessage>();
             return list;
         }
@@ -334,7 +335,8 @@ namespace Stubs
         }
 
         static string Now(){return DateTime.UtcNow.ToString("o");}
-        static string Token(int bytes){var data=new byte[bytes];using(var random=RandomNumberGenerator.Create())random.GetBytes(data);return string.Concat(data.Select(b=>b.ToString("x2")));}
+        static string Token(int bytes){var data=new byte[bytes];using(var random=RandomNumberGenerator.Create())random.GetBytes(data);return Hex(data);}
+        static string Hex(byte[] data){return string.Concat(data.Select(b=>b.ToString("x2")));}
         static T Read<T>(string json){using(var i=new MemoryStream(Encoding.UTF8.GetBytes(string.IsNullOrEmpty(json)?"{}":json)))return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(i);}
         static string Write<T>(T value){using(var o=new MemoryStream()){new DataContractJsonSerializer(typeof(T)).WriteObject(o,value);return Encoding.UTF8.GetString(o.ToArray());}}
     }

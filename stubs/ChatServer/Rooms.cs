@@ -132,7 +132,7 @@ namespace Stubs
         void End(Session session,string happening)
         {
             sessions.Remove(session.Id);
-            foreach(var voice in voices.Where(v=>v.Session==session.Id).ToArray()){Leave(voice);voice.Socket.Abort();}
+            EndVoice(session.Id);
             Post(rooms[session.Room],accounts[session.Account],"",happening,false,null);
         }
         /// <summary>The full roster and the messages since this session last asked.</summary>

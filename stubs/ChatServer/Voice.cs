@@ -64,7 +64,7 @@ namespace Stubs
                     string accept;using(var sha=SHA1.Create())accept=Convert.ToBase64String(sha.ComputeHash(Encoding.ASCII.GetBytes(key+"258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
                     Answer(stream,"101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: "+accept);
                     voice=new Voice{Session=session.Id,Room=session.Room,Account=session.Account,Socket=WebSocketProtocol.CreateFromStream(stream,true,null,TimeSpan.FromSeconds(30))};
-                    foreach(var old in voices.Where(v=>v.Session==session.Id).ToArray()){Leave(old);old.Socket.Abort();}
+                    EndVoice(session.Id);
                     voices.Add(voice);
                     if(!mics.ContainsKey(voice.Room))mics[voice.Room]=new Mic();
                     Broadcast(voice.Room);
@@ -148,6 +148,8 @@ namespace Stubs
             if(!voices.Remove(voice))return;
             Mic mic=mics[voice.Room];Free(mic,voice);Offer(mic);Broadcast(voice.Room);
         }
+        /// <summary>Ends the voice connection of a room session that ended or connected again.</summary>
+        void EndVoice(string session){foreach(var voice in voices.Where(v=>v.Session==session).ToArray()){Leave(voice);voice.Socket.Abort();}}
         void Broadcast(string room)
         {
             Mic mic=mics[room];
