@@ -98,6 +98,9 @@ namespace Stubs
         [DataMember(Name="sent",EmitDefaultValue=false)] public bool Sent;
         [DataMember(Name="ticket",EmitDefaultValue=false)] public string Ticket;
         [DataMember(Name="serverTime",EmitDefaultValue=false)] public string ServerTime;
+        [DataMember(Name="notice",EmitDefaultValue=false)] public string Notice;
+        [DataMember(Name="maintenanceAt",EmitDefaultValue=false)] public string MaintenanceAt;
+        [DataMember(Name="maintenance",EmitDefaultValue=false)] public bool Maintenance;
         [DataMember(Name="role",EmitDefaultValue=false)] public string Role;
         [DataMember(Name="topic",EmitDefaultValue=false)] public string Topic;
         [DataMember(Name="rules",EmitDefaultValue=false)] public string Rules;

@@ -38,7 +38,8 @@ namespace Stubs
             switch(action)
             {
                 case "list":
-                    return Write(new RoomResult{Rooms=RoomIds.Select(id=>new RoomCount{Id=id,Count=sessions.Values.Count(s=>s.Room==id)}).ToArray(),ServerTime=Now()});
+                    return Write(new RoomResult{Rooms=RoomIds.Select(id=>new RoomCount{Id=id,Count=sessions.Values.Count(s=>s.Room==id)}).ToArray(),ServerTime=Now(),
+                        Notice=Notice,MaintenanceAt=MaintenanceAt,Maintenance=Maintenance});
                 case "metadata":
                 { Room room=Find(p.Room); return Write(new RoomResult{Room=room.Id,Role=me.Admin?"admin":"",Rules=room.Rules,RulesVersion=room.RulesVersion}); }
                 case "join":
@@ -142,7 +143,7 @@ namespace Stubs
             int from=Math.Max(0,session.Cursor-room.Removed);
             var fresh=room.Messages.Skip(from).Take(100).ToArray();session.Cursor=room.Removed+from+fresh.Length;
             return new RoomResult{Session=session.Id,Room=room.Id,Topic=room.Topic,SlowSeconds=room.SlowSeconds,Paused=room.Paused,
-                ModeratorMuted=room.MutedUntil.TryGetValue(me.Id,out until)&&until>DateTime.UtcNow,Rules=room.Rules,RulesVersion=room.RulesVersion,ServerTime=Now(),
+                ModeratorMuted=room.MutedUntil.TryGetValue(me.Id,out until)&&until>DateTime.UtcNow,Rules=room.Rules,RulesVersion=room.RulesVersion,ServerTime=Now(),Notice=Notice,MaintenanceAt=MaintenanceAt,Maintenance=Maintenance,
                 People=sessions.Values.Where(s=>s.Room==room.Id).Select(s=>accounts[s.Account]).Select(a=>new RoomPerson{Id=a.Id,Name=a.Nickname,Avatar=a.Avatar,Status=a.Status,Role=a.Admin?"admin":""}).ToArray(),
                 Messages=fresh};
         }

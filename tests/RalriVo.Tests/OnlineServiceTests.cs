@@ -121,6 +121,14 @@ public class OnlineServiceTests : IDisposable
     }
 
     [Fact]
+    public void AServerNoticeReachesTheRoomList()
+    {
+        server.Notice = "Voice servers restart tonight";
+        var result = new OnlineRoomClient(Account("Anna_01", "anna password")).Call("list", new OnlineRoomPayload());
+        Assert.Contains("Voice servers restart tonight", ServerNotice.Text(result.Notice, result.MaintenanceAt, result.Maintenance, result.ServerTime));
+    }
+
+    [Fact]
     public void UpdateCheckReadsTheVersionOfTheServedRelease()
     {
         Directory.CreateDirectory(folder);
