@@ -421,10 +421,14 @@ public sealed class RoomLan : IDisposable {
     }
     /// <summary>
     /// A self-signed RSA certificate written as DER by hand: CertificateRequest is not supported on
-    /// Mono. The PKCS#12 round trip gives SslStream a key it can use on Windows as well.
+    /// Mono. The PKCS#12 round trip gives SslStream a key it can use on Windows as well. Mono writes a
+    /// private parameter that begins with a zero byte with that zero, which its TLS then cannot load, so
+    /// on Mono such a key is made again.
     /// </summary>
     static X509Certificate2 MakeCertificate() {
-        using (var rsa = new RSACryptoServiceProvider(2048)) {
+        var rsa = new RSACryptoServiceProvider(2048);
+        for (RSAParameters p; Type.GetType("Mono.Runtime") != null && new[] { (p = rsa.ExportParameters(true)).D, p.DP, p.DQ, p.InverseQ }.Any(b => b[0] == 0); ) { rsa.Dispose(); rsa = new RSACryptoServiceProvider(2048); }
+        using (rsa) {
             RSAParameters key = rsa.ExportParameters(false);
             byte[] algorithm = Der(0x30, new byte[] { 6, 9, 0x2a, 0x86, 0x48, 0x86, 0xf7, 0x0d, 1, 1, 11 }, new byte[] { 5, 0 });
             byte[] subject = Der(0x30, Der(0x31, Der(0x30, new byte[] { 6, 3, 0x55, 4, 3 }, Der(0x0c, Encoding.UTF8.GetBytes("VelsaVo LAN room")))));

@@ -5,6 +5,9 @@ using System.Linq;
 using RalriVo;
 using Xunit;
 
+// Mono makes the user key behind ProtectedData on first use; tests that run at once would each make their own.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class MessengerTests : IDisposable
 {
     readonly string folder = Path.Combine(Path.GetTempPath(), "velsavo-messenger-" + Guid.NewGuid().ToString("N"));
