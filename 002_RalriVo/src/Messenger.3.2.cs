@@ -337,7 +337,7 @@ public sealed partial class Messenger
         var merge = new Button { Content = "Merge selected topics" }; moderation.Children.Add(merge);
         var grid = new DataGrid { IsReadOnly = true, AutoGenerateColumns = false, SelectionMode = DataGridSelectionMode.Extended };
         foreach (string c in new[] { "Title", "Category", "Status", "Severity", "UniqueUsers", "Updated" })
-            grid.Columns.Add(new DataGridTextColumn { Header = c, Binding = new System.Windows.Data.Binding(c), Width = c == "Title" ? new DataGridLength(1, DataGridLengthUnitType.Star) : DataGridLength.Auto });
+            grid.Columns.Add(new DataGridTextColumn { Header = c, Binding = new System.Windows.Data.Binding($"[{c}]"), Width = c == "Title" ? new DataGridLength(1, DataGridLengthUnitType.Star) : DataGridLength.Auto });
         OnlineSupport.StyleGrid(grid); root.Children.Add(grid); dialog.RegisterName("SupportGroups", grid); dialog.RegisterName("SupportState", state); dialog.RegisterName("SupportSave", save); dialog.RegisterName("SupportHint", hint);
         // Any load failure closes the whole dashboard, on the reading that staff rights may have
         // changed.
