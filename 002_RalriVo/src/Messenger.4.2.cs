@@ -159,7 +159,7 @@ namespace RalriVo {
             // the local values, and the typed or current ones are used when it returns null. An
             // ArgumentException message is shown as-is. Every failure turns Save back on and keeps
             // the dialog open.
-            save.Click+=async delegate{save.IsEnabled=false;try{var r=await Task.Run(()=>social.Call("profile",new SocialPayload{DisplayName=name.Text,Status=status.Text,Avatar=photo,Italic=displayedItalic}));onlineService.PublishProfile(name.Text,r.Status??status.Text,photo,r.Italic??displayedItalic);dialog.Close();}catch(System.ArgumentException e){result.Text=e.Message;save.IsEnabled=true;}catch{result.Text=OnlineLabel("Could not publish the profile. Try again.","Chưa lưu được hồ sơ. Anh kiểm tra mạng rồi thử lại nhé.");save.IsEnabled=true;}};
+            save.Click+=async delegate{save.IsEnabled=false;try{var nickText=name.Text;var statusText=status.Text;var r=await Task.Run(()=>social.Call("profile",new SocialPayload{DisplayName=nickText,Status=statusText,Avatar=photo,Italic=displayedItalic}));onlineService.PublishProfile(nickText,r.Status??statusText,photo,r.Italic??displayedItalic);dialog.Close();}catch(System.ArgumentException e){result.Text=e.Message;save.IsEnabled=true;}catch{result.Text=OnlineLabel("Could not publish the profile. Try again.","Chưa lưu được hồ sơ. Anh kiểm tra mạng rồi thử lại nhé.");save.IsEnabled=true;}};
             dialog.Content=new ScrollViewer{Content=panel,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};return dialog;
         }
         static string SocialQaJson(SocialResult value){using(var stream=new MemoryStream()){new DataContractJsonSerializer(typeof(SocialResult)).WriteObject(stream,value);return Encoding.UTF8.GetString(stream.ToArray());}}
