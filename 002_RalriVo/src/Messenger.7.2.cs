@@ -44,10 +44,10 @@ namespace RalriVo {
             };
             try {
                 await MotionEmojiQa.Check(session.window, folder);
-                // The stub fails on every call except the second, so the three clicks below see a
-                // failure or a success that depends on the call count: 1 fails, 2 returns 6.1.0, 3
-                // fails again. Reordering the clicks changes which result each assertion sees.
-                int updateAttempt=0; Func<Task<Version>> checkForUpdate=delegate{updateAttempt++; return updateAttempt==2 ? Task.FromResult(Updates.Parse("6.1.0")) : Task.FromException<Version>(new Exception("temporary QA failure"));};
+                // The stub fails only on the second call, so the three clicks below see a result
+                // that depends on the call count: 1 returns a newer version, 2 fails, 3 returns the
+                // running version. Reordering the clicks changes which result each assertion sees.
+                int updateAttempt=0; Func<Task<Version>> checkForUpdate=delegate{updateAttempt++; return updateAttempt==2 ? Task.FromException<Version>(new Exception("temporary QA failure")) : Task.FromResult(updateAttempt==1 ? Updates.Parse("999.0.0") : typeof(Messenger).Assembly.GetName().Version);};
                 Window updateDialog = session.BuildUpdateDialog(checkForUpdate);
                 updateDialog.Show();
                 Button checkButton=(Button)updateDialog.FindName("UpdateCheck"), downloadButton=(Button)updateDialog.FindName("UpdateDownload");
@@ -55,20 +55,19 @@ namespace RalriVo {
                 check(!BetaUpdate.SafeToApply(updateDialog),"Automatic update is deferred while a child window is open");
                 var idleChild=new Window(); check(BetaUpdate.SafeToApply(idleChild),"Idle window permits the already-staged update");
                 idleChild.IsEnabled=false; check(!BetaUpdate.SafeToApply(idleChild),"Pending login/account operation defers automatic update");
-                // Each click is followed by a wait on the button's enabled state, so the status
-                // text is read only after that state changes.
-                checkButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); await wait(() => !checkButton.IsEnabled);
-                // Expects the second call's 6.1.0 result to surface with the download button
+                // Each click is followed by a wait until the button is enabled again, so the
+                // status text is read only after the check completes.
+                checkButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); await wait(() => checkButton.IsEnabled);
+                // Expects the first call's newer result to surface with the download button
                 // visible.
                 check(downloadButton.Visibility==Visibility.Visible && updateStatus.Text.Contains("999"),"A newer verified version exposes the official download action");
-                checkButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); await wait(() => !checkButton.IsEnabled);
-                // The third call fails, so the download button must collapse again rather than
+                checkButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); await wait(() => checkButton.IsEnabled);
+                // The second call fails, so the download button must collapse again rather than
                 // keep showing the earlier result.
                 check(downloadButton.Visibility==Visibility.Collapsed && updateStatus.Text.Contains("Could not check"),"Failed recheck clears stale update availability and permits retry");
-                checkButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); await wait(() => !checkButton.IsEnabled);
-                // By this click the stub has been called more than twice and throws again, so this
-                // assertion depends on how the dialog handles that failure, not on a fresh
-                // success.
+                checkButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); await wait(() => checkButton.IsEnabled);
+                // By this click the stub returns the running version, so this assertion checks
+                // the current-version report after a fresh success.
                 check(downloadButton.Visibility==Visibility.Collapsed && updateStatus.Text.Contains("latest version"),"Current version is reported only after successful check");
                 foreach (int t in new[] { 1, 2, 3 }) {
                     // Each skin is applied while the dialog stays open, so the check confirms it
@@ -137,9 +136,9 @@ namespace RalriVo {
                 var cues = new List<bool>(); session.notifications=true; session.PresenceSound=delegate(bool up){cues.Add(up);};
                 SocialContact[] onlinePresence=new[]{new SocialContact{Id=contact.Id,Relation="accepted",Presence="Online"}};
                 SocialContact[] offlinePresence=new[]{new SocialContact{Id=contact.Id,Relation="accepted",Presence="Offline"}};
-                // Each call sets the contact's prior presence, then passes the new snapshot. Going
+                // Each call sets the contact's new presence, then passes the earlier snapshot. Going
                 // from Online to Offline should give a descending cue (false), Offline to Online
-                // an ascending one (true), and Busy to Online no cue because both count as online.
+                // an ascending one (true), and Online to Busy no cue because both count as online.
                 session.socialContacts[0].Presence="Offline"; session.FriendPresenceNotice(onlinePresence,true);
                 check(cues.Count==1 && !cues[0] && session.Get<TextBlock>("Notice").Text.Contains("offline"),"Friend leaving plays descending cue and shows identity");
                 session.socialContacts[0].Presence="Online"; session.FriendPresenceNotice(offlinePresence,true);
@@ -222,7 +221,7 @@ namespace RalriVo {
                 // The draft and a 32-character nonce must already be persisted before the retry is
                 // clicked.
                 check(retained.Draft==composer.Text && retained.DraftNonce.Length==32,"Retry nonce and draft protected on disk");
-                ((Button)chat.Window.FindName("RetrySend")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); await wait(() => history.Count==1);
+                ((Button)chat.Window.FindName("RetrySend")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); await wait(() => history.Count==2);
                 // Both the failed attempt and the retry record a nonce. Equal values show the
                 // retry reuses it instead of minting a new one.
                 check(nonces.Count==2 && nonces[0]==nonces[1],"Retry preserves the idempotency nonce");
