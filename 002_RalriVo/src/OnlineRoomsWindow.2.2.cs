@@ -79,17 +79,17 @@ internal sealed partial class OnlineRoomsWindow : Window {
   // out retries from many clients. A cancellation or a window that already closed exits without
   // touching status.
   if(session==null||IsClosed)return;MediaInferenceModel model;try{model=await MediaModelStore.Self(session);}catch(Exception ex){if(ex is OperationCanceledException||IsClosed||session==null)return;status.Text=Locale.T("Voice is paused. Your connection is not impaired — keep reading, or try again when voice is free.");nextVoiceRetry=DateTime.UtcNow.AddSeconds(10+new Random().Next(25));return;}
-  var token=epoch;var reconnect=voice;
+  var token=epoch;var reconnect=voice;OnlineVoice next=null;
   // The epoch token is rechecked after every await, because Leave and Reset bump epoch. A capture
   // or connection that finishes after the user left is disposed here instead of being installed as
   // the live voice.
-  try{var direct=await VoiceAudio.DirectCapture(input);if(session==null||IsClosed||token!=epoch){direct?.Dispose();return;}if(!direct.Direct)VoiceAudio.ApplyCaptureModel(audioMenu.ContextMenu,model,VoiceAudio.ModelMediaOptions(model));var next=new OnlineVoice(selfId,SetMicQueue,HandlePrivateVoice,direct);await next.ConnectAsync(Locale.Current,Locale.EffectiveLanguage(Locale.Current,Locale.Speaks()),VoiceAudio.FilterState(audioMenu.ContextMenu,model));if(session==null||IsClosed||token!=epoch){next.Dispose();return;}
+  try{var direct=await VoiceAudio.DirectCapture(input);if(session==null||IsClosed||token!=epoch){direct?.Dispose();return;}if(!direct.Direct)VoiceAudio.ApplyCaptureModel(audioMenu.ContextMenu,model,VoiceAudio.ModelMediaOptions(model));next=new OnlineVoice(selfId,SetMicQueue,HandlePrivateVoice,direct);await next.ConnectAsync(Locale.Current,Locale.EffectiveLanguage(Locale.Current,Locale.Speaks()),VoiceAudio.FilterState(audioMenu.ContextMenu,model));if(session==null||IsClosed||token!=epoch){next.Dispose();return;}
    voice=next;await voice.SelectOutputAsync(outputDevice==null?uint.MaxValue:outputDevice.Id);if(listeningVolumeAdjusted)await voice.SetVolumeAsync(listeningVolume);voice.LocalMuted=Application.Current.Properties["ListeningMuted"] is true;if(voiceState!=null)voice.Apply(voiceState,reconnect!=null);mic.IsEnabled=true;mute.IsEnabled=true;meter.Visibility=Visibility.Visible;RefreshMicQueue(voiceState);
    // Reaching this point means the new connection already owns audio, so the previous connection
    // is disposed only afterwards. That keeps any gap in sound short during a reconnect. If the
    // session changed meanwhile, the fresh connection is dropped and the controls go back to
    // disabled.
-   if(session!=null&&!IsClosed&&token==epoch){reconnectFailures=0;nextVoiceRetry=DateTime.MinValue;status.Text=Locale.T("Live voice is connected. Ramp mixes your voice and speech; mic key supports push-to-talk or toggle.");}else{voice=null;next.Dispose();mic.IsEnabled=false;mute.IsEnabled=false;meter.Visibility=Visibility.Collapsed;return;}if(reconnect!=null){await reconnect.DisposeAsync().AsTask();voiceBars.ForEach(b=>{b.Height=4;b.Opacity=.35;});}return;}catch(Exception){}
+   if(session!=null&&!IsClosed&&token==epoch){reconnectFailures=0;nextVoiceRetry=DateTime.MinValue;status.Text=Locale.T("Live voice is connected. Ramp mixes your voice and speech; mic key supports push-to-talk or toggle.");}else{voice=null;next.Dispose();mic.IsEnabled=false;mute.IsEnabled=false;meter.Visibility=Visibility.Collapsed;return;}if(reconnect!=null){await reconnect.DisposeAsync().AsTask();voiceBars.ForEach(b=>{b.Height=4;b.Opacity=.35;});}return;}catch(Exception){next?.Dispose();}
   voice=null;AudioForegroundNeeds.Release();mic.IsEnabled=false;mute.IsEnabled=false;meter.Visibility=Visibility.Collapsed;
   // Backoff doubles per consecutive failure, capped at 8 counted failures. A lost live connection
   // waits 2^n minutes up to 10 (n=1 gives 2 min, n=4 gives 10), while a first-time failure waits
@@ -139,7 +139,7 @@ internal sealed partial class OnlineRoomsWindow : Window {
  /// in flight discards its result. If the leave request itself throws, the window is closed rather
  /// than left half-joined.
  /// </summary>
- async Task Leave(){if(session==null||busy)return;busy=true;leave.IsEnabled=send.IsEnabled=false;timer.Stop();var ending=session;epoch++;if(voice!=null){_=voice.DisposeAsync();voice=null;AudioForegroundNeeds.Release();}try{var notice=await Request("leave",new OnlineRoomPayload{Session=ending});if(IsOwnerKicked(notice))return;Reset();try{await RefreshCounts();}catch{}}catch{Close();}}
+ async Task Leave(){if(session==null||busy)return;busy=true;leave.IsEnabled=send.IsEnabled=false;timer.Stop();var ending=session;epoch++;if(voice!=null){_=voice.DisposeAsync();voice=null;AudioForegroundNeeds.Release();}try{var notice=await Request("leave",new OnlineRoomPayload{Session=ending});if(IsOwnerKicked(notice))return;busy=false;leave.IsEnabled=true;Reset();try{await RefreshCounts();}catch{}}catch{Close();}}
  /// <summary>
  /// Polling speeds up to 2 seconds while the window is focused and slows to 5 otherwise. Voice is
  /// retried from here only after nextVoiceRetry has passed. Reset sets it to MaxValue, so no retry
