@@ -1,5 +1,5 @@
 // Stands in for the product's online service, which cannot be had: the request and reply shapes
-// below mirror the DataContract classes of 002_RalriVo/src/OnlineRooms.cs and OnlineAuthService.cs,
+// below mirror the DataContract classes of RalriVo/src/OnlineRooms.cs and OnlineAuthService.cs,
 // the update catalog of ManualWindowsRelease.cs, and the voice frames of OnlineVoice.cs and OnlineVoiceState.cs.
 using System.Runtime.Serialization;
 
