@@ -5,7 +5,7 @@ using System.Text;
 using RalriVo;
 using Xunit;
 
-public class OnlineRoomsRulesTests
+public class OnlineVoiceTests
 {
     static OnlineVoiceState Read(string json)
     {
