@@ -57,8 +57,8 @@ namespace RalriVo
             DockPanel.SetDock(top, Dock.Top); root.Children.Add(top);
             var slogan = Muted("Your conversations.\nYour own identity."); DockPanel.SetDock(slogan, Dock.Top); root.Children.Add(slogan);
             var tabs = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 16, 0, 12) };
-            tabs.Children.Add(Action("LoginTab", "Login", delegate { ShowTab(true); }));
-            tabs.Children.Add(Action("RegisterTab", "Create Account", delegate { ShowTab(false); }));
+            tabs.Children.Add(ActionButton("LoginTab", "Login", delegate { ShowTab(true); }));
+            tabs.Children.Add(ActionButton("RegisterTab", "Create Account", delegate { ShowTab(false); }));
             DockPanel.SetDock(tabs, Dock.Top); root.Children.Add(tabs);
             var footer = Muted(online == null ? "Demo · session-only accounts · no email is sent" : "Your nickname is public. Personal information stays private by default.");
             DockPanel.SetDock(footer, Dock.Bottom); root.Children.Add(footer);
@@ -70,18 +70,18 @@ namespace RalriVo
             remember.ToolTip = "Sign in automatically on this PC. Windows protects your session; your password is never saved.";
             remember.Visibility = online == null ? Visibility.Collapsed : Visibility.Visible;
             loginPanel.Children.Add(remember);
-            loginPanel.Children.Add(Action("Login", "Login", Login));
-            loginPanel.Children.Add(Action("Forgot", "Forgot Password?", delegate { Say(demo.Recover(loginId.Text.Trim())); }));
+            loginPanel.Children.Add(ActionButton("Login", "Login", Login));
+            loginPanel.Children.Add(ActionButton("Forgot", "Forgot Password?", delegate { Say(demo.Recover(loginId.Text.Trim())); }));
             loginPassword.KeyDown += (sender, e) => { if (e.Key == Key.Enter) Login(); };
 
             registerPanel.Children.Add(Heading("Be yourself, from the start")); registerPanel.Children.Add(Muted("Choose a fixed VelsaVo ID and a nickname you love."));
             Field(registerPanel, "VelsaVo ID · fixed after registration", registerId); Field(registerPanel, "Display name", registerNickname);
             Field(registerPanel, "Your email", registerEmail); Field(registerPanel, "Password · 8–128 characters", registerPassword);
             Field(registerPanel, "Confirm Password", registerConfirm);
-            registerPanel.Children.Add(Action("Register", "Create Account", Register));
+            registerPanel.Children.Add(ActionButton("Register", "Create Account", Register));
             registerPanel.Children.Add(Muted("Your demo code · no email is sent")); registerPanel.Children.Add(demoCode);
             Field(registerPanel, "Enter the 6-digit code shown above", verifyCode);
-            registerPanel.Children.Add(Action("Verify", "Confirm account", Verify));
+            registerPanel.Children.Add(ActionButton("Verify", "Confirm account", Verify));
             registerPanel.IsEnabled = demoAccounts;
 
             Content = root; ShowTab(true);
@@ -96,7 +96,7 @@ namespace RalriVo
             input.Padding = new Thickness(6, 5, 6, 5); panel.Children.Add(input);
             if (!string.IsNullOrEmpty(input.Name)) RegisterName(input.Name, input);
         }
-        Button Action(string name, string text, Action action)
+        Button ActionButton(string name, string text, Action action)
         {
             var button = new Button { Name = name, Content = Locale.T(text), Margin = new Thickness(0, 12, 8, 0), Padding = new Thickness(14, 6, 14, 6), HorizontalAlignment = HorizontalAlignment.Left };
             button.Click += delegate { action(); };
@@ -198,8 +198,7 @@ namespace RalriVo
         /// </summary>
         internal static OnlineAuthService OnlineQaService()
         {
-            var backend = new QaRoomBackend();
-            return new OnlineAuthService(backend.Respond);
+            return new OnlineAuthService(new QaRoomBackend().Respond);
         }
 
         sealed class QaRoomBackend

@@ -101,10 +101,9 @@ namespace RalriVo
                 }
                 if (route == "/social/read")
                 {
-                    long? seq = socialPayload.Seq;
                     // A read request without Seq resets `read` to 0, and the next sync reports the
                     // contact unread again.
-                    read = ((!seq.HasValue) ? 0 : seq.GetValueOrDefault());
+                    read = socialPayload.Seq ?? 0;
                     return new OnlineAuthResponse(200, "{}");
                 }
                 if (route == "/social/send")

@@ -179,9 +179,8 @@ namespace RalriVo
       // first.
       foreach (var contact in socialContacts.Where(x => x.HasHistory && x.Relation != "blocked").OrderByDescending(x => x.Last))
       {
-        SocialContact conversation = contact;
         var button = new Button { Content = "@" + contact.Id + (contact.Unread > 0 ? " · " + contact.Unread + OnlineLabel(" new", " mới") : ""), HorizontalContentAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 6, 0, 0) };
-        button.Click += delegate { OpenOnlineChat(conversation.Buddy()); };
+        button.Click += delegate { OpenOnlineChat(contact.Buddy()); };
         panel.Children.Add(button);
       }
       // A single child means only the heading was added.

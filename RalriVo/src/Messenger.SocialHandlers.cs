@@ -181,11 +181,11 @@ namespace RalriVo
             internal sealed class TopicDetailCall
             {
                 public FeedbackTriageScope triage;
-                public SupportGroup g;
+                public SupportGroup group;
 
                 public SocialResult Detail()
                 {
-                    return triage.owner.social.Call("feedback-detail", new SocialPayload { Group = g.Id });
+                    return triage.owner.social.Call("feedback-detail", new SocialPayload { Group = group.Id });
                 }
             }
 
@@ -205,7 +205,7 @@ namespace RalriVo
                 {
                     try
                     {
-                        var saveResult = await Task.Run(() => triage.owner.social.Call("feedback-attachment", new SocialPayload { Group = detail.g.Id, Receipt = report.Id }));
+                        var saveResult = await Task.Run(() => triage.owner.social.Call("feedback-attachment", new SocialPayload { Group = detail.group.Id, Receipt = report.Id }));
                         // A report without an attachment returns silently, with no dialog or
                         // message.
                         if (saveResult.Attachment == null) return;

@@ -142,8 +142,8 @@ public sealed partial class Messenger {
     // overwritten.
     File.Copy(Path.Combine(folder, "language-room-vi.png"), Path.Combine(folder, "rooms-gold.png"), true);
     // Every open PM writes to the same file, so only the last one rendered is kept.
-    foreach (PrivateChat gold in chats.Values) {
-      gold.RenderQa(Path.Combine(folder, "pm-gold.png"));
+    foreach (PrivateChat chat in chats.Values) {
+      chat.RenderQa(Path.Combine(folder, "pm-gold.png"));
     }
     dialog = BuildSettingsDialog(); dialog.Show(); ((ListBox)dialog.FindName("SettingsCategories")).SelectedItem = "Appearance";
     RenderWindow(dialog, Path.Combine(folder, "settings-gold.png"), 1, 640, 560); ((ComboBox)dialog.FindName("SettingsTheme")).SelectedIndex = 2;

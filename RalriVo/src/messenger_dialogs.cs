@@ -89,15 +89,15 @@ namespace RalriVo
             {
                 var request = new TopicDetailCall();
                 request.triage = this;
-                request.g = grid.SelectedItem as SupportGroup;
-                if (request.g == null) return;
+                request.group = grid.SelectedItem as SupportGroup;
+                if (request.group == null) return;
                 try
                 {
-                    var window = new ReportViewScope();
+                    var viewScope = new ReportViewScope();
                     // The reports are fetched before the dialog is created. A failed fetch
                     // therefore shows no empty window, just the hint.
                     var result = await Task.Run<SocialResult>(request.Detail);
-                    window.view = OnlineSupport.Dialog(dialog, request.g.Title, 640d, 620d);
+                    viewScope.view = OnlineSupport.Dialog(dialog, request.group.Title, 640d, 620d);
                     var panel = new StackPanel { Margin = new Thickness(16d) };
                     // A null Reports list is handled as an empty one, so the window opens with no
                     // entries.
@@ -110,7 +110,7 @@ namespace RalriVo
                             // report. That way every button saves the file for its own row, not
                             // the last one in the loop.
                             var attachment = new AttachmentSaveScope();
-                            attachment.viewScope = window;
+                            attachment.viewScope = viewScope;
                             attachment.detail = request;
                             attachment.triage = this;
                             attachment.report = report;
@@ -119,12 +119,12 @@ namespace RalriVo
                             panel.Children.Add(button);
                         }
                     }
-                    window.view.Content = new ScrollViewer
+                    viewScope.view.Content = new ScrollViewer
                     {
                         Content = panel,
                         VerticalScrollBarVisibility = ScrollBarVisibility.Auto
                     };
-                    window.view.Show();
+                    viewScope.view.Show();
                 }
                 catch (Exception ex)
                 {
