@@ -40,8 +40,8 @@ namespace RalriVo
    // The key covers every value that callers display. StatusChanged fires only when one of them
    // changes, not on every 20 ms tick.
    string key = Summary + "|" + CanMute + "|" + closed + "|" + muted;
-   if (key == lastSummary) return;
-   lastSummary = key;
+   if (key == lastStatusKey) return;
+   lastStatusKey = key;
    Action handler = StatusChanged;
    if (handler != null) handler();
   }
@@ -76,7 +76,7 @@ namespace RalriVo
   volatile bool audioEnabled;
   DateTime changed = DateTime.UtcNow, lastFrame, lastPlayback;
   DateTime? connectedAt;
-  string lastSummary;
+  string lastStatusKey;
   public LanVoiceWindow(Window parent, string name)
   {
    // Only one LAN session may exist at a time, whether a room session or a private call. Active is

@@ -73,8 +73,8 @@ internal static class MotionEmoji
     {
         // A non-null result from this lookup is returned as is, and neither the face nor the heart
         // drawing below is used.
-        var vui = VelsaVoEmojiArt.Make(symbol, size);
-        if (vui is not null) return vui;
+        var atlasArt = VelsaVoEmojiArt.Make(symbol, size);
+        if (atlasArt is not null) return atlasArt;
         // Anything not in Faces goes to HeartArt, which returns null for symbols it does not know,
         // so callers of Art must handle null.
         if (!Is(symbol, Faces)) return HeartArt(symbol, size);

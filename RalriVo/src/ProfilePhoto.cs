@@ -73,8 +73,8 @@ namespace RalriVo
             DrawingVisual dv=new DrawingVisual();
             // The shorter side is scaled to 96 and the image is centred, so the longer side is
             // cropped. For example, 96x192 gives unit 1 and is drawn at y = -48.
-            double scale=Math.Min(src.PixelWidth,src.PixelHeight);
-            double unit=96.0/scale;
+            double shortSide=Math.Min(src.PixelWidth,src.PixelHeight);
+            double unit=96.0/shortSide;
             using(DrawingContext dc=dv.RenderOpen()){
                 // The white fill shows behind transparent areas, since JPEG has no alpha.
                 dc.DrawRectangle(Brushes.White,null,new Rect(0,0,96,96));

@@ -26,20 +26,16 @@ namespace RalriVo
                 MenuItem fonts = new MenuItem { Header = Locale.T("Font") };
                 foreach (string font in RoomTextFormat.Fonts)
                 {
-                    // Each handler captures its own copy, so a click applies that item's font and
-                    // not some other entry's.
-                    string choice = font;
                     MenuItem item = new MenuItem { Header = font, IsCheckable = true, IsChecked = composerFormat.Font == font };
-                    item.Click += delegate { composerFormat.Font = choice; ApplyComposerFormat(); };
+                    item.Click += delegate { composerFormat.Font = font; ApplyComposerFormat(); };
                     fonts.Items.Add(item);
                 }
                 menu.Items.Add(fonts);
                 MenuItem sizes = new MenuItem { Header = Locale.T("Text size") };
                 foreach (int size in RoomTextFormat.Sizes)
                 {
-                    int choice = size;
                     MenuItem item = new MenuItem { Header = size.ToString(), IsCheckable = true, IsChecked = composerFormat.Size == size };
-                    item.Click += delegate { composerFormat.Size = choice; ApplyComposerFormat(); };
+                    item.Click += delegate { composerFormat.Size = size; ApplyComposerFormat(); };
                     sizes.Items.Add(item);
                 }
                 menu.Items.Add(sizes);
@@ -47,9 +43,8 @@ namespace RalriVo
             MenuItem colors = new MenuItem { Header = Locale.T("Text color") };
             foreach (string color in RoomTextFormat.Colors)
             {
-                string choice = color;
                 MenuItem item = new MenuItem { Header = Locale.T(color), Foreground = FormatBrush(color), IsCheckable = true, IsChecked = composerFormat.Color == color };
-                item.Click += delegate { composerFormat.Color = choice; ApplyComposerFormat(); };
+                item.Click += delegate { composerFormat.Color = color; ApplyComposerFormat(); };
                 // In colour-only mode the colours sit at the top level of the menu instead of
                 // under a "Text color" submenu.
                 if (colorOnly) menu.Items.Add(item);
@@ -177,8 +172,8 @@ namespace RalriVo
                 if (setupWindow == null) throw new Exception("LAN setup missing"); setupWindow.Close();
                 AudioMenu();
                 Get<Button>("AudioMenu");
-                Point button = Get<Button>("TakeMic").TranslatePoint(new Point(), Window);
-                if (button.Y < Get<TextBox>("RoomComposer").TranslatePoint(new Point(), Window).Y - 100) throw new Exception("Mic control is not near composer");
+                Point micPosition = Get<Button>("TakeMic").TranslatePoint(new Point(), Window);
+                if (micPosition.Y < Get<TextBox>("RoomComposer").TranslatePoint(new Point(), Window).Y - 100) throw new Exception("Mic control is not near composer");
                 Get<Button>("TakeMic").RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                 // Taking the mic in the UI must not open capture on its own.
                 RefreshMic(); if (host.Mic.Owner != host.ParticipantId || (string)Get<Button>("TakeMic").Content != "Release Mic" || roomCapture != null) throw new Exception("Take/release UI state failed");

@@ -101,9 +101,8 @@ namespace RalriVo {
             draftTimer.Tick += (s,e) => { draftTimer.Stop(); SaveDraft(); };
             Get<Button>("RoomEmoji").Click += (s,e) => {
                 var menu = new ContextMenu();
-                foreach (var id in new[] { "😊", "👍", "❤️", "🎉", "☕" })
-                { string emoji = id;
-                  var entry = new MenuItem { Header = emoji };
+                foreach (var emoji in new[] { "😊", "👍", "❤️", "🎉", "☕" })
+                { var entry = new MenuItem { Header = emoji };
                   entry.Click += (a,b) => { Get<TextBox>("RoomComposer").SelectedText = emoji; Get<TextBox>("RoomComposer").Focus(); };
                   menu.Items.Add(entry); }
                 menu.PlacementTarget = Get<Button>("RoomEmoji"); menu.IsOpen = true;
@@ -272,10 +271,10 @@ namespace RalriVo {
             normal.Click += (s,e) => ChooseRoomInput(null); menu.Items.Add(normal);
             var stereo = new MenuItem { Header = "Stereo Mix · music quality", ToolTip = "Shares computer sound while you hold the mic; voice filters are bypassed." };
             var stereoDevices = VoiceAudio.InputDevices().Where(d => VoiceInputDevice.IsStereoMix(d.Name)).ToArray();
-            foreach (var item in stereoDevices) { var chosen = item;
+            foreach (var item in stereoDevices) {
                 var entry = new MenuItem { Header = item.Name, IsCheckable=true,
                     IsChecked = stereoInput != null && stereoInput.Id==item.Id && stereoInput.Name==item.Name };
-                entry.Click += (s,e) => ChooseRoomInput(chosen); stereo.Items.Add(entry); }
+                entry.Click += (s,e) => ChooseRoomInput(item); stereo.Items.Add(entry); }
             if (stereoDevices.Length == 0)
                 stereo.Items.Add(new MenuItem { Header = "Not available — enable Stereo Mix in Windows Sound", IsEnabled=false });
             menu.Items.Add(stereo);
@@ -307,7 +306,7 @@ namespace RalriVo {
                 // While the LAN room is not yet joined, it shows the connection state instead of a
                 // member count. At 50 members or more, the room is labelled Full.
                 panel.Children.Add(new TextBlock { Text = lan != null && room.Id == lan.RoomId && !lan.Joined ? ConnectionLabel : snapshot.Members.Length + " / 50" +
-                        (snapshot.Members.Length >= 50 ? " · Full" : (service.CurrentRoomId == room.Id ? Locale.T(" · In room") : "")), FontSize = 10,
+                        (snapshot.Members.Length >= PublicRooms.Capacity ? " · Full" : (service.CurrentRoomId == room.Id ? Locale.T(" · In room") : "")), FontSize = 10,
                     Foreground = (Brush)Window.Resources["Muted"], Margin = new Thickness(0,4,0,0) });
                 var item = new ListBoxItem { Content = panel, Tag = room.Id, ToolTip = room.Name };
                 list.Items.Add(item);

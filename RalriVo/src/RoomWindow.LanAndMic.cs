@@ -177,5 +177,5 @@ public sealed partial class RoomWindow {
         p.Children.Add(SafetyText("Voice defaults to 125%. Stereo Mix defaults to 100% without gain or limiting. Boost cannot repair distorted input."));
         // The dialog gets its own NameScope so the sliders and reset button can be found by name
         // in it.
-        Button reset=new Button{Content="Reset to 100%",HorizontalAlignment=HorizontalAlignment.Left}; reset.Click+=(s,e)=> { slider.Value=100; musicSlider.Value=100; }; p.Children.Add(reset); Window owner=SafetyDialog("Room volume",p); NameScope.SetNameScope(owner,new NameScope()); owner.RegisterName("RoomVolumeSlider",slider); owner.RegisterName("RoomMusicVolumeSlider",musicSlider); owner.RegisterName("RoomVolumeReset",reset); }
+        Button reset=new Button{Content="Reset to 100%",HorizontalAlignment=HorizontalAlignment.Left}; reset.Click+=(s,e)=> { slider.Value=100; musicSlider.Value=100; }; p.Children.Add(reset); Window dialog=SafetyDialog("Room volume",p); NameScope.SetNameScope(dialog,new NameScope()); dialog.RegisterName("RoomVolumeSlider",slider); dialog.RegisterName("RoomMusicVolumeSlider",musicSlider); dialog.RegisterName("RoomVolumeReset",reset); }
 } }

@@ -43,8 +43,8 @@ public sealed partial class RoomWindow {
         Get<Button>("LeaveRoom").Visibility = Joined ? Visibility.Visible : Visibility.Collapsed;
         Get<Button>("EnterRoom").Visibility = lan == null ? Visibility.Visible : Visibility.Collapsed;
         // Capacity is 50, so at 50 members entry is disabled and the button reads "Room full".
-        Get<Button>("EnterRoom").IsEnabled = !entering && historyAvailable && snap.Members.Length < 50;
-        Get<Button>("EnterRoom").Content = snap.Members.Length >= 50 ? "Room full" : "Enter room";
+        Get<Button>("EnterRoom").IsEnabled = !entering && historyAvailable && snap.Members.Length < PublicRooms.Capacity;
+        Get<Button>("EnterRoom").Content = snap.Members.Length >= PublicRooms.Capacity ? "Room full" : "Enter room";
         Get<TextBox>("RoomComposer").IsEnabled = Get<Button>("RoomSend").IsEnabled = Get<Button>("RoomEmoji").IsEnabled = Joined && historyAvailable;
         // Only these exact English suffixes are translated. Other activity text passes through
         // unchanged.
@@ -126,7 +126,7 @@ public sealed partial class RoomWindow {
     /// Member counts can change only while not joined. The speaker preview uses the first member.
     /// </summary>
     private void DemoMenu() { var menu = new ContextMenu();
-        var full = new MenuItem { Header = "Demo: make preview room full (50)" }; full.IsEnabled = !Joined; full.Click += (s,e)=> { service.SetDemoCount(selected,50); Notice("Simulated capacity: 50 members. No real users were added."); }; menu.Items.Add(full);
+        var full = new MenuItem { Header = "Demo: make preview room full (50)" }; full.IsEnabled = !Joined; full.Click += (s,e)=> { service.SetDemoCount(selected,PublicRooms.Capacity); Notice("Simulated capacity: 50 members. No real users were added."); }; menu.Items.Add(full);
         var reset = new MenuItem { Header = "Demo: reset preview room to 3 members", IsEnabled = !Joined }; reset.Click += (s,e)=> service.SetDemoCount(selected,3); menu.Items.Add(reset);
         var speaker = new MenuItem { Header = "Demo: preview one speaker", IsEnabled = Joined }; speaker.Click += (s,e)=> service.SpeakerPreview(selected, SelectedSnapshot().Members.First().Id); menu.Items.Add(speaker);
         var clear = new MenuItem { Header = "Demo: clear speaker preview" }; clear.Click += (s,e)=> service.SpeakerPreview(selected, null); menu.Items.Add(clear);
@@ -189,7 +189,7 @@ public sealed partial class RoomWindow {
         Enter(); if (Get<StackPanel>("RoomHistory").Children.OfType<Border>().Any()) throw new Exception("Re-entry exposed left-room text");
         // The previous room is kept so a failed entry into the full room can be shown to keep the
         // old membership.
-        var joined=selected; service.SetDemoCount("gaming",50); selected="gaming"; SelectRoom();
+        var joined=selected; service.SetDemoCount("gaming",PublicRooms.Capacity); selected="gaming"; SelectRoom();
         if (Get<Button>("LeaveRoom").Visibility!=Visibility.Collapsed) throw new Exception("Preview displayed Leave for another room");
         if (Get<Button>("EnterRoom").IsEnabled) throw new Exception("Full room entry enabled");
         Enter(); if(service.CurrentRoomId!=joined) throw new Exception("Failed room switch lost membership");

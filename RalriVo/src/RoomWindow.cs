@@ -109,7 +109,7 @@ public sealed partial class RoomWindow {
             // In-session nickname changes are propagated authoritatively.
             host.UpdateProfile("LAN Moderator",Presence.Online);
             QaWait(()=>client.Members.Any(m=>m.Id==host.ParticipantId&&m.Name=="LAN Moderator"),"Nickname restore");
-            Refresh(); if(Get<StackPanel>("People").Children.Cast<FrameworkElement>().Any(row=>(object)row.ContextMenu!=null && row.ContextMenu.Items.Cast<object>().OfType<MenuItem>().Any(item=>Convert.ToString(item.Header).Contains("Moderation")))) throw new Exception("Client exposed host moderation menu");
+            Refresh(); if(Get<StackPanel>("People").Children.Cast<FrameworkElement>().Any(row=>(object)row.ContextMenu!=null && row.ContextMenu.Items.OfType<MenuItem>().Any(item=>Convert.ToString(item.Header).Contains("Moderation")))) throw new Exception("Client exposed host moderation menu");
             // Reconnect state and cleanup are visible without replaying old room text.
             Get<TextBox>("RoomComposer").Text="Draft through reconnect";
             // Text received before the break must be cleared when the connection drops.
@@ -194,6 +194,6 @@ public sealed partial class RoomWindow {
     /// still points at this dialog, so closing an older dialog cannot drop a newer one. It opens
     /// modeless so the checks can read and close it.
     /// </summary>
-    Window SafetyDialog(string title,StackPanel content){ var dialog=new Window{Owner=Window,Title="VelsaVo Beta — "+title,Width=500,Height=Math.Min(540,SystemParameters.WorkArea.Height),MinWidth=360,MinHeight=300,WindowStartupLocation=WindowStartupLocation.CenterOwner,Resources=Window.Resources,Background=(Brush)Window.Resources["Bg"],Foreground=(Brush)Window.Resources["Ink"],Content=new ScrollViewer{VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,Content=content}}; content.Margin=new Thickness(18); safetyWindow=dialog; dialog.Closed+=(s,e)=>{ if(safetyWindow==(System.Windows.Window)dialog) safetyWindow=null; }; dialog.Show(); return dialog; }
+    Window SafetyDialog(string title,StackPanel content){ var dialog=new Window{Owner=Window,Title="VelsaVo Beta — "+title,Width=500,Height=Math.Min(540,SystemParameters.WorkArea.Height),MinWidth=360,MinHeight=300,WindowStartupLocation=WindowStartupLocation.CenterOwner,Resources=Window.Resources,Background=(Brush)Window.Resources["Bg"],Foreground=(Brush)Window.Resources["Ink"],Content=new ScrollViewer{VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,Content=content}}; content.Margin=new Thickness(18); safetyWindow=dialog; dialog.Closed+=(s,e)=>{ if(safetyWindow==dialog) safetyWindow=null; }; dialog.Show(); return dialog; }
 }
 }

@@ -330,8 +330,7 @@ namespace RalriVo {
             // Called only for its checks on the room id before the id is used in a file path; its
             // return value is ignored.
             PublicRooms.Find(id);
-            string safe = Path.Combine(root, AccountKey, id + ".room");
-            return safe;
+            return Path.Combine(root, AccountKey, id + ".room");
         }
         /// <summary>
         /// The entropy ties each encrypted file to both the account and the room, so a file copied
