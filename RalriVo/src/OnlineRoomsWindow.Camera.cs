@@ -189,7 +189,7 @@ namespace RalriVo {
         /// </summary>
         private static bool IsSpeakersItem(MenuItem item){return item.Header.ToString()==T("Speakers / headphones","Loa / tai nghe");}
         private async void OnConnectVoiceClick(object s, RoutedEventArgs e){ await ConnectVoice(); }
-        private void OnCountTimerTick(object s, EventArgs e){ countTimer.Stop(); }
+        private void OnStopCountTimer(object s, EventArgs e){ countTimer.Stop(); }
         private static bool IsFlatBar(Rectangle b){return b.Height == 4;}
         private sealed class RoomLayoutHandlers {
             public DockPanel navigation;

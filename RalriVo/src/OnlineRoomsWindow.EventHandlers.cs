@@ -25,8 +25,8 @@ namespace RalriVo {
         /// Bringing the window to the front also clears the unread count.
         /// </summary>
         void WindowActivated(object s, EventArgs e) { unreadMessages = 0; notificationBell.Content = UiIcons.Make("bell", 20); }
-        void SelectFilter(object s, System.Windows.Controls.SelectionChangedEventArgs e) { UpdateLobby(); RefreshRoomNavigation(); }
-        void Mic(object s, RoutedEventArgs e) {
+        void RoomSelectionChanged(object s, System.Windows.Controls.SelectionChangedEventArgs e) { UpdateLobby(); RefreshRoomNavigation(); }
+        void ToggleMic(object s, RoutedEventArgs e) {
             if(voice == null) return;
             // Pressing the mic button either gives the mic back or leaves the queue. Leaving the
             // queue happens when waiting at a position other than next. Otherwise it requests the
@@ -39,9 +39,9 @@ namespace RalriVo {
         /// The speaker stays muted if the whole room is muted or if the current speaker is on the
         /// muted-audio list.
         /// </summary>
-        void Hear(object s, RoutedEventArgs e) { roomMuted = !roomMuted; if(voice != null) voice.Mute(roomMuted || mutedAudio.Contains(speakerId)); mute.Content = MuteAction(); }
+        void ToggleRoomMute(object s, RoutedEventArgs e) { roomMuted = !roomMuted; if(voice != null) voice.Mute(roomMuted || mutedAudio.Contains(speakerId)); mute.Content = MuteAction(); }
         void AudioOptions(object s, RoutedEventArgs e) { AudioMenu(); }
-        void Changed(object s, TextChangedEventArgs e) { FillPeople(); }
+        void PeopleSearchChanged(object s, TextChangedEventArgs e) { FillPeople(); }
         /// <summary>
         /// The tooltip only shows the count. The 500 limit and the no-link rule are stated here,
         /// not enforced.
@@ -55,9 +55,9 @@ namespace RalriVo {
             if(old != null) Task.Run(delegate { try { client.Call("leave", new OnlineRoomPayload { Session = old }); } catch { } });
         }
 
-        void StopCountdown(object s, EventArgs e) { countTimer.Stop(); }
+        void StopCountTimer(object s, EventArgs e) { countTimer.Stop(); }
 
-        void Draw(object s, EventArgs e) {
+        void ShowVoiceLevel(object s, EventArgs e) {
             // A voice error while holding the mic releases it, so the mic slot isn't left held by
             // a failed input.
             if(voice != null) { meter.Value = voice.Level; UpdateVoiceWaves(voice.Level); if(!string.IsNullOrEmpty(voice.Error) && voice.OwnsMic) { voice.Release(); voiceStatus.Text = T("Check Windows microphone and try again.", "Kiểm tra mic Windows rồi thử lại nhé."); } }

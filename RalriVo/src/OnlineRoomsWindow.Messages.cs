@@ -19,7 +19,7 @@ sealed partial class OnlineRoomsWindow : Window {
 		ApplyNotice(result);
 		// Policy and notice are applied before this check. A null list, more than 50 people or
 		// more than 100 messages throws before the roster or the message list changes.
-		if (result.People == null || result.People.Length > 50 || result.Messages == null || result.Messages.Length > 100) throw new IOException();
+		if (result.People == null || result.People.Length > PublicRooms.Capacity || result.Messages == null || result.Messages.Length > 100) throw new IOException();
 		peopleLabel.Text = T("People in room · ", "Người trong phòng · ") + result.People.Length;
 		foreach (var person in result.People) if (person.Name == null || person.Name.Length > 20 || person.Id == null || person.Id.Length > 20) throw new IOException();
 		// Compares by position, so the same people in a new order still count as changed. The
@@ -284,7 +284,7 @@ sealed partial class OnlineRoomsWindow : Window {
 		// Saved before the menu takes focus. On close the selection is restored, clamped to the
 		// current text: with a length-5 text, start 3 and length 4 become Select(3, 2).
 		int start = draft.SelectionStart, length = draft.SelectionLength;
-		var menu = new ContextMenu { Resources = Resources, PlacementTarget = colorsOnly ? (UIElement)textColor : textFont };
+		var menu = new ContextMenu { Resources = Resources, PlacementTarget = colorsOnly ? textColor : textFont };
 		if (!colorsOnly) {
 			var font = new MenuItem { Header = T("Font", "Font chữ") };
 			foreach (string choice in RoomTextFormat.Fonts) {

@@ -58,7 +58,7 @@ var seen=new HashSet<string>();
 // Any duplicate id or count outside 0–50 rejects the whole response before roomCounts is touched,
 // so the previous counts stay shown. PublicRooms.Find runs on every id first, so its own handling
 // of unknown ids applies before the checks.
-foreach(var c in r.Rooms){PublicRooms.Find(c.Id);if(!seen.Add(c.Id)||c.Count<0||c.Count>50)return;}
+foreach(var c in r.Rooms){PublicRooms.Find(c.Id);if(!seen.Add(c.Id)||c.Count<0||c.Count>PublicRooms.Capacity)return;}
 roomCounts.Clear();foreach(var c in r.Rooms)roomCounts[c.Id]=c.Count;RefreshRoomNavigation();
 }
 catch(OnlineRoomRequestException x){if(x.Maintenance)Maintenance();}catch{}

@@ -91,28 +91,28 @@ internal sealed partial class OnlineRoomsWindow {
       "Join shows real roster with no prior messages");
     string requestedFriend = null;
     FriendRequest = id => requestedFriend = id;
-    var identity = RoomPersonMenu("Friend_02");
-    ((MenuItem)identity.Items[0]).RaiseEvent(new(MenuItem.ClickEvent));
+    var personMenu = RoomPersonMenu("Friend_02");
+    ((MenuItem)personMenu.Items[0]).RaiseEvent(new(MenuItem.ClickEvent));
     Check(requestedFriend == "Friend_02" && RoomPersonMenu(selfId) == null,
       "Room right-click forwards fixed ID and excludes self");
     string requestedPm = null;
     PrivateMessage = id => requestedPm = id;
-    identity = RoomPersonMenu("Friend_02");
-    ((MenuItem)identity.Items[2]).RaiseEvent(new(MenuItem.ClickEvent));
+    personMenu = RoomPersonMenu("Friend_02");
+    ((MenuItem)personMenu.Items[2]).RaiseEvent(new(MenuItem.ClickEvent));
     Check(requestedPm == "Friend_02", "Room PM forwards authoritative ID");
     // The Tag carries the author ID, which is what muting matches on, so this stand-alone block is
     // enough to exercise the hide and restore.
-    var mutedText = new TextBlock { Tag = "Friend_02", Text = "test message" };
-    messages.Children.Add(mutedText);
-    var mute = (MenuItem)identity.Items[1];
-    mute.IsChecked = true;
-    mute.RaiseEvent(new(MenuItem.ClickEvent));
-    Check(mutedText.Visibility == Visibility.Collapsed, "Mute text hides existing author messages locally");
-    mute.IsChecked = false;
-    mute.RaiseEvent(new(MenuItem.ClickEvent));
-    Check(mutedText.Visibility == Visibility.Visible,
+    var mutedMessage = new TextBlock { Tag = "Friend_02", Text = "test message" };
+    messages.Children.Add(mutedMessage);
+    var muteItem = (MenuItem)personMenu.Items[1];
+    muteItem.IsChecked = true;
+    muteItem.RaiseEvent(new(MenuItem.ClickEvent));
+    Check(mutedMessage.Visibility == Visibility.Collapsed, "Mute text hides existing author messages locally");
+    muteItem.IsChecked = false;
+    muteItem.RaiseEvent(new(MenuItem.ClickEvent));
+    Check(mutedMessage.Visibility == Visibility.Visible,
       "Unmute restores author messages");
-    messages.Children.Remove(mutedText);
+    messages.Children.Remove(mutedMessage);
     // Reapplies mute state after the test block is removed so no stale hidden state remains.
     RefreshTextMute();
     draft.Text = "QA retained draft";

@@ -79,7 +79,7 @@ namespace RalriVo
         /// The scroll offset is saved before clearing and restored at the end, so a refresh does
         /// not jump the list back to the top.
         /// </summary>
-        void FillPeople() { ScrollViewer scroll = PeopleScroll(people); double offset = scroll == null ? 0 : scroll.VerticalOffset; people.Items.Clear();
+        void FillPeople() { ScrollViewer peopleScroll = PeopleScroll(people); double offset = peopleScroll == null ? 0 : peopleScroll.VerticalOffset; people.Items.Clear();
             // Order is camera on first, then admin, moderator, everyone else, then Id ignoring
             // case. The search matches name or Id.
             foreach (OnlineRoomPerson person in roster.OrderBy(p => cameraPeople.Contains(p.Id) ? 0 : 1).ThenBy(p => p.Role == "admin" ? 0 : p.Role == "moderator" ? 1 : 2).ThenBy(p => p.Id, StringComparer.OrdinalIgnoreCase)) if ((person.Name + " " + person.Id).IndexOf(peopleSearch.Text, StringComparison.OrdinalIgnoreCase) >= 0) {
@@ -97,7 +97,7 @@ namespace RalriVo
                 row.MouseLeftButtonUp += delegate { ContextMenu menu = RoomPersonMenu(person.Id); if (menu != null) { menu.PlacementTarget = row; menu.IsOpen = true; } };
                 people.Items.Add(row);
             }
-            if (scroll != null) scroll.ScrollToVerticalOffset(offset); }
+            if (peopleScroll != null) peopleScroll.ScrollToVerticalOffset(offset); }
         void UpdateLobby() { ComboBoxItem item = rooms.SelectedItem as ComboBoxItem; if (item == null) return; RoomDefinition room = PublicRooms.Find((string)item.Tag); roomTitle.Text = Locale.T(room.Name); roomDescription.Text = Locale.T(room.Description); adult.Visibility = room.AdultsOnly ? Visibility.Visible : Visibility.Collapsed; }
         static UIElement VoiceButton(string icon, string label) { StackPanel panel = new StackPanel { Orientation = Orientation.Horizontal }; panel.Children.Add(UiIcons.Make(icon, 16)); panel.Children.Add(new TextBlock { Text = label, FontSize = 11, MaxWidth = 54, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(6, 0, 0, 0) }); return panel; }
         void AudioMenu() {
@@ -107,13 +107,13 @@ namespace RalriVo
             MenuItem def = new MenuItem { Header = T("Microphone · Windows default", "Microphone · mặc định Windows"), IsCheckable = true, IsChecked = input == null }; def.Click += delegate { if (voice != null) voice.Release(); input = null; listeningVolume = 125; listeningVolumeAdjusted = false; if (voice != null) voice.Volume(listeningVolume, false); }; menu.Items.Add(def);
             // Devices are matched by both Id and Name. Stereo mix inputs default to 100, other
             // mics to 125.
-            foreach (VoiceInputDevice device in VoiceAudio.InputDevices()) { VoiceInputDevice selected = device; MenuItem item = new MenuItem { Header = selected.Name, IsCheckable = true, IsChecked = input != null && input.Id == selected.Id && input.Name == selected.Name, ToolTip = VoiceInputDevice.IsStereoMix(selected.Name) ? T("Computer sound", "Âm thanh máy tính") : T("Direct microphone · Windows device processing; VelsaVo voice filters apply to Windows default only", "Mic trực tiếp · xử lý của thiết bị Windows; bộ lọc VelsaVo áp dụng cho mic mặc định Windows") }; item.Click += delegate { if (voice != null) voice.Release(); input = selected; listeningVolume = VoiceInputDevice.IsStereoMix(selected.Name) ? 100 : 125; listeningVolumeAdjusted = false; if (voice != null) voice.Volume(listeningVolume, false); }; menu.Items.Add(item); }
+            foreach (VoiceInputDevice selected in VoiceAudio.InputDevices()) { MenuItem item = new MenuItem { Header = selected.Name, IsCheckable = true, IsChecked = input != null && input.Id == selected.Id && input.Name == selected.Name, ToolTip = VoiceInputDevice.IsStereoMix(selected.Name) ? T("Computer sound", "Âm thanh máy tính") : T("Direct microphone · Windows device processing; VelsaVo voice filters apply to Windows default only", "Mic trực tiếp · xử lý của thiết bị Windows; bộ lọc VelsaVo áp dụng cho mic mặc định Windows") }; item.Click += delegate { if (voice != null) voice.Release(); input = selected; listeningVolume = VoiceInputDevice.IsStereoMix(selected.Name) ? 100 : 125; listeningVolumeAdjusted = false; if (voice != null) voice.Volume(listeningVolume, false); }; menu.Items.Add(item); }
             menu.Items.Add(new Separator());
             MenuItem outputs = new MenuItem { Header = T("Speakers / headphones", "Loa / tai nghe") };
             // outputDevice changes only if SelectOutput does not throw, so the check mark keeps
             // the last choice that worked.
             MenuItem systemOutput = new MenuItem { Header = T("Windows default", "Mặc định Windows"), IsCheckable = true, IsChecked = outputDevice == null }; systemOutput.Click += delegate { try { if (voice != null) voice.SelectOutput(uint.MaxValue); outputDevice = null; } catch { status.Text = T("Could not change output. Try again.", "Chưa đổi được loa. Thử lại nhé."); } }; outputs.Items.Add(systemOutput);
-            foreach (VoiceInputDevice device in VoiceAudio.OutputDevices()) { VoiceInputDevice selected = device; MenuItem item = new MenuItem { Header = selected.Name, IsCheckable = true, IsChecked = outputDevice != null && outputDevice.Id == selected.Id && outputDevice.Name == selected.Name }; item.Click += delegate { try { if (voice != null) voice.SelectOutput(selected.Id); outputDevice = selected; } catch { status.Text = T("Could not change output. Try again.", "Chưa đổi được loa. Thử lại nhé."); } }; outputs.Items.Add(item); }
+            foreach (VoiceInputDevice selected in VoiceAudio.OutputDevices()) { MenuItem item = new MenuItem { Header = selected.Name, IsCheckable = true, IsChecked = outputDevice != null && outputDevice.Id == selected.Id && outputDevice.Name == selected.Name }; item.Click += delegate { try { if (voice != null) voice.SelectOutput(selected.Id); outputDevice = selected; } catch { status.Text = T("Could not change output. Try again.", "Chưa đổi được loa. Thử lại nhé."); } }; outputs.Items.Add(item); }
             menu.Items.Add(outputs);
             MenuItem label = new MenuItem { Header = T("Listening volume", "Âm lượng nghe") + " · " + listeningVolume + "%", IsEnabled = false }; menu.Items.Add(label);
             // Values snap to whole steps from 0 to 200, so the int cast loses nothing. Only manual

@@ -62,11 +62,11 @@ internal sealed partial class OnlineRoomsWindow : Window {
         catch { if (!closed && session == null) status.Text = T("Left on this PC. Server presence expires shortly.", "Đã rời trên máy này. Trạng thái trên máy chủ sẽ tự hết hạn."); }
     }
     async Task Poll() {
-        string polling = session; int started = epoch;
-        if (polling == null) return;
+        string polledSession = session; int started = epoch;
+        if (polledSession == null) return;
         try {
             OnlineRoomResult result = null;
-            try { result = await Request("poll", new OnlineRoomPayload { Session = polling }); }
+            try { result = await Request("poll", new OnlineRoomPayload { Session = polledSession }); }
             catch (OnlineRoomRequestException e) { if (e.Status != 409 || e.Maintenance) throw; }
             if (result == null) {
                 var metadata = await Request("metadata", new OnlineRoomPayload { Room = current });

@@ -82,13 +82,13 @@ namespace RalriVo
             if (names.Length == 0)
             {
                 micQueuePosition.Visibility = Visibility.Collapsed;
-                var empty = new TextBlock
+                var noneWaiting = new TextBlock
                 {
                     Text = T("No one waiting", "Chưa có người chờ"),
                     FontSize = 11
                 };
-                empty.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
-                micQueueNames.Children.Add(empty);
+                noneWaiting.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
+                micQueueNames.Children.Add(noneWaiting);
                 return;
             }
             // Up next shows the accept countdown, e.g. "Your turn · 15s". Otherwise a position
@@ -128,19 +128,19 @@ namespace RalriVo
                 : (string.IsNullOrEmpty(state.Owner) ? T("Take Mic", "Lấy mic")
                 : T("Request mic", "Xin mic")));
             mic.Content = MicAction(speaking, action);
-            string waiting = string.IsNullOrEmpty(state.Owner)
+            string statusLine = string.IsNullOrEmpty(state.Owner)
                 ? T("Listening · mic available", "Đang nghe · mic trống")
                 : state.Owner + (state.Reconnecting
                 ? T(" · reconnecting ", " · đang nối lại ") + state.GraceSeconds + "s" : T(" · speaking", " · đang nói"));
             // A negative Remaining means no time limit is shown. "remaining" is added only in the
             // last 10s, e.g. "alice · speaking · 8s remaining".
             if (state.Remaining >= 0 && !string.IsNullOrEmpty(state.Owner))
-                waiting += " · " + state.Remaining + "s" + (state.Remaining <= 10
+                statusLine += " · " + state.Remaining + "s" + (state.Remaining <= 10
                     ? T(" remaining", " còn lại") : "");
-            if (roomRestricted) waiting += "\n" + T(
+            if (roomRestricted) statusLine += "\n" + T(
                 "Room paused or moderator mute active",
                 "Phòng tạm dừng hoặc đang bị tắt mic bởi điều hành");
-            voiceStatus.Text = waiting;
+            voiceStatus.Text = statusLine;
             voiceStatus.ToolTip = state.Queue == null ? "" : string.Join(" → ", state.Queue);
         }
         void ApplyVoiceState(OnlineVoice next, OnlineVoiceState state)
@@ -161,8 +161,8 @@ namespace RalriVo
             // A null owner maps to "", so the speaker frame is rebuilt only when the owner really
             // changes.
             if (speakerId != id) { speakerId = id; RefreshSpeaker(); }
-            var extra = next.OwnsMic;
-            RefreshVoiceLabels(state, extra);
+            var ownsMic = next.OwnsMic;
+            RefreshVoiceLabels(state, ownsMic);
             if (metaChanged) RefreshMicQueue(state);
             if (queueChanged) FillPeople();
             retryVoice.Opacity = 1;
@@ -176,7 +176,7 @@ namespace RalriVo
             // Muting applies to whoever is speaking now. A local mute on someone else takes effect
             // when they take the mic.
             next.Mute(roomMuted || mutedAudio.Contains(speakerId));
-            if (extra)
+            if (ownsMic)
             {
                 // Called on every state update while this client owns the mic. Failure only
                 // changes the status line.

@@ -51,14 +51,14 @@ namespace RalriVo {
   public async Task Connect(string ticket){if(ticket==null||ticket.Length!=64)throw new IOException("Invalid voice ticket");
    socket.Options.SetRequestHeader("X-Voice-Ticket",ticket);socket.Options.SetRequestHeader("X-VelsaVo-Version",typeof(OnlineVoice).Assembly.GetName().Version.ToString());socket.Options.KeepAliveInterval=TimeSpan.FromSeconds(10);
    using(var c=CancellationTokenSource.CreateLinkedTokenSource(stop.Token)){c.CancelAfter(10000);await socket.ConnectAsync(new Uri(RelayAddress),c.Token);}lock(gate)connected=true;Task.Run(WriteLoop);Task.Run(ReadLoop);}
-  bool Control(string json){return disposed==0&&queue.TryAdd(new Outgoing{Bytes=Encoding.UTF8.GetBytes(json),At=DateTime.UtcNow});}
+  bool QueueControl(string json){return disposed==0&&queue.TryAdd(new Outgoing{Bytes=Encoding.UTF8.GetBytes(json),At=DateTime.UtcNow});}
   /// <summary>
   /// A take request is ignored while the mic is already owned and requested.
   /// </summary>
   public void Take(uint input,bool stereo){lock(gate){if(!connected||(own&&requested))return;requested=true;device=input;music=stereo;}
-   if(!Control("{\"action\":\"take\",\"music\":"+(stereo?"true":"false")+"}"))Fail();}
+   if(!QueueControl("{\"action\":\"take\",\"music\":"+(stereo?"true":"false")+"}"))Fail();}
   public void Release(){lock(gate)requested=false;try{audio.StopCapture();}catch{}
-   if(Connected&&!Control("{\"action\":\"release\"}")) Fail();}
+   if(Connected&&!QueueControl("{\"action\":\"release\"}")) Fail();}
   public void Mute(bool value){lock(gate)muted=value;Guid t;lock(gate)t=turn;audio.SetPlaybackPolicy(t,CanPlay(t));if(value)audio.StopPlayback();}
   public void SelectOutput(uint value){selectedOutput=value;audio.StopPlayback();}
   public void Volume(int value,bool userAdjusted=false){audio.Volume=userAdjusted?value:100;audio.VoiceVolume=value;}
@@ -91,7 +91,7 @@ namespace RalriVo {
      // Packets are dropped, not sent, once the mic turn has moved on or the packet has sat in the
      // queue for more than 200 ms, so stale audio never goes out late.
      if(!CanCapture(item.Turn)||(DateTime.UtcNow-item.At).TotalMilliseconds>200)continue;
-     var now=DateTime.UtcNow;deadline=NextAudioDeadline(deadline,now);}
+     deadline=NextAudioDeadline(deadline,DateTime.UtcNow);}
     using(var c=CancellationTokenSource.CreateLinkedTokenSource(stop.Token)){c.CancelAfter(5000);await socket.SendAsync(new ArraySegment<byte>(item.Bytes),item.Audio?WebSocketMessageType.Binary:WebSocketMessageType.Text,true,c.Token);}
    }}catch{Fail("send");}}
   internal static DateTime NextAudioDeadline(DateTime previous,DateTime now){

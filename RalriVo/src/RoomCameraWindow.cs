@@ -183,8 +183,8 @@ internal sealed class RoomCameraWindow : Window
     /// </summary>
     internal static async Task CheckDock(string output)
         {
-        var host=new Border{Height=220};var others=new Window{Title="VelsaVo docked camera QA",Width=1000,Height=600,Content=host};others.Show();
-        var camera=new RoomCameraWindow(others,()=>Task.FromResult("{}"));camera.DockInto(host);
+        var host=new Border{Height=220};var owner=new Window{Title="VelsaVo docked camera QA",Width=1000,Height=600,Content=host};owner.Show();
+        var camera=new RoomCameraWindow(owner,()=>Task.FromResult("{}"));camera.DockInto(host);
         try
             {
             for(int n=0;n<80;n++)
@@ -198,8 +198,8 @@ internal sealed class RoomCameraWindow : Window
             if(camera.popouts.Count!=1)throw new IOException("Individual camera popup did not open");
             await Task.Delay(1200);
             var popout=camera.popouts[0].Content as WebView2;
-            var qa=await popout.CoreWebView2.ExecuteScriptAsync("Boolean(document.querySelector('video')?.srcObject && document.querySelector('video')?.videoWidth>0)");
-            if(qa!="true")throw new IOException("Popup does not contain a playing camera");
+            var playing=await popout.CoreWebView2.ExecuteScriptAsync("Boolean(document.querySelector('video')?.srcObject && document.querySelector('video')?.videoWidth>0)");
+            if(playing!="true")throw new IOException("Popup does not contain a playing camera");
             using(var image=File.Create(Path.Combine(output,"camera-docked-preview.png")))
                 await camera.browser.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,image);
             using(var image=File.Create(Path.Combine(output,"camera-popout-preview.png")))
@@ -216,7 +216,7 @@ internal sealed class RoomCameraWindow : Window
             if(camera.popouts.Count!=0||restored!="true")throw new IOException("Double click did not restore camera");
             File.WriteAllText(Path.Combine(output,"camera-dock-check.txt"),"PASS camera WebView docked; individual popout plays; small tile hidden; double click closes popout and restores tile; Hide/reopen preserves media. No real webcam or microphone used.");
             }
-        finally{camera.Close();others.Close();}
+        finally{camera.Close();owner.Close();}
         }
     /// <summary>
     /// This polls up to 40 × 250 ms = 10 s for a visible panel, using the ticket read from
