@@ -278,8 +278,8 @@ namespace Stubs
             switch(action)
             {
                 case "list":
-                    IEnumerable<SupportGroup> sorted=groups.OrderByDescending(g=>g.Severity);
-                    sorted=p.Sort=="newest"?((IOrderedEnumerable<SupportGroup>)sorted).ThenByDescending(g=>g.Updated):p.Sort=="category"?((IOrderedEnumerable<SupportGroup>)sorted).ThenBy(g=>g.Category):p.Sort=="status"?((IOrderedEnumerable<SupportGroup>)sorted).ThenBy(g=>g.Status):((IOrderedEnumerable<SupportGroup>)sorted).ThenByDescending(g=>g.UniqueUsers);
+                    IOrderedEnumerable<SupportGroup> sorted=groups.OrderByDescending(g=>g.Severity);
+                    sorted=p.Sort=="newest"?sorted.ThenByDescending(g=>g.Updated):p.Sort=="category"?sorted.ThenBy(g=>g.Category):p.Sort=="status"?sorted.ThenBy(g=>g.Status):sorted.ThenByDescending(g=>g.UniqueUsers);
                     return new SocialResult{Groups=sorted.Skip(Math.Max(0,p.Offset??0)).Take(100).ToArray(),Total=groups.Count,Role="admin"};
                 case "update":
                 {
