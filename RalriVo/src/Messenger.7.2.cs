@@ -26,11 +26,8 @@ namespace RalriVo {
             history.Add(new SocialMessage{Seq = 1, Sender = "Friend_02", Text = "Xin chào 😊",
                 Utc = DateTime.UtcNow.ToString("o"),
                 Style = new OnlineTextStyle{Font = "Segoe UI", Size = 14, Color = "Default"}});
-            List<string> nonces = new List<string>(); bool failed = false, dropHistory = false, dropSync = false; long read = 0;
-            OnlineAuthService auth = new OnlineAuthService((login, nonce, clientHash) => new OnlineAuthResponse {
-                Ok = true, Token = "tok", DeviceToken = "device", TokenExpiresAt = 2000000000,
-                DeviceTokenExpiresAt = 2000000000, AccountId = "Review_01"
-            });
+            List<string> nonces = new List<string>(); FakeSocial fake = new FakeSocial { contact = contact, history = history, nonces = nonces };
+            OnlineAuthService auth = new OnlineAuthService(fake.Authentication);
             if (!auth.Login("Review_01", "password test")) throw new Exception("Social QA login");
             Messenger session = new Messenger("Review_01", "Review", 2, true, auth);
             session.Show(); checks = 0;
@@ -126,11 +123,11 @@ namespace RalriVo {
                 session.RenderWindow(session.requestsDialog,Path.Combine(folder,"online-friend-requests.png"),1,360,520);
                 await session.SocialAction("accept","Friend_02");
                 check(session.service.Friends.Count()==1 && session.Get<StackPanel>("OnlineList").Children.Count==1,"Accepted friend appears online");
-                // The dropSync flag is a captured local toggled around each sync. The footer must
+                // The fake transport's dropSync flag is toggled around each sync. The footer must
                 // show the retry text while it is set and start with "Connected" once it is
                 // cleared.
-                dropSync=true; await session.SyncSocialAsync(); check(session.Get<TextBlock>("MessengerFooter").Text.Contains("retrying"),"Messenger reports unavailable connection");
-                dropSync=false; await session.SyncSocialAsync(); check(session.Get<TextBlock>("MessengerFooter").Text.StartsWith("Connected"),"Messenger connection recovers");
+                fake.dropSync=true; await session.SyncSocialAsync(); check(session.Get<TextBlock>("MessengerFooter").Text.Contains("retrying"),"Messenger reports unavailable connection");
+                fake.dropSync=false; await session.SyncSocialAsync(); check(session.Get<TextBlock>("MessengerFooter").Text.StartsWith("Connected"),"Messenger connection recovers");
                 Buddy buddy=session.service.Friends.First();
                 check(buddy.Nickname=="Nickname" && session.UnreadFor(buddy)==1,"Friend nickname and unread count shown");
                 var cues = new List<bool>(); session.notifications=true; session.PresenceSound=delegate(bool up){cues.Add(up);};
@@ -163,10 +160,10 @@ namespace RalriVo {
                 // The draft is typed before the history drop so the check can confirm the
                 // disconnect path leaves the composer text untouched. Each Poll call is the only
                 // thing that observes the toggled flag.
-                TextBox composer=(TextBox)chat.Window.FindName("Composer"); composer.Text="Retained connection draft"; dropHistory=true; chat.Poll();
+                TextBox composer=(TextBox)chat.Window.FindName("Composer"); composer.Text="Retained connection draft"; fake.dropHistory=true; chat.Poll();
                 await wait(() => !((Button)chat.Window.FindName("Send")).IsEnabled);
                 check(!((Button)chat.Window.FindName("Send")).IsEnabled && composer.Text=="Retained connection draft","PM disconnect disables send and preserves draft");
-                dropHistory=false; chat.Poll(); await wait(() => ((Button)chat.Window.FindName("Send")).IsEnabled);
+                fake.dropHistory=false; chat.Poll(); await wait(() => ((Button)chat.Window.FindName("Send")).IsEnabled);
                 check(((Button)chat.Window.FindName("Send")).IsEnabled && composer.Text=="Retained connection draft","PM recovers without losing draft"); composer.Clear();
                 TextBox find=(TextBox)chat.Window.FindName("Find"); find.Text="xin chao";
                 // The query has no diacritics while the stored text does, so the single match
